@@ -1,0 +1,17 @@
+using System.Runtime.Serialization;
+using MFiles.VAF.Configuration;
+
+namespace Zalnomex.VAF.Classes.Configuration
+{
+    /// <summary>
+    /// Object types are referenced by alias rather than by ID, because IDs can differ from vault to
+    /// vault.
+    /// </summary>
+    [DataContract]
+    public class ObjectTypesConfiguration
+    {
+        public MFIdentifier Hub { get; set; } = new MFIdentifier(MetadataStructure.Aliases.OTHub);
+        public MFIdentifier ZalnomexUser { get; set; } = new MFIdentifier(MetadataStructure.Aliases.OTZalnomexUser);
+        public MFIdentifier ZalnomexUserGroup { get; set; } = new MFIdentifier(MetadataStructure.Aliases.OTZalnomexUserGroup);
+    }
+}

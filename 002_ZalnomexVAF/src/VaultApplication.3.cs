@@ -1,0 +1,736 @@
+using MFiles.VAF;
+using MFiles.VAF.AppTasks;
+using MFiles.VAF.Common;
+using MFiles.VAF.Configuration;
+using MFiles.VAF.Configuration.Logging;
+using MFiles.VAF.Configuration.Logging.NLog;
+using MFiles.VAF.Core;
+using MFiles.VAF.Extensions;
+using MFiles.VAF.Extensions.ClientLinks;
+using MFiles.VAF.Extensions.Dialogs;
+using MFiles.VAF.Extensions.ExternalSync;
+using MFiles.VAF.Extensions.MultiServerMode;
+using MFiles.VAF.MFilesAPI;
+using MFiles.VAF.Structures;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using MFilesAPI;
+using Zalnomex.API.Client;
+using Zalnomex.API.Client.DTO;
+using MFiles.VAF.Extensions.MFWA;
+using MFiles.VAF.Configuration.Logging.AppTasks;
+using MFiles.VAF.Extensions.Threading.CoordinatedBackgroundTasks;
+using Newtonsoft.Json;
+using Zalnomex.VAF.Configuration;
+using Zalnomex.VAF.Permission;
+using System.Net.NetworkInformation;
+using System.Text.RegularExpressions;
+using Zalnomex.VAF.Properties;
+using Zalnomex.VAF.Utility.Logging;
+using Zalnomex.VAF.Utility;
+using Zalnomex.VAF.Classes;
+using MFiles.VAF.Extensions.MFConfigurations;
+using Zalnomex.VAF.Classes.Model;
+using MFiles.VAF.Configuration.AdminConfigurations;
+using MFiles.VAF.Configuration.JsonAdaptor;
+using System.IO;
+using System.Drawing;
+using DateTimeConversion = MFiles.VAF.Common.DateTimeConversion;
+
+namespace Zalnomex.VAF
+{
+	/// <summary>
+	/// A class to describe the overall Vault application.
+	/// </summary>
+	public partial class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguration>
+	{
+		/// <summary>
+		/// For each user rule, collects the admin, designer, manager and invited-user lookups that
+		/// have no portal ID yet, meaning an empty GUID. Every configured rule gets an entry, even
+		/// when its list is empty.
+		/// </summary>
+		private Dictionary<CreateOrUpdateUserRule, List<Lookup>> GetUncreatedHubUserLookups(EventHandlerEnvironment env, ObjVerEx currentObject)
+		{
+			Dictionary<CreateOrUpdateUserRule, List<Lookup>> uncreatedUsers = new Dictionary<CreateOrUpdateUserRule, List<Lookup>>();
+
+			if (Configuration.HubUserConfiguration.CreateOrUpdateRules != null)
+			{
+				foreach (CreateOrUpdateUserRule userRule in Configuration.HubUserConfiguration.CreateOrUpdateRules)
+				{
+					if (!uncreatedUsers.TryGetValue(userRule, out List<Lookup> uncreatedLookupsPerRule))
+					{
+						uncreatedLookupsPerRule = new List<Lookup>();
+						uncreatedUsers.AddOrUpdate(userRule, uncreatedLookupsPerRule);
+					}
+
+
+					if (userRule.HubAdminProperty != null)
+					{
+						foreach (Lookup hubAdmin in currentObject.GetLookups(userRule.HubAdminProperty).Cast<Lookup>() ?? Array.Empty<Lookup>())
+						{
+							if (GetZalnomexIdFromLookup(env.Vault, hubAdmin).Equals(Guid.Empty))
+							{
+								uncreatedLookupsPerRule.Add(hubAdmin);
+							}
+						}
+					}
+
+					if (userRule.HubDesignersProperty != null)
+					{
+						foreach (Lookup hubDesigner in currentObject.GetLookups(userRule.HubDesignersProperty).Cast<Lookup>() ?? Array.Empty<Lookup>())
+						{
+							if (GetZalnomexIdFromLookup(env.Vault, hubDesigner).Equals(Guid.Empty))
+							{
+								uncreatedLookupsPerRule.Add(hubDesigner);
+							}
+						}
+					}
+
+					if (userRule.UserManagersProperty != null)
+					{
+						foreach (Lookup hubManager in currentObject.GetLookups(userRule.UserManagersProperty).Cast<Lookup>() ?? Array.Empty<Lookup>())
+						{
+							if (GetZalnomexIdFromLookup(env.Vault, hubManager).Equals(Guid.Empty))
+							{
+								uncreatedLookupsPerRule.Add(hubManager);
+							}
+						}
+					}
+
+					if (userRule.HubInvitedUsersProperty != null)
+					{
+						foreach (Lookup hubInvitedUser in currentObject.GetLookups(userRule.HubInvitedUsersProperty).Cast<Lookup>() ?? Array.Empty<Lookup>())
+						{
+							if (GetZalnomexIdFromLookup(env.Vault, hubInvitedUser).Equals(Guid.Empty))
+							{
+								uncreatedLookupsPerRule.Add(hubInvitedUser);
+							}
+						}
+					}
+
+					// Removes duplicates by ItemGUID and keeps the first occurrence. Without this,
+					// a person listed both as admin and as invited user would be queued for
+					// creation twice under the same rule.
+					uncreatedUsers[userRule] = uncreatedLookupsPerRule.GroupBy(user => user.ItemGUID).Select(group => group.First()).ToList();
+				}
+
+			}
+
+			return uncreatedUsers;
+
+		}
+
+		/// <summary>
+		/// Adds only invited users that have no portal ID to the caller's dictionary; the other hub
+		/// roles are not considered here. Duplicates are skipped through Contains on ObjVerEx.
+		/// </summary>
+		private void AddUncreatedDirectGroupUsers(EventHandlerEnvironment env, ObjVerEx currentObject, Dictionary<CreateOrUpdateUserRule, List<ObjVerEx>> uncreatedUsers)
+		{
+			if (Configuration.HubUserConfiguration.CreateOrUpdateRules != null)
+			{
+				foreach (CreateOrUpdateUserRule userRule in Configuration.HubUserConfiguration.CreateOrUpdateRules)
+				{
+					if (!uncreatedUsers.TryGetValue(userRule, out List<ObjVerEx> uncreatedObjVerPerUserRule))
+					{
+						uncreatedObjVerPerUserRule = new List<ObjVerEx>();
+						uncreatedUsers.AddOrUpdate(userRule, uncreatedObjVerPerUserRule);
+					}
+
+					if (userRule.HubInvitedUsersProperty != null)
+					{
+						foreach (Lookup hubInvitedUser in currentObject.GetLookups(userRule.HubInvitedUsersProperty).Cast<Lookup>() ?? Array.Empty<Lookup>())
+						{
+							ObjVerEx userObj = hubInvitedUser.ToObjVerEx(env.Vault);
+							if (GetZalnomexIdFromLookup(env.Vault, hubInvitedUser).Equals(Guid.Empty) && !uncreatedObjVerPerUserRule.Contains(userObj))
+							{
+								uncreatedObjVerPerUserRule.Add(userObj);
+							}
+						}
+					}
+				}
+
+			}
+		}
+
+		/// <summary>
+		/// Takes groups from the general or the hub-specific group property, as chosen by
+		/// propertyToUse. Any other value leaves every rule with an empty list. Unlike users,
+		/// groups are not de-duplicated.
+		/// </summary>
+		private Dictionary<CreateOrUpdateUserGroupRule, List<Lookup>> GetUncreatedUserGroupLookupsOnHubObject(EventHandlerEnvironment env, ObjVerEx currentObject, GroupPropertyToUse propertyToUse)
+		{
+			Dictionary<CreateOrUpdateUserGroupRule, List<Lookup>> uncreatedGroups = new Dictionary<CreateOrUpdateUserGroupRule, List<Lookup>>();
+
+			if (Configuration.HubGroupConfiguration.CreateOrUpdateRules != null)
+			{
+				foreach (CreateOrUpdateUserGroupRule userGroupRule in Configuration.HubGroupConfiguration.CreateOrUpdateRules)
+				{
+					if (!uncreatedGroups.TryGetValue(userGroupRule, out List<Lookup> uncreatedLookupsPerRule))
+					{
+						uncreatedLookupsPerRule = new List<Lookup>();
+						uncreatedGroups.AddOrUpdate(userGroupRule, uncreatedLookupsPerRule);
+					}
+
+					IEnumerable<Lookup> lookups = new List<Lookup>();
+
+					if (userGroupRule.GroupPropertyForHubs != null && propertyToUse == GroupPropertyToUse.GroupForHub)
+					{
+						lookups = currentObject.GetLookups(userGroupRule.GroupPropertyForHubs).Cast<Lookup>() ?? Array.Empty<Lookup>();
+					}
+					else if (userGroupRule.HubGroupPropertyForHubs != null && propertyToUse == GroupPropertyToUse.HubGroupForHub)
+					{
+						lookups = currentObject.GetLookups(userGroupRule.HubGroupPropertyForHubs).Cast<Lookup>() ?? Array.Empty<Lookup>();
+					}
+
+					foreach (Lookup hubGroup in lookups)
+					{
+						if (GetZalnomexIdFromLookup(env.Vault, hubGroup).Equals(Guid.Empty))
+						{
+							uncreatedLookupsPerRule.Add(hubGroup);
+						}
+					}
+
+				}
+
+			}
+
+			return uncreatedGroups;
+
+		}
+
+		/// <summary>
+		/// Maps each group without a portal ID to its hub ID. A null value means no hub ID was
+		/// found for the group.
+		/// </summary>
+		private Dictionary<ObjVerEx, Guid?> GetUncreatedUserGroupLookupsOnUserObject(EventHandlerEnvironment env, ObjVerEx currentObject, GroupPropertyToUse propertyToUse)
+		{
+			Dictionary<ObjVerEx, Guid?> uncreatedGroups = new Dictionary<ObjVerEx, Guid?>();
+
+			if (Configuration.HubGroupConfiguration.CreateOrUpdateRules != null)
+			{
+				foreach (CreateOrUpdateUserGroupRule userGroupRule in Configuration.HubGroupConfiguration.CreateOrUpdateRules)
+				{
+					IEnumerable<Lookup> lookups = new List<Lookup>();
+
+					if (userGroupRule.GroupPropertyForUsers != null && propertyToUse == GroupPropertyToUse.GroupForUser)
+					{
+						lookups = currentObject.GetLookups(userGroupRule.GroupPropertyForUsers).Cast<Lookup>() ?? Array.Empty<Lookup>();
+					}
+
+
+					foreach (Lookup userGroup in lookups)
+					{
+						if (GetZalnomexIdFromLookup(env.Vault, userGroup).Equals(Guid.Empty))
+						{
+							ObjVerEx objVer = new ObjVerEx(env.Vault, userGroup);
+
+							// The group is added with null first, so it is still reported when no
+							// hub ID can be resolved.
+							uncreatedGroups.AddOrUpdate(objVer, null);
+
+							Guid? hubId = GetHubIdOfGroup(env.Vault, objVer, userGroupRule);
+
+							if (hubId.HasValue)
+							{
+								uncreatedGroups[objVer] = hubId;
+							}
+						}
+					}
+
+				}
+
+			}
+
+			return uncreatedGroups;
+
+		}
+
+
+		/// <summary>
+		/// Returns (email, full name). Both are null when the account lookup throws, which callers
+		/// keep distinct from an empty email.
+		/// </summary>
+		public (string?, string?) GetCurrentUserEmail(EventHandlerEnvironment env)
+		{
+			try
+			{
+				LoginAccount account = env.Vault.UserOperations.GetLoginAccountOfUser(env.CurrentUserID);
+
+				return (account?.EmailAddress, account?.FullName);
+			}
+			catch
+			{
+				return (null, null);
+			}
+		}
+
+		/// <summary>
+		/// Get the Hub object depending on the Zalnomex GUID.
+		/// </summary>
+		public ObjVerEx GetHubByZalnomexGUID(Vault vault, string hubId)
+		{
+			// The first rule whose hub object type yields a match wins. Deleted objects are
+			// excluded, and the result is null when nothing matches.
+			ObjVerEx obj = null;
+
+			//Search hub object
+			foreach (CreateOrUpdateHubRule hubRule in Configuration.HubConfiguration.CreateOrUpdateRules)
+			{
+				if (hubRule.OTHub != null)
+				{
+					MFSearchBuilder search = new MFSearchBuilder(vault);
+					search.Property(Configuration.ZalnomexGlobalSettings.ZalnomexId, MFDataType.MFDatatypeText, hubId);
+					search.ObjType(hubRule.OTHub);
+					search.Deleted(false);
+
+					obj = search.FindOneEx();
+
+					if (obj != null)
+					{
+						break;
+					}
+				}
+			}
+
+			return obj;
+		}
+
+		/// <summary>
+		/// Get the Hub name depending on the Zalnomex GUID.
+		/// </summary>
+		public string GetHubNameByZalnomexGuid(Vault vault, string hubId, bool useObjectTitle = true)
+		{
+			FormattableString msg = $"Failed to retrieve Hub name of {hubId}";
+
+			// Any exception is logged and yields an empty string, so callers never receive null
+			// from this method.
+			try
+			{
+				ObjVerEx hubObj = GetHubByZalnomexGUID(vault, hubId);
+				if (!useObjectTitle)
+				{
+					CreateOrUpdateHubRule hubRule = GetMatchingHubObjectRule(hubObj, false);
+					if (!hubObj.TryGetProperty(hubRule.HubNameProperty, out var propertyValue))
+					{
+						Logger.Info(msg);
+						return "";
+					}
+					return propertyValue.GetValue<string>();
+				}
+				else
+				{
+					return hubObj?.Title ?? string.Empty;
+				}
+			}
+			catch
+			{
+				Logger.Info(msg);
+				return "";
+			}
+
+		}
+
+		public HubInfo GetHubInfo(Vault vault, Guid hubId)
+		{
+			// Always uses the object title rather than the configured hub name property.
+			return new HubInfo(hubId, GetHubNameByZalnomexGuid(vault, hubId.ToString(),true));
+		}
+
+		/// <summary>
+		/// Get the hub user depending on the Zalnomex GUID.
+		/// </summary>
+		public ObjVerEx GetPersonByZalnomexGUID(Vault vault, string userId, bool includeDeleted = false)
+		{
+			ObjVerEx obj = null;
+
+			//Search hub user
+			foreach (CreateOrUpdateUserRule userRule in Configuration.HubUserConfiguration.CreateOrUpdateRules)
+			{
+				if (userRule.OTHubUser != null)
+				{
+					MFSearchBuilder search = new MFSearchBuilder(vault);
+					search.Property(Configuration.ZalnomexGlobalSettings.ZalnomexId, MFDataType.MFDatatypeText, userId);
+					search.ObjType(userRule.OTHubUser);
+					if (!includeDeleted)
+					{
+						search.Deleted(false);
+					}
+
+					obj = search.FindOneEx();
+
+					if (obj != null)
+					{
+						break;
+					}
+				}
+			}
+
+			return obj;
+		}
+
+		/// <summary>
+		/// Get the user group depending on the Zalnomex GUID.
+		/// </summary>
+		public ObjVerEx GetUserGroupByZalnomexGUID(Vault vault, string groupId, bool includeDeleted = false)
+		{
+			ObjVerEx obj = null;
+
+			if (Configuration.HubGroupConfiguration.CreateOrUpdateRules != null)
+			{
+				foreach (CreateOrUpdateUserGroupRule userGroupRule in Configuration.HubGroupConfiguration.CreateOrUpdateRules)
+				{
+					//Search user group
+					if (userGroupRule.OTUserGroup != null)
+					{
+						MFSearchBuilder search = new MFSearchBuilder(vault);
+						search.Property(Configuration.ZalnomexGlobalSettings.ZalnomexId, MFDataType.MFDatatypeText, groupId);
+						search.ObjType(userGroupRule.OTUserGroup);
+						if (!includeDeleted)
+						{
+							search.Deleted(false);
+						}
+
+						obj = search.FindOneEx();
+
+						if (obj != null)
+						{
+							break;
+						}
+					}
+				}
+			}
+
+			return obj;
+		}
+
+
+		public List<ObjVerEx> GetGroupsInVault(Vault vault)
+		{
+			List<ObjVerEx> groups = new List<ObjVerEx>();
+
+			if (Configuration.HubGroupConfiguration.CreateOrUpdateRules != null)
+			{
+				foreach (CreateOrUpdateUserGroupRule userGroupRule in Configuration.HubGroupConfiguration.CreateOrUpdateRules)
+				{
+					//Search user groups
+					if (userGroupRule.OTUserGroup != null)
+					{
+						MFSearchBuilder search = new MFSearchBuilder(vault);
+						search.ObjType(userGroupRule.OTUserGroup);
+						// The two conditions together keep only objects that already carry a
+						// non-empty portal ID. One excludes a missing property and the other
+						// excludes a property that is set but empty.
+						search.PropertyNotMissing(Configuration.ZalnomexGlobalSettings.ZalnomexId);
+						search.PropertyNot(Configuration.ZalnomexGlobalSettings.ZalnomexId, MFDataType.MFDatatypeText, string.Empty);
+						search.Deleted(false);
+
+						groups.AddRange(search.FindEx());
+					}
+				}
+			}
+
+			return groups;
+		}
+
+		public List<ObjVerEx> GetUsersInVault(Vault vault)
+		{
+			List<ObjVerEx> users = new List<ObjVerEx>();
+
+			if (Configuration.HubUserConfiguration.CreateOrUpdateRules != null)
+			{
+				foreach (CreateOrUpdateUserRule userRule in Configuration.HubUserConfiguration.CreateOrUpdateRules)
+				{
+					//Search hub user
+					if (userRule.OTHubUser != null)
+					{
+						MFSearchBuilder search = new MFSearchBuilder(vault);
+						search.ObjType(userRule.OTHubUser);
+						search.PropertyNotMissing(Configuration.ZalnomexGlobalSettings.ZalnomexId);
+						search.PropertyNot(Configuration.ZalnomexGlobalSettings.ZalnomexId, MFDataType.MFDatatypeText, string.Empty);
+						search.Deleted(false);
+
+						users.AddRange(search.FindEx());
+					}
+				}
+			}
+
+			return users;
+		}
+
+		public List<ObjVerEx> GetHubsInVault(Vault vault)
+		{
+			List<ObjVerEx> hubs = new List<ObjVerEx>();
+
+			if (Configuration.HubConfiguration.CreateOrUpdateRules != null)
+			{
+				foreach (CreateOrUpdateHubRule hubRule in Configuration.HubConfiguration.CreateOrUpdateRules)
+				{
+					//Search hubs
+					if (hubRule.OTHub != null)
+					{
+						MFSearchBuilder search = new MFSearchBuilder(vault);
+						search.ObjType(hubRule.OTHub);
+						search.PropertyNotMissing(Configuration.ZalnomexGlobalSettings.ZalnomexId);
+						search.PropertyNot(Configuration.ZalnomexGlobalSettings.ZalnomexId, MFDataType.MFDatatypeText, string.Empty);
+						search.Deleted(false);
+
+						hubs.AddRange(search.FindEx());
+					}
+				}
+			}
+
+			return hubs;
+		}
+
+		/// <summary>
+		/// Checks every group before failing, so a single exception lists all groups the portal
+		/// cannot find.
+		/// </summary>
+		public void CheckAddedGroups(Dictionary<Guid, string> groupGuids)
+		{
+			Dictionary<Guid, string> missingGroups = new Dictionary<Guid, string>();
+
+			foreach (KeyValuePair<Guid, string> group in groupGuids)
+			{
+				if (!IsUserGroupIDValid(group.Key, out _))
+				{
+					missingGroups.AddOrUpdate(group.Key, group.Value);
+				}
+			}
+
+			if (missingGroups.Count != 0)
+			{
+				throw new Exception(GetErrorMessageWithList(Resources.ErrorText_NonExistingGroups, missingGroups));
+			}
+		}
+
+		/// <summary>
+		/// If we can find the hub on zalnomex, then the Hub ID is valid
+		/// </summary>
+		/// <param name="hubID"></param>
+		/// <returns></returns>
+		public bool IsHubIDValid(Guid hubID)
+		{
+			// A hub counts as existing when the portal returns a non-empty status; the error
+			// output is discarded.
+			return !String.IsNullOrEmpty(zalnomexClient.GetHubStatus(hubID, out _));
+		}
+
+		/// <summary>
+		/// If we can fetch the user from Zalnomex, then the user ID is valid.
+		/// </summary>
+		public bool IsUserIDValid(Guid userID)
+		{
+			return zalnomexClient.GetUserInZalnomex(userID, out _) != null;
+		}
+
+		/// <summary>
+		/// Returns false both when the group is not found and when the call fails. In the failure
+		/// case, apiError is set and logged.
+		/// </summary>
+		public bool IsUserGroupIDValid(Guid userGroupID, out ErrorResultDTO apiError)
+		{
+			GroupDTO groupInZalnomex = zalnomexClient.GetGroupInZalnomex(userGroupID, out apiError);
+			if (apiError != null)
+			{
+				LogApiError(apiError, string.Format("Failed to get information for group {0} from Zalnomex", userGroupID));
+			}
+			return groupInZalnomex != null;
+		}
+
+		/// <summary>
+		/// Builds the version comment shown when portal creation fails. Branch order matters: an
+		/// empty errorMessage is read as missing rights and wins over every other cause. An empty
+		/// (not null) email means the account has no email address. A null hubSubGuid means the
+		/// portal account lookup threw.
+		/// </summary>
+		public void AddZalnomexCreationFailureComment(EventHandlerEnvironment env, ZalnomexObjectType creationType, bool isGroupHubSpecific, string errorMessage, string details)
+		{
+
+			// Starts as Guid.Empty rather than null, so only a throwing lookup selects the "no
+			// account found" text. If the email is null or empty, the lookup is skipped and this
+			// stays empty.
+			Guid? hubSubGuid = Guid.Empty;
+			string userEmail = GetCurrentUserEmail(env).Item1;
+
+			try
+			{
+				if (userEmail != null && userEmail != string.Empty)
+				{
+					hubSubGuid = GetCurrentUserGuidInZalnomex(env).Item1;
+				}
+			}
+			catch (Exception)
+			{
+				hubSubGuid = null;
+			}
+
+			PropertyValue propVal = new PropertyValue() { PropertyDef = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefComment };
+
+			string logMessage = string.Empty;
+			string adminMessage = string.Empty;
+
+			string userFullName = env.Vault.UserOperations.GetLoginAccountOfUser(env.CurrentUserID).FullName;
+
+			string itemType = "";
+			switch (creationType)
+			{
+				case ZalnomexObjectType.Group:
+					itemType = isGroupHubSpecific ? "hub-specific user group" : "company user group";
+					break;
+				case ZalnomexObjectType.User:
+					itemType = "user";
+					break;
+				case ZalnomexObjectType.Hub:
+					itemType = "hub";
+					break;
+			}
+
+			string message;
+			if (errorMessage == string.Empty)
+			{
+				// The log line carries the user ID and the comment carries the full name. An "s"
+				// is appended for the plural, e.g. "user" becomes "users".
+				logMessage += " " + string.Format(Resources.CommentText_NoRightsToCreateZalnomexObject, env.CurrentUserID, itemType + "s");
+				string hubInfo = isGroupHubSpecific ? " for the selected hub" : String.Empty;
+				message = string.Format(Resources.CommentText_NoZalnomexObjectCreation, itemType, String.Format(Resources.CommentText_NoRightsToCreateZalnomexObject, userFullName, itemType + "s" + hubInfo));
+			}
+			else if (userEmail == string.Empty)
+			{
+				logMessage += " " + string.Format(Resources.CommentText_NoEmailForUserAccount, env.CurrentUserID);
+				message = string.Format(Resources.CommentText_NoZalnomexObjectCreation, itemType, string.Format(Resources.CommentText_NoEmailForUserAccount, userFullName));
+			}
+			else if (hubSubGuid == null)
+			{
+				logMessage += " " + errorMessage;
+				message = string.Format(Resources.CommentText_NoZalnomexObjectCreation, itemType, string.Format(Resources.CommentText_NoAccountFoundInZalnomex, userFullName));
+			}
+			else
+			{
+				logMessage += " " + errorMessage;
+				message = string.Format(Resources.CommentText_NoZalnomexObjectCreation, itemType, errorMessage);
+			}
+
+			if (!string.IsNullOrWhiteSpace(details))
+			{
+				message = message + " (" + details + ")";
+			}
+
+			Logger.Warn($"{logMessage}");
+
+			// The comment is set on env.ObjVer, the version being handled by the event.
+			propVal.Value.SetValue(MFDataType.MFDatatypeMultiLineText, message);
+
+			env.Vault.ObjectPropertyOperations.SetVersionComment(env.ObjVer, propVal);
+		}
+
+		private bool RunWithoutDelay()
+		{
+			return true;
+		}
+
+		/// <summary>
+		/// Returns the logo bytes, or an empty array when the logo property has no value. Throws
+		/// when there is more than one logo lookup, when the logo object has no files, when no file
+		/// has an allowed extension, or when every allowed file is too large.
+		/// </summary>
+		internal byte[] GetHubLogoInMFiles(EventHandlerEnvironment env, ObjVerEx currentObject)
+		{
+			// The property name is used only in the error messages.
+			string name = GetPropertyName(env.Vault, Configuration.HubConfiguration.HubLogoProperty);
+
+			List<ObjVerEx> lookupObjVers = currentObject.GetLookups(Configuration.HubConfiguration.HubLogoProperty).ToObjVerExs(env.Vault);
+			if (lookupObjVers.Count == 1)
+			{
+				ObjVerEx logoObjVer = lookupObjVers.First();
+
+				ObjectVersionAndProperties fullObjectInfo = env.Vault.ObjectOperations.GetObjectVersionAndProperties(logoObjVer.ObjVer);
+				if (fullObjectInfo.VersionData.Files.Count == 0)
+				{
+					throw new Exception(string.Format(Resources.ErrorText_NoHubLogoObjectFilesFound, name));
+				}
+
+				bool isFileTypeValid = false;
+				bool isFileSizeValid = false;
+				ObjectFile? selectedFileIfValid = null;
+
+				foreach (ObjectFile objFile in fullObjectInfo.VersionData.Files)
+				{
+					// Extensions are compared case-insensitively. The first allowed file within
+					// MaxHubLogoFileSize is chosen, and any later files are ignored.
+					if (AllowedHubLogoFormats.Contains(objFile.Extension, StringComparer.OrdinalIgnoreCase))
+					{
+						isFileTypeValid = true;
+						if (objFile.LogicalSizeEx.Size <= MaxHubLogoFileSize)
+						{
+							isFileSizeValid = true;
+							selectedFileIfValid = objFile;
+							break;
+						}
+						else
+						{
+							// Because the loop stops at the first file that fits, "too large" is
+							// reported only when every file of an allowed type exceeds the limit.
+							isFileSizeValid = false;
+						}
+					}
+				}
+
+				if (!isFileTypeValid)
+				{
+					throw new Exception(string.Format(Resources.ErrorText_InvalidHubLogoFileType, name));
+				}
+				else if (isFileTypeValid && !isFileSizeValid)
+				{
+					throw new Exception(string.Format(Resources.ErrorText_SelectedHubLogoTooLarge, name));
+				}
+
+				if (selectedFileIfValid != null)
+				{
+					var tempFile = AutoTempFile.Create();
+
+					byte[]? destination = new byte[] { };
+
+					try
+					{
+						env.Vault.ObjectFileOperations.DownloadFile(selectedFileIfValid.ID, selectedFileIfValid.Version, tempFile.Path);
+						destination = ImageToBinary(tempFile.Path);
+						// The temp file is disposed on both the success and the failure path.
+						tempFile.Dispose();
+						return destination;
+					}
+					catch (Exception)
+					{
+						tempFile.Dispose();
+						throw;
+					}
+				}
+			}
+			else if (lookupObjVers.Count > 1)
+			{
+				throw new Exception(Resources.ErrorText_OnlyOneHubLogoAllowed);
+			}
+
+			return Array.Empty<byte>();
+		}
+
+		/// <summary>
+		/// Reads the whole file into a buffer sized from the stream length.
+		/// </summary>
+		public static byte[]? ImageToBinary(string imagePath)
+		{
+			byte[]? buffer = null;
+
+			using (FileStream fs = new FileStream(imagePath, FileMode.Open, FileAccess.Read))
+			{
+				buffer = new byte[fs.Length];
+				fs.Read(buffer, 0, (int)fs.Length);
+			}
+
+			return buffer;
+		}
+	}
+}

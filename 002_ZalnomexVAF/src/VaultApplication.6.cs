@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing.Text;
+using System.Linq;
+using System.Runtime.Serialization.Json;
+using System.Security.Cryptography;
+using Zalnomex.API.Client;
+using Zalnomex.VAF.Classes;
+using Zalnomex.VAF.Classes.ConfigurationBuilder;
+using Zalnomex.VAF.Configuration;
+using Zalnomex.VAF.Extensions;
+using Zalnomex.VAF.Models;
+using MFiles.VAF;
+using MFiles.VAF.Common;
+using MFiles.VAF.Configuration;
+using MFiles.VAF.Configuration.AdminConfigurations;
+using MFiles.VAF.Configuration.Data;
+using MFiles.VAF.Configuration.Domain;
+using MFiles.VAF.Configuration.Domain.Dashboards;
+using MFiles.VAF.Core;
+using MFiles.VAF.Extensions;
+using MFiles.VAF.Extensions.ExtensionMethods;
+using MFiles.VAF.MultiserverMode;
+using MFilesAPI;
+using Newtonsoft.Json;
+using MF = MFilesAPI;
+
+namespace Zalnomex.VAF {
+    public partial class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguration> {
+        /// <summary>
+        /// Add or remove users from the group and role lookups.
+        /// </summary>
+        public void UpdateGroupImpl(EventHandlerEnvironment env, ObjVerEx currentObject, Guid groupId, Dictionary<Guid, String> newUsersToZalnomex, Dictionary<Guid, String> removedUsersToZalnomex, Dictionary<Guid, String> newUsersToMFiles, Dictionary<Guid, String> removedUsersToMFiles) {
+            // Both dictionaries start empty so the checks below find nothing when a call is
+            // skipped because its input list is empty.
+            Dictionary<Guid, String> failedNewUsersToAdd = new Dictionary<Guid, String>();
+            Dictionary<Guid, String> failedRemovedUsersToRemove = new Dictionary<Guid, String>();
+            if (newUsersToZalnomex.Count > 0) {
+                this.AddOrRemoveUsersOfGroup(currentObject, groupId, newUsersToZalnomex, "Add", out failedNewUsersToAdd, out failedRemovedUsersToRemove);
+            }
+            // Throwing here stops the whole update before any role lookup in the vault is touched,
+            // so the vault never records members the hub refused.
+            if (failedNewUsersToAdd.Count > 0) {
+                this.Logger.Error($"Failed to add users {String.Join(", ", failedNewUsersToAdd.Select(e => String.Format("{0} ({1})", e.Value, e.Key)))} to the group {currentObject.Title} ({groupId}).");
+                throw new Exception(GetErrorMessageWithList(Zalnomex.VAF.Properties.Resources.ErrorText_AddingUsersToGroupFailed, failedNewUsersToAdd));
+            }
+            if (removedUsersToZalnomex.Count > 0) {
+                // The out arguments replace both dictionaries, so the add failures must be checked
+                // before this call.
+                this.AddOrRemoveUsersOfGroup(currentObject, groupId, removedUsersToZalnomex, "Remove", out failedNewUsersToAdd, out failedRemovedUsersToRemove);
+            }
+            if (failedRemovedUsersToRemove.Count > 0) {
+                this.Logger.Error($"Failed to remove users {String.Join(", ", failedRemovedUsersToRemove.Select(e => String.Format("{0} ({1})", e.Value, e.Key)))} from the group {currentObject.Title} ({groupId}).");
+                throw new Exception(GetErrorMessageWithList(Zalnomex.VAF.Properties.Resources.ErrorText_RemovingUsersFromGroupFailed, failedRemovedUsersToRemove));
+            }
+            // The properties are saved only when at least one lookup changed. The |= keeps both
+            // calls running even after the first one reports a change.
+            bool savePropertyValues = false;
+            // The M-Files lookups follow the M-Files-side lists, while the hub calls above follow
+            // the Zalnomex-side lists. Each direction uses its own pair.
+            savePropertyValues |= this.AddUsersToRoleLookups(env, currentObject, UserOrGroupRole.HubOrGroupUser, newUsersToMFiles.Keys.ToList(), false);
+            savePropertyValues |= this.RemoveUsersFromRoleLookups(env, currentObject, UserOrGroupRole.HubOrGroupUser, removedUsersToMFiles.Keys.ToList());
+            if (savePropertyValues) {
+                this.SavePropertiesAsCurrentUser(env, currentObject);
+            }
+
+            // The group is written to each user's lookups only after the group object itself is
+            // saved. These calls use the Zalnomex-side keys.
+            AddGroupToUsersLookups(env, currentObject, newUsersToZalnomex.Keys, true);
+            RemoveGroupToUsersLookups(env, currentObject, removedUsersToZalnomex.Keys, true);
+        }
+
+        /// <summary>
+        /// These are command identifiers, so they must stay unique and keep the same values.
+        /// </summary>
+        private static String importRequiredMetadataAndConfiguration = "cmdImportRequiredMetadataAndConfiguration";
+        private static String importRequiredMetadata = "cmdImportRequiredMetadata";
+        private static String importFullMetadataAndConfiguration = "cmdImportFullMetadataAndConfiguration";
+        private static String importFullMetadata = "cmdImportFullMetadata";
+        private static String repairHubUrl = "cmdRepairHubUrl";
+
+        private void ImportRequiredMetadataAndConfiguration(Vault Vault)
+        {
+            // The minimal builder produces only the required metadata, while the full builder
+            // below produces all of it.
+            IConfigurationBuilder em_requiredMetadata = new MinimalConfigurationBuilder(Vault);
+
+            AppConfiguration newConfiguration = em_requiredMetadata.BuildConfiguration();
+            // Options from the current configuration are carried into the newly built one so that
+            // importing does not reset them.
+            newConfiguration = em_requiredMetadata.SaveOldOptions(newConfiguration, Configuration);
+
+            this.ImportConfiguration(Vault, newConfiguration);
+        }
+
+        private void ImportFullMetadataAndConfiguration(Vault Vault)
+        {
+            IConfigurationBuilder em_fullMetadata = new FullConfigurationBuilder(Vault);
+
+            AppConfiguration newConfiguration = em_fullMetadata.BuildConfiguration();
+            newConfiguration = em_fullMetadata.SaveOldOptions(newConfiguration, Configuration);
+
+            this.ImportConfiguration(Vault, newConfiguration);
+        }
+    }
+}

@@ -1,0 +1,343 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MFiles.VAF;
+using MFiles.VAF.Common;
+using MFiles.VAF.Configuration;
+using MFiles.VAF.Extensions;
+using MFilesAPI;
+using Newtonsoft.Json;
+using Zalnomex.API.Client;
+using Zalnomex.API.Client.DTO;
+using Zalnomex.VAF.Configuration;
+using Zalnomex.VAF.Properties;
+using Zalnomex.VAF.Utility;
+
+namespace Zalnomex.VAF
+{
+    public partial class VaultApplication
+      : MFiles.VAF.Extensions.ConfigurableVaultApplicationBase<AppConfiguration>
+    {
+        public void CreateNewUser(EventHandlerEnvironment env, CreateOrUpdateUserRule matchingRule)
+        {
+            this.Logger.Info($"CreateNewUser triggered.");
+
+            const int operationType = (int)ZalnomexOperationType.AddNewUsers;
+
+            var hubUserConfiguration = this.Configuration.HubUserConfiguration;
+
+            var objVer = env.ObjVerEx;
+
+            var newUserData = new UserStateData();
+
+            PropertyValue emailProp = null;
+            if (hubUserConfiguration.EmailAddressProperty == null ||
+                !objVer.TryGetProperty(hubUserConfiguration.EmailAddressProperty, out emailProp) ||
+                string.IsNullOrWhiteSpace(emailProp.GetValueAsUnlocalizedText()))
+            {
+                throw new Exception(Resources.ErrorText_NoEmailFoundForUserCreation);
+            }
+
+            var email = emailProp.GetValueAsUnlocalizedText();
+
+            PropertyValue firstNameProp = null;
+            if (hubUserConfiguration.FirstNameProperty == null ||
+                !objVer.TryGetProperty(hubUserConfiguration.FirstNameProperty, out firstNameProp) ||
+                string.IsNullOrWhiteSpace(firstNameProp.GetValueAsUnlocalizedText()))
+            {
+                throw new Exception(Resources.ErrorText_NoFirstNameFoundForUserCreation);
+            }
+
+            var firstName = firstNameProp.GetValueAsUnlocalizedText();
+
+            PropertyValue lastNameProp = null;
+            if (hubUserConfiguration.LastNameProperty == null ||
+                !objVer.TryGetProperty(hubUserConfiguration.LastNameProperty, out lastNameProp) ||
+                string.IsNullOrWhiteSpace(lastNameProp.GetValueAsUnlocalizedText()))
+            {
+                throw new Exception(Resources.ErrorText_NoLastNameFoundForUserCreation);
+            }
+
+            var lastName = lastNameProp.GetValueAsUnlocalizedText();
+
+            string phone = null;
+            if (hubUserConfiguration.PhoneProperty != null &&
+                objVer.TryGetProperty(hubUserConfiguration.PhoneProperty, out var phoneProp))
+            {
+                phone = phoneProp.GetValueAsUnlocalizedText();
+            }
+
+            string languageLocale = null;
+            if (hubUserConfiguration.ProfileLanguage != null &&
+                objVer.HasValue(hubUserConfiguration.ProfileLanguage))
+            {
+                languageLocale = GetSelectedLanguageLocale(objVer);
+            }
+
+            PropertyValue userEnabledProp = null;
+            // An empty text value means the flag is unset, so only an explicit false blocks
+            // creation; an unset flag falls through to the activity-status lookup check.
+            if (matchingRule.UserEnabledProperty != null &&
+                objVer.TryGetProperty(matchingRule.UserEnabledProperty, out userEnabledProp) &&
+                userEnabledProp.GetValueAsLocalizedText() != string.Empty &&
+                !userEnabledProp.GetValue<bool>())
+            {
+                throw new Exception(Resources.ErrorText_CannotCreateUsersInDisabledState);
+            }
+            else if (GetUserActivityStatusFromLookup(objVer) == ZalnomexActivityStatus.Disabled)
+            {
+                throw new Exception(Resources.ErrorText_CannotCreateUsersInDisabledState);
+            }
+
+            bool internalUser = matchingRule.ConditionForInternalUser.IsMatch(objVer, true, -100);
+
+            // If the record already states whether the user is internal, it must agree with the
+            // rule's internal-user condition. An empty value counts as unset and skips the check.
+            if (base.Configuration.HubUserConfiguration.InternalStatus != null &&
+                objVer.TryGetProperty(base.Configuration.HubUserConfiguration.InternalStatus, out var isInternalUserInMFiles) &&
+                !string.IsNullOrEmpty(isInternalUserInMFiles.GetValueAsLocalizedText()) &&
+                isInternalUserInMFiles.GetValue<bool>() != internalUser)
+            {
+                var nameWithId = GetPropertyName(env.Vault, base.Configuration.HubUserConfiguration.InternalStatus);
+                throw new Exception(string.Format(Resources.ErrorText_ConflictingTypesInMFiles, nameWithId));
+            }
+
+            var noRights = false;
+            var errorMsg = string.Empty;
+            string groupName = null;
+            try
+            {
+                // Creation continues only when this check returns true. If the check throws, its
+                // message is kept in errorMsg and reported by the failure comment below instead of
+                // being rethrown.
+                if (CurrentUserHasRights(env, (ZalnomexOperationType)operationType, out groupName, null, -1, internalUser, false, UserOrGroupRole.NoHubAccess))
+                {
+                    noRights = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                errorMsg = ex.Message;
+
+            }
+
+            // A missing right is not an error here: a creation-failure comment is added and the
+            // handler returns without touching the sharing portal.
+            if (!noRights)
+            {
+                AddZalnomexCreationFailureComment(env, ZalnomexObjectType.User, commentForTarget: false, errorMsg, notEnabledRoleName: groupName);
+                return;
+            }
+
+            var groupNamesUpdateMetadataObject = GetGroupsForUserInObjectVersion(env, objVer);
+
+            // Holds every selected group, both company groups and hub groups, keyed by group GUID
+            // with its display name; this is the set later sent to the portal.
+            var newZalnoMexGroupsByGuid = groupNamesUpdateMetadataObject.ToDictionary(e => e.Key, e => e.Value.Name);
+
+            // Entries without hub data are company-level groups, checked with
+            // ModifyUserCompanyGroups.
+            var allZalnomexGroupIDs = groupNamesUpdateMetadataObject
+              .Where(x => !x.Value.Data.HasValue)
+              .Select(x => x.Key).ToList();
+
+            // Entries with hub data are grouped by their hub GUID, so each hub's status is fetched
+            // once for all of its groups. For example, three groups in two hubs give two keys.
+            var hubRefDict = groupNamesUpdateMetadataObject
+              .Where(x => x.Value.Data.HasValue)
+              .GroupBy(x => x.Value.Data)
+              .ToDictionary(g => g.Key.Value, g => g.Select(kvp => kvp.Key).ToList());
+
+            var uncreatedMFilesGroupsToUpdate = GetUncreatedUserGroupLookupsOnUserObject(env, objVer, GroupPropertyToUse.GroupForUser);
+
+            // Lookups with no mapped value are groups that still have to be created; those with a
+            // value carry the hub GUID to check rights against.
+            var uncreatedMFilesGroupsToCreate = uncreatedMFilesGroupsToUpdate
+              .Where(x => !x.Value.HasValue)
+              .Select(x => x.Key).ToList();
+            var mappedMFilesGroupsToUpdate = uncreatedMFilesGroupsToUpdate
+              .Where(x => x.Value.HasValue)
+              .Select(x => x.Value.Value).ToList();
+
+            // The company-group right is only required when there is at least one company group or
+            // group to create.
+            if (allZalnomexGroupIDs.Count > 0 || uncreatedMFilesGroupsToCreate.Count > 0)
+            {
+                if (!CurrentUserHasRights(env, ZalnomexOperationType.ModifyUserCompanyGroups, out var groupNameFailed, null, -1, false, false, UserOrGroupRole.NoHubAccess))
+                {
+                    throw new Exception(Resources.ErrorText_NoRightsToModifyUserGroups + (string.IsNullOrWhiteSpace(groupNameFailed) ? "" : $" ({groupNameFailed})"));
+                }
+            }
+
+            // Every rights check runs before the user is created, so a missing right stops the
+            // handler with nothing yet written to the portal.
+            foreach (var item in hubRefDict)
+            {
+                var hubGuid = item.Key;
+                var hubStatus = GetHubStatusFromZalnomex(hubGuid);
+                foreach (var groGuid in item.Value)
+                {
+                    var roleInHub = GetRoleInHub(hubGuid, groGuid, null);
+                    if (!CurrentUserHasRights(env, ZalnomexOperationType.ModifyUserHubGroups, out var groupNameFailed, hubGuid, hubStatus, false, false, roleInHub))
+                    {
+                        throw new Exception(string.Format(Resources.ErrorText_NoRightsToModifyUsersInHubGroup, hubGuid) + (string.IsNullOrWhiteSpace(groupNameFailed) ? "" : $" ({groupNameFailed})"));
+                    }
+                }
+            }
+
+            foreach (var hubGuid in mappedMFilesGroupsToUpdate)
+            {
+                var hubStatus = GetHubStatusFromZalnomex(hubGuid);
+                if (!CurrentUserHasRights(env, ZalnomexOperationType.ModifyUserHubGroups, out var groupNameFailed, hubGuid, hubStatus, false, false, UserOrGroupRole.HubOrGroupUser))
+                {
+                    throw new Exception(string.Format(Resources.ErrorText_NoRightsToModifyUsersInHubGroup, hubGuid) + (string.IsNullOrWhiteSpace(groupNameFailed) ? "" : $" ({groupNameFailed})"));
+                }
+            }
+            CheckAddedGroups(newZalnoMexGroupsByGuid);
+
+            newUserData.Email = email;
+            newUserData.FirstName = firstName;
+            newUserData.LastName = lastName;
+            newUserData.Phone = phone;
+            newUserData.LanguageLocale = languageLocale;
+            // New users are always created enabled, because disabled states were rejected above.
+            newUserData.EnableInZalnomex = UserEnabledStatus.Enabled;
+            newUserData.SetInternalInMFiles = internalUser;
+            newUserData.NewGroupsToZalnomex = newZalnoMexGroupsByGuid;
+            newUserData.NewGroupsToMFiles = new Dictionary<Guid, string>();
+
+            CreateNewUserImpl(env, objVer, newUserData, matchingRule);
+        }
+
+        private void CreateNewUserImpl(EventHandlerEnvironment env, ObjVerEx currentObject, UserStateData newUserData, CreateOrUpdateUserRule matchingRule)
+        {
+            var hubUserConfiguration = this.Configuration.HubUserConfiguration;
+
+            var zalnomexId = zalnomexClient.CreateZalnomexUser(newUserData.SetInternalInMFiles, newUserData.Email, newUserData.FirstName,
+              newUserData.LastName, newUserData.Phone, newUserData.LanguageLocale, out var error);
+            // A null error with an empty GUID still counts as a failure. When the API gives no
+            // message, a generic one is used.
+            if (error != null || zalnomexId == Guid.Empty)
+            {
+                LogApiError(error, "Failed to create a user in Zalnomex");
+                if (string.IsNullOrWhiteSpace(error?.Message))
+                {
+                    throw new Exception(Resources.ErrorText_FailedToCreateUser);
+                }
+                throw new Exception(error?.Message);
+            }
+
+            // The portal ID is set on the record first, so later saves carry it even if a
+            // following step throws.
+            currentObject.SetProperty(base.Configuration.ZalnomexGlobalSettings.ZalnomexId, MFDataType.MFDatatypeText, zalnomexId.ToString());
+
+            var userDTO = zalnomexClient.GetUserInZalnomex(zalnomexId, out var errorUser);
+            if (errorUser != null)
+            {
+                LogApiError(errorUser, $"Failed to get user data for the newly created user {zalnomexId}.");
+                throw new Exception(Resources.ErrorText_FailedToGetUser);
+            }
+
+            var profileLanguageProp = hubUserConfiguration.ProfileLanguage;
+            // The language is only filled from the portal's locale when the property is on the
+            // record but empty; a value chosen by a user is never overwritten.
+            if (profileLanguageProp != null && currentObject.TryGetProperty(profileLanguageProp, out var currentValue) &&
+                !currentObject.HasValue(profileLanguageProp))
+            {
+                var lookupValue = GetUpdatedLanguageProperty(env.Vault, userDTO.Locale, false);
+                currentObject.SetProperty(lookupValue);
+            }
+
+            var internalStatusProp = hubUserConfiguration.InternalStatus;
+            // Internal status and the enabled flag are only written when empty, so existing values
+            // set in the vault are kept.
+            if (internalStatusProp != null && currentObject.TryGetProperty(internalStatusProp, out var internalUserInMFiles) &&
+                string.IsNullOrEmpty(internalUserInMFiles.GetValueAsLocalizedText()))
+            {
+                currentObject.SetProperty(internalStatusProp.ID, MFDataType.MFDatatypeBoolean, newUserData.SetInternalInMFiles);
+            }
+
+            if (matchingRule.UserEnabledProperty != null &&
+                currentObject.TryGetProperty(matchingRule.UserEnabledProperty, out var existingEnabledState) &&
+                string.IsNullOrEmpty(existingEnabledState.GetValueAsLocalizedText()))
+            {
+                currentObject.SetProperty(matchingRule.UserEnabledProperty, MFDataType.MFDatatypeBoolean, true);
+            }
+
+            if (hubUserConfiguration.ActivityStatus != null && hubUserConfiguration.UserStatusConfiguration != null &&
+                currentObject.TryGetProperty(hubUserConfiguration.ActivityStatus, out currentValue))
+            {
+                var currentInMFiles = GetUserActivityStatusFromLookup(currentObject);
+                var currentInZalnomex = GetUserActivityStatusInZalnomex(userDTO);
+                // The activity lookup follows the portal's status only when the two differ, which
+                // avoids a needless property change.
+                if (!currentInMFiles.Equals(currentInZalnomex))
+                {
+                    SetActivityLookupProperty(env.Vault, currentObject, currentInZalnomex);
+                }
+            }
+
+            // Saves the ID and status before any group changes, so group failures below do not
+            // lose the link to the created user.
+            SavePropertiesAsCurrentUser(env, currentObject);
+
+            if (newUserData.NewGroupsToZalnomex.Count > 0)
+            {
+                var failed = new Dictionary<Guid, string>();
+                var added = new Dictionary<Guid, string>();
+
+                if (newUserData.NewGroupsToZalnomex.Count > 0)
+                {
+                    AddOrRemoveGroupsOfUser(currentObject, zalnomexId, newUserData.NewGroupsToZalnomex, "Add", ref failed, ref added);
+                }
+
+                // Group additions that fail are reported together in one exception, after the
+                // other groups have been tried.
+                if (failed.Count > 0)
+                {
+                    throw new Exception(GetErrorMessageFormatWithList(Resources.ErrorText_UserAdditionToGroupFailed,
+                      failed.Select(kv => $"{kv.Value} ({kv.Key})")));
+                }
+            }
+
+            // These are groups whose own metadata references this user object. They are separate
+            // from the groups selected on the user record.
+            var mfilesGroupsAndHubGroupsToUpdate = GetGroupsReferencingUserObject(currentObject, matchingRule, ZalnomexObjectReferenceSelection.OnlyCreated);
+
+            List<Guid> updatedHubGroups = new List<Guid>();
+            foreach (var kvp in mfilesGroupsAndHubGroupsToUpdate)
+            {
+                foreach (var objverGroup in kvp.Value)
+                {
+                    var mapping = GetZalnomexId(objverGroup, out var failure);
+                    // Groups already sent through NewGroupsToZalnomex are skipped so the user is
+                    // not added to the same group twice.
+                    if (failure == ZalnomexIdFailure.None && !newUserData.NewGroupsToZalnomex.ContainsKey(mapping.Value))
+                    {
+                        zalnomexClient.AddUserToGroup(mapping.Value, zalnomexId, out var err7);
+                        if (err7 != null)
+                        {
+                            // A failure here is only logged. The rest of the groups are still
+                            // processed.
+                            LogApiError(err7, $"Tried to add new user {zalnomexId} to group {mapping.Value}" +
+                              $" since the group has this user object in its metadata in M-Files, but adding the user failed in M-Files Zalnomex.");
+                        }
+                        updatedHubGroups.Add(mapping.Value);
+                    }
+                }
+            }
+
+            // The record is saved a second time only when the group lookups actually changed.
+            if (AddGroupsToLookups(env, currentObject, GroupPropertyToUse.GroupForUser, updatedHubGroups))
+            {
+                SavePropertiesAsCurrentUser(env, currentObject);
+            }
+
+            // Reflects the groups selected at creation on this user object's lookups only.
+            AddUserToGroupsLookups(env, currentObject, newUserData.NewGroupsToZalnomex.Keys, addToTargetObjectOnly: true);
+
+            var userType = newUserData.SetInternalInMFiles ? "internal" : "external";
+            this.Logger.Info($"Created a new {userType} user ({zalnomexId}) with email {newUserData.Email}.");
+        }
+    }
+}
