@@ -282,7 +282,7 @@ namespace Zalnomex.API.Client
                 // Turns a header name like "Content-Length" into the enum name "ContentLength" for
                 // parsing.
                 var sanitizedHeader = headerKey.Trim().Replace("-", string.Empty);
-                var httpRequestHeader = (HttpRequestHeader)Enum.Parse(typeof(HttpRequestHeader), sanitizedHeader);
+                var httpRequestHeader = (HttpRequestHeader)System.Enum.Parse(typeof(HttpRequestHeader), sanitizedHeader);
                 switch (httpRequestHeader)
                 {
                     case HttpRequestHeader.Range:

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http.Headers;
-using Zalnomex.API.Client.Configuration;
 using Zalnomex.API.Client.DTO;
 using Zalnomex.VAF.Utility;
 using MFiles.VAF.Configuration.Logging;
@@ -54,11 +53,11 @@ namespace Zalnomex.API.Client
         }
 
         /// <summary>
-        /// This chains to the token constructor with no token and getBaseUrl false. The token is
+        /// This chains to the token constructor with no token and the given getBaseUrl. The token is
         /// fetched on the first request through CreateApiRequestBase. StorageManager and Logger are
         /// assigned only after the chained constructor has run.
         /// </summary>
-        public ZalnomexClient(Vault permanentVault, string vaultAppName, ILogger logger, string zalnomexUrl, string companyId, string applicationIdUri, string clientId, string clientSecret, string identityProviderMetadata, string zalnomexConfigurationName = null) : this(zalnomexUrl, null, false)
+        public ZalnomexClient(Vault permanentVault, string vaultAppName, ILogger logger, string zalnomexUrl, string companyId, string applicationIdUri, string clientId, string clientSecret, string identityProviderMetadata, string zalnomexConfigurationName = null, bool getBaseUrl = false) : this(zalnomexUrl, null, getBaseUrl)
         {
             this.StorageManager = new StorageManager(permanentVault, vaultAppName);
             this.Logger = logger;

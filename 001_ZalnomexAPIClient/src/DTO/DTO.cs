@@ -47,6 +47,21 @@ namespace Zalnomex.API.Client.DTO
         public List<HubUserDTO> Identities { get; set; }
     }
 
+    public class GroupDTO
+    {
+        public Guid Id { get; set; }
+        public String Name { get; set; }
+        public String Description { get; set; }
+        public Guid RoomId { get; set; }
+        public List<GroupMemberDTO> Members { get; set; }
+    }
+
+    public class GroupMemberDTO
+    {
+        public Guid ID { get; set; }
+        public String Kind { get; set; }
+    }
+
     public class HubResourceDTO
     {
         public Guid Id { get; set; }
@@ -163,6 +178,18 @@ namespace Zalnomex.API.Client.DTO
 
         [JsonProperty("identityId")]
         public Guid IdentityId { get; set; }
+    }
+
+    public class CreateGroupRequestDTO
+    {
+        [JsonProperty("name")]
+        public string Name { get; set; }
+
+        [JsonProperty("description")]
+        public string Description { get; set; }
+
+        [JsonProperty("roomId")]
+        public Guid? RoomId { get; set; }
     }
 
     public class CreateUserRequestDTO
