@@ -375,6 +375,8 @@ namespace Zalnomex.VAF.Classes
             }
 
             // An alias takes priority; an empty alias falls back to the numeric NamePropertyID.
+            objClassAdmin.SemanticAliases.Value = classInfo.ClassAlias;
+
             if (classInfo.NamePropertyAlias != "")
             {
                 objClassAdmin.NamePropertyDef = Vault.GetMetadataStructureItemIDByAlias(MFMetadataStructureItem.MFMetadataStructureItemPropertyDef, classInfo.NamePropertyAlias, true);

@@ -1,8 +1,6 @@
 using Zalnomex.VAF.FederatedAuth.Configuration;
 using MFiles.VAF.Configuration;
-using MFiles.VAF.Configuration.AdminConfigurations;
 using MFiles.VAF.Configuration.JsonAdaptor;
-using MFiles.VAF.Configuration.JsonEditor;
 using MFiles.VAF.Extensions.Configuration;
 using System.Runtime.Serialization;
 using static MFiles.VAF.Configuration.SecurityAttribute;

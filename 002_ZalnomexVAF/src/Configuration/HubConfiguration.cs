@@ -1,7 +1,5 @@
 using MFiles.VAF.Configuration;
-using MFiles.VAF.Configuration.AdminConfigurations;
 using MFiles.VAF.Configuration.JsonAdaptor;
-using MFiles.VAF.Configuration.JsonEditor;
 using MFiles.VAF.Extensions.Configuration;
 using System.Collections.Generic;
 using System.Runtime.Serialization;

@@ -1,6 +1,5 @@
 using System.Runtime.Serialization;
 using MFiles.VAF.Configuration;
-using MFiles.VAF.Configuration.JsonEditor;
 using MFiles.VAF.Extensions.Configuration;
 using static MFiles.VAF.Configuration.SecurityAttribute;
 

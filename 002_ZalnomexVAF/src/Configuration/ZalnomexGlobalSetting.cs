@@ -1,6 +1,5 @@
 using MFilesAPI;
 using MFiles.VAF.Configuration;
-using MFiles.VAF.Configuration.JsonEditor;
 using MFiles.VAF.Extensions;
 using MFiles.VAF.Extensions.Configuration;
 using MFiles.VAF.Extensions.ScheduledExecution;

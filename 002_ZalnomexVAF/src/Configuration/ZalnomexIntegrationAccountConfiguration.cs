@@ -1,5 +1,4 @@
 using MFiles.VAF.Configuration;
-using MFiles.VAF.Configuration.JsonEditor;
 using MFiles.VAF.Extensions.Configuration;
 using System.Runtime.Serialization;
 

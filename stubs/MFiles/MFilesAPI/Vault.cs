@@ -7,5 +7,8 @@ namespace MFilesAPI
     {
         /// <summary>Named value storage: namespace and key to a JSON text.</summary>
         internal readonly Dictionary<string, string> SharedValues = new Dictionary<string, string>();
+
+        /// <summary>The application installed in this vault.</summary>
+        internal object Application;
     }
 }

@@ -24,9 +24,3 @@ namespace MFiles.VAF.MultiserverMode
         }
     }
 }
-
-namespace MFiles.VAF
-{
-    /// <summary>Marks the namespace of the framework's core types.</summary>
-    internal static class FrameworkNamespace { }
-}

@@ -1,4 +1,3 @@
-using Zalnomex.API.Client.Model;
 using MFiles.VAF.Configuration;
 using System;
 
