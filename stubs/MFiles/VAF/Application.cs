@@ -1,6 +1,7 @@
 // Stand-in for the M-Files vault application framework (MFiles.VAF, MFiles.VAF.AppTasks, MFiles.VAF.Extensions):
 // the application base with its configuration kept as JSON in the vault, task queues and admin commands. Not the product.
 using MFiles.VAF.AppTasks;
+using MFiles.VAF.Common;
 using MFiles.VAF.Configuration;
 using MFiles.VAF.Configuration.Logging;
 using MFiles.VAF.MultiserverMode;
@@ -243,6 +244,68 @@ namespace MFiles.VAF.Extensions
             }
             Walk(Configuration, 0);
             return found;
+        }
+
+        /// <summary>
+        /// A person creates an object: its first version is stored, then the handlers of the creation run; a handler that
+        /// throws removes the object again and the exception reaches the person.
+        /// </summary>
+        public ObjVerEx CreateObject(int userId, int objectType, PropertyValues properties, IEnumerable<(string Title, string Extension, byte[] Content)> files = null)
+        {
+            var objVer = PermanentVault.AddObject(objectType, properties, files);
+            try
+            {
+                Raise(MFEventHandlerType.MFEventHandlerBeforeCreateNewObjectFinalize, userId, objVer);
+            }
+            catch
+            {
+                PermanentVault.Objects.Remove((objVer.Type, objVer.ID));
+                throw;
+            }
+            return new ObjVerEx(PermanentVault, new ObjVer { Type = objVer.Type, ID = objVer.ID });
+        }
+
+        /// <summary>A person checks in changes: a new version with them, then the handlers; a throw drops that version.</summary>
+        public ObjVerEx CheckInChanges(int userId, ObjID objID, Action<ObjVerEx> change, IEnumerable<(string Title, string Extension, byte[] Content)> newFiles = null)
+        {
+            var current = new ObjVerEx(PermanentVault, new ObjVer { Type = objID.Type, ID = objID.ID });
+            change(current);
+            var objVer = PermanentVault.AddVersion(objID, current.Properties, newFiles);
+            var stored = PermanentVault.Stored(objID.Type, objID.ID);
+            try
+            {
+                Raise(MFEventHandlerType.MFEventHandlerBeforeCheckInChangesFinalize, userId, objVer);
+            }
+            catch
+            {
+                stored.Versions.RemoveAll(v => v.Version >= objVer.Version);
+                throw;
+            }
+            return new ObjVerEx(PermanentVault, new ObjVer { Type = objID.Type, ID = objID.ID });
+        }
+
+        /// <summary>A person deletes an object: the handlers run first, and a throw keeps the object.</summary>
+        public void DeleteObject(int userId, ObjID objID)
+        {
+            Raise(MFEventHandlerType.MFEventHandlerBeforeDeleteObject, userId, new ObjVer { Type = objID.Type, ID = objID.ID });
+            PermanentVault.Stored(objID.Type, objID.ID).Deleted = true;
+        }
+
+        private void Raise(MFEventHandlerType eventType, int userId, ObjVer objVer)
+        {
+            var env = new EventHandlerEnvironment { Vault = PermanentVault, CurrentUserID = userId, EventType = eventType, ObjVerEx = new ObjVerEx(PermanentVault, objVer) };
+            foreach (var handler in GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+                .Where(m => m.GetCustomAttributes<EventHandlerAttribute>().Any(a => a.EventType == eventType)))
+            {
+                try
+                {
+                    handler.Invoke(this, new object[] { env });
+                }
+                catch (TargetInvocationException ex)
+                {
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                }
+            }
         }
 
         /// <summary>Runs every pending task through the processor marked for its queue and type; returns one line per task.</summary>
