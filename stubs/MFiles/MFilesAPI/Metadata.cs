@@ -173,6 +173,26 @@ namespace MFilesAPI
             return -1;
         }
 
+        /// <summary>For the host: the id of the item named by alias, name or id, or -1.</summary>
+        public int GetStructureItemID(MFMetadataStructureItem item, string text)
+        {
+            if (int.TryParse(text, out int id)) return id;
+            var byAlias = GetMetadataStructureItemIDByAlias(item, text);
+            if (byAlias != -1) return byAlias;
+            bool Named(string name) => string.Equals(name, text, StringComparison.OrdinalIgnoreCase);
+            switch (item)
+            {
+                case MFMetadataStructureItem.MFMetadataStructureItemObjectType:
+                case MFMetadataStructureItem.MFMetadataStructureItemValueList:
+                    return ObjectTypes.Values.Where(o => Named(o.ObjectType.NameSingular) || Named(o.ObjectType.NamePlural)).Select(o => o.ObjectType.ID).DefaultIfEmpty(-1).First();
+                case MFMetadataStructureItem.MFMetadataStructureItemPropertyDef:
+                    return PropertyDefs.Values.Where(p => Named(p.PropertyDef.Name)).Select(p => p.PropertyDef.ID).DefaultIfEmpty(-1).First();
+                case MFMetadataStructureItem.MFMetadataStructureItemClass:
+                    return Classes.Values.Where(c => Named(c.Name)).Select(c => c.ID).DefaultIfEmpty(-1).First();
+            }
+            return -1;
+        }
+
         internal static T Find<T>(Dictionary<int, T> items, int id, string what) =>
             items.TryGetValue(id, out var item) ? item : throw new Exception($"Not found: {what} {id}.");
     }
