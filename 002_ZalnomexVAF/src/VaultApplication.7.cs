@@ -4,12 +4,24 @@ using System.Runtime.Serialization;
 using MFiles.VAF.AppTasks;
 using MFiles.VAF.Extensions;
 using MFilesAPI;
+using Zalnomex.API.Client;
 using Zalnomex.VAF.Configuration;
 
 namespace Zalnomex.VAF
 {
     public partial class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguration>
     {
+        /// <summary>
+        /// The queue of this application's tasks; the SyncItems schedule in ZalnomexGlobalSetting names the same one.
+        /// </summary>
+        public const string QueueId = "Zalnomex.VAF.VaultApplication";
+        public const string TaskTypeSyncItems = "SyncItems";
+        public const string TaskTypeUpdateGeneralHub = "UpdateGeneralHub";
+
+        /// <summary>
+        /// The client of the configured Zalnomex connection; null while the application is disabled.
+        /// </summary>
+        private ZalnomexClient zalnomexClient;
     }
 
     [DataContract]
