@@ -4,22 +4,14 @@ using System.Linq;
 using System.Net.Http;
 using System.Runtime.Serialization.Json;
 using System.Threading.Tasks;
-using Zalnomex.API.Client.Models.Roles;
-using Zalnomex.API.Client.Models.Statuses;
-using Zalnomex.API.Client.Requests;
 using Zalnomex.VAF.Configuration;
-using Zalnomex.VAF.Extensions;
 using MFiles.VAF.Common;
-using MFiles.VAF.Configuration.Domain.Dashboards;
-using MFiles.VAF.Configuration.Logging.NLog;
+using MFiles.VAF.Configuration;
 using MFiles.VAF.Extensions;
-using MFiles.VAF.Extensions.ExtensionMethods;
 using MFiles.VAF.MultiserverMode;
 using MFilesAPI;
 using Newtonsoft.Json;
 using Task = System.Threading.Tasks.Task;
-using MFiles.VAF.Extensions.MultiServerMode.MFWSTransport;
-using Zalnomex.VAF.Enums;
 using Zalnomex.VAF.Utility;
 
 namespace Zalnomex.VAF

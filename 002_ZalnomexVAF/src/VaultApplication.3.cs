@@ -1,17 +1,8 @@
-using MFiles.VAF;
 using MFiles.VAF.AppTasks;
 using MFiles.VAF.Common;
 using MFiles.VAF.Configuration;
 using MFiles.VAF.Configuration.Logging;
-using MFiles.VAF.Configuration.Logging.NLog;
-using MFiles.VAF.Core;
 using MFiles.VAF.Extensions;
-using MFiles.VAF.Extensions.ClientLinks;
-using MFiles.VAF.Extensions.Dialogs;
-using MFiles.VAF.Extensions.ExternalSync;
-using MFiles.VAF.Extensions.MultiServerMode;
-using MFiles.VAF.MFilesAPI;
-using MFiles.VAF.Structures;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -20,25 +11,17 @@ using System.Runtime.CompilerServices;
 using MFilesAPI;
 using Zalnomex.API.Client;
 using Zalnomex.API.Client.DTO;
-using MFiles.VAF.Extensions.MFWA;
-using MFiles.VAF.Configuration.Logging.AppTasks;
-using MFiles.VAF.Extensions.Threading.CoordinatedBackgroundTasks;
 using Newtonsoft.Json;
 using Zalnomex.VAF.Configuration;
-using Zalnomex.VAF.Permission;
 using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
 using Zalnomex.VAF.Properties;
-using Zalnomex.VAF.Utility.Logging;
 using Zalnomex.VAF.Utility;
 using Zalnomex.VAF.Classes;
-using MFiles.VAF.Extensions.MFConfigurations;
 using Zalnomex.VAF.Classes.Model;
-using MFiles.VAF.Configuration.AdminConfigurations;
 using MFiles.VAF.Configuration.JsonAdaptor;
 using System.IO;
 using System.Drawing;
-using DateTimeConversion = MFiles.VAF.Common.DateTimeConversion;
 
 namespace Zalnomex.VAF
 {

@@ -1,33 +1,21 @@
 using MFilesAPI;
-using MFiles.VAF;
 using MFiles.VAF.Common;
 using MFiles.VAF.Configuration;
-using MFiles.VAF.Configuration.AdminConfigurations;
 using MFiles.VAF.Configuration.JsonAdaptor;
-using MFiles.VAF.Core;
 using MFiles.VAF.Extensions;
-using MFiles.VAF.Extensions.MultiServerMode;
 using System.Collections.Generic;
 using MFiles.VAF.Extensions.Configuration;
-using MFiles.VAF.Configuration.Domain.Dashboards;
 using System.Linq;
 using Newtonsoft.Json;
-using Zalnomex.VAF.Objects.Classes;
 using Zalnomex.API.Client.DTO;
 using System.Linq.Expressions;
 using Zalnomex.API.Client;
 using System;
-using MFiles.VAF.Extensions.Dialogs;
 using Zalnomex.VAF.Configuration;
-using MFiles.VAF.Core.MFilesAPI.TaskQueues;
-using MFiles.VAF.Configuration.AdminConfigurations.BackgroundOperations;
 using Zalnomex.VAF.Utility;
 using MFiles.VAF.Configuration.Logging;
 using System.Text.RegularExpressions;
 using System.Reflection.Emit;
-using static MFiles.VAF.Configuration.AdminConfigurations.BackgroundOperations.ScheduledBackgroundOperationConfiguration;
-using Zalnomex.VAF.Objects;
-using Zalnomex.VAF.Objects.ObjTypes;
 using static Zalnomex.VAF.VaultApplication;
 
 namespace Zalnomex.VAF
