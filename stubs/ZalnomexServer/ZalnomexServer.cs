@@ -328,10 +328,11 @@ namespace Zalnomex.Stub
         private void Register()
         {
             // Accounts
-            On("GET", @"Account(\?.*)?", (m, b, r, c) => Ok(new
+            On("GET", @"Account(\?.*)?", (m, b, r, c) =>
             {
-                Accounts = Accounts.Values.Where(a => !m.Value.Contains("Search=") || (a.Email + a.FirstName + a.LastName).IndexOf(HttpUtility.ParseQueryString(m.Groups[1].Value)["Search"], StringComparison.OrdinalIgnoreCase) >= 0).ToList()
-            }));
+                var search = HttpUtility.ParseQueryString(m.Groups[1].Value)["Search"];
+                return Ok(new { Accounts = Accounts.Values.Where(a => search == null || (a.Email + a.FirstName + a.LastName).IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0).ToList() });
+            });
             On("GET", "Account/{id}", (m, b, r, c) => Ok(AccountOf(Id(m))));
             On("PUT", "Account/{id}", (m, b, r, c) =>
             {

@@ -141,8 +141,7 @@ namespace MFilesAPI
             var id = Objects.Keys.Where(k => k.Type == type).Select(k => k.ID).DefaultIfEmpty(0).Max() + 1;
             var stored = new StoredObject { Type = type, ID = id };
             var version = new StoredVersion { Version = 1, Properties = properties.Copy() };
-            foreach (var file in files ?? Enumerable.Empty<(string, string, byte[])>())
-                version.Files.Add(new ObjectFile { ID = nextFileId++, Version = 1, Title = file.Title, Extension = file.Extension, LogicalSize = file.Content.Length, Content = file.Content });
+            AddFiles(version, files);
             stored.Versions.Add(version);
             Objects[(type, id)] = stored;
             return new ObjVer { Type = type, ID = id, Version = 1 };
@@ -154,10 +153,15 @@ namespace MFilesAPI
             var stored = Stored(objID.Type, objID.ID);
             var version = new StoredVersion { Version = stored.Latest.Version + 1, Properties = properties.Copy() };
             version.Files.AddRange(stored.Latest.Files);
-            foreach (var file in newFiles ?? Enumerable.Empty<(string, string, byte[])>())
-                version.Files.Add(new ObjectFile { ID = nextFileId++, Version = 1, Title = file.Title, Extension = file.Extension, LogicalSize = file.Content.Length, Content = file.Content });
+            AddFiles(version, newFiles);
             stored.Versions.Add(version);
             return new ObjVer { Type = objID.Type, ID = objID.ID, Version = version.Version };
+        }
+
+        private void AddFiles(StoredVersion version, IEnumerable<(string Title, string Extension, byte[] Content)> files)
+        {
+            foreach (var file in files ?? Enumerable.Empty<(string, string, byte[])>())
+                version.Files.Add(new ObjectFile { ID = nextFileId++, Version = 1, Title = file.Title, Extension = file.Extension, LogicalSize = file.Content.Length, Content = file.Content });
         }
 
         internal string TitleOf(StoredObject stored, StoredVersion version)
