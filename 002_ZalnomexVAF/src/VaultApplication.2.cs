@@ -13,6 +13,8 @@ using MFilesAPI;
 using Newtonsoft.Json;
 using Task = System.Threading.Tasks.Task;
 using Zalnomex.VAF.Utility;
+using Zalnomex.API.Client;
+using MFiles.VAF.Configuration.JsonAdaptor;
 
 namespace Zalnomex.VAF
 {
@@ -713,6 +715,302 @@ namespace Zalnomex.VAF
                 return new Guid();
             }
             return guid.Value;
+        }
+    
+
+        /// <summary>
+        /// The first hub rule whose object type, and optional filters when they are checked, match the object; null when none does.
+        /// </summary>
+        public CreateOrUpdateHubRule GetMatchingHubObjectRule(ObjVerEx currentObject, bool checkOptionalFilters = true)
+        {
+            return Configuration.HubConfiguration.CreateOrUpdateRules?.FirstOrDefault(rule =>
+                IsMatchingRule(currentObject, rule.OTHub, checkOptionalFilters ? rule.OptionalFilters : null));
+        }
+
+        /// <summary>
+        /// The first user rule whose object type and optional filters match the object; null when none does.
+        /// </summary>
+        public CreateOrUpdateUserRule GetMatchingUserObjectRule(ObjVerEx currentObject)
+        {
+            return Configuration.HubUserConfiguration.CreateOrUpdateRules?.FirstOrDefault(rule =>
+                IsMatchingRule(currentObject, rule.OTHubUser, rule.OptionalFilters));
+        }
+
+        /// <summary>
+        /// The first user group rule whose object type and optional filters match the object; null when none does.
+        /// </summary>
+        public CreateOrUpdateUserGroupRule GetMatchingGroupObjectRule(ObjVerEx currentObject)
+        {
+            return Configuration.HubGroupConfiguration?.CreateOrUpdateRules?.FirstOrDefault(rule =>
+                IsMatchingRule(currentObject, rule.OTUserGroup, rule.OptionalFilters));
+        }
+
+        private static bool IsMatchingRule(ObjVerEx currentObject, MFIdentifier objectType, SearchConditionsJA optionalFilters)
+        {
+            return objectType != null && currentObject.Type == objectType.ID &&
+                (optionalFilters == null || optionalFilters.IsMatch(currentObject, true, -100));
+        }
+
+        /// <summary>
+        /// The Zalnomex ID of the hub that the group's hub selector points at; null for a company group, or when the
+        /// selected hub has no readable Zalnomex ID.
+        /// </summary>
+        public Guid? GetHubIdOfGroup(Vault vault, ObjVerEx groupObject, CreateOrUpdateUserGroupRule groupRule)
+        {
+            Lookup hubLookup = groupRule?.HubSelectorForHubGroup == null ? null :
+                groupObject.GetLookups(groupRule.HubSelectorForHubGroup)?.Cast<Lookup>().FirstOrDefault();
+            return hubLookup == null ? null : GetZalnomexId(hubLookup.ToObjVerEx(vault), out _);
+        }
+
+        /// <summary>
+        /// The ID of the status item in <see cref="HubStatusConfiguration"/> that matches the hub's status in Zalnomex,
+        /// or -1 for a status that has no item.
+        /// </summary>
+        public int GetHubStatusFromZalnomex(Guid hubGuid)
+        {
+            string status = zalnomexClient.GetHubStatus(hubGuid, out ErrorResultDTO statusError);
+            if (statusError != null)
+            {
+                LogApiError(statusError, $"Failed to get the status of hub {hubGuid} from Zalnomex.");
+                throw new Exception(Properties.Resources.ErrorText_FailedToGetHubStatus);
+            }
+            HubStatusConfiguration statuses = Configuration.HubConfiguration.HubStatusConfiguration;
+            switch (status)
+            {
+                case "Active": return statuses.HubActiveStatus;
+                case "Design": return statuses.HubDesignStatus;
+                case "Inactive": return statuses.HubDisabledStatus;
+                default: return -1;
+            }
+        }
+
+        /// <summary>
+        /// The Zalnomex status of a status item in <see cref="HubStatusConfiguration"/>; empty for another item.
+        /// </summary>
+        public string GetHubStatusStringFromInt(int hubStatus)
+        {
+            HubStatusConfiguration statuses = Configuration.HubConfiguration.HubStatusConfiguration;
+            if (hubStatus == statuses.HubActiveStatus) return "Active";
+            if (hubStatus == statuses.HubDesignStatus) return "Design";
+            if (hubStatus == statuses.HubDisabledStatus) return "Inactive";
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// The property of a user rule that holds the users of a hub role; hub owners are held with the admins.
+        /// </summary>
+        private static MFIdentifier GetRoleProperty(CreateOrUpdateUserRule userRule, UserOrGroupRole role)
+        {
+            switch (role)
+            {
+                case UserOrGroupRole.HubOrGroupUser: return userRule?.HubInvitedUsersProperty;
+                case UserOrGroupRole.HubDesigner: return userRule?.HubDesignersProperty;
+                case UserOrGroupRole.HubUserManager: return userRule?.UserManagersProperty;
+                case UserOrGroupRole.HubAdmin:
+                case UserOrGroupRole.HubOwner: return userRule?.HubAdminProperty;
+                default: return null;
+            }
+        }
+
+        /// <summary>
+        /// The property of a group rule that holds groups of that kind.
+        /// </summary>
+        private static MFIdentifier GetGroupProperty(CreateOrUpdateUserGroupRule groupRule, GroupPropertyToUse propertyToUse)
+        {
+            switch (propertyToUse)
+            {
+                case GroupPropertyToUse.CompanyGroupForHub: return groupRule?.GroupPropertyForHubs;
+                case GroupPropertyToUse.HubGroupForHub: return groupRule?.HubGroupPropertyForHubs;
+                default: return groupRule?.GroupPropertyForUsers;
+            }
+        }
+
+        /// <summary>
+        /// Adds the object to the lookup property; false when it was there already.
+        /// </summary>
+        private static bool AddToLookups(ObjVerEx currentObject, MFIdentifier property, ObjVerEx item)
+        {
+            if (property == null || (currentObject.GetLookups(property)?.Cast<Lookup>().Any(l => l.Item == item.ID) ?? false))
+            {
+                return false;
+            }
+            currentObject.AddLookup(property, new MFIdentifier(item.ID.ToString()));
+            return true;
+        }
+
+        /// <summary>
+        /// Removes the object from the lookup property; false when it was not there.
+        /// </summary>
+        private static bool RemoveFromLookups(ObjVerEx currentObject, MFIdentifier property, ObjVerEx item)
+        {
+            if (property == null || !(currentObject.GetLookups(property)?.Cast<Lookup>().Any(l => l.Item == item.ID) ?? false))
+            {
+                return false;
+            }
+            currentObject.RemoveLookup(property, new MFIdentifier(item.ID.ToString()));
+            return true;
+        }
+
+        /// <summary>
+        /// Empties the properties that hold the given kind of lookups; false when they were empty already.
+        /// </summary>
+        private static bool ClearLookups(ObjVerEx currentObject, IEnumerable<MFIdentifier> properties)
+        {
+            bool changed = false;
+            foreach (MFIdentifier property in properties.Where(p => p != null))
+            {
+                if (currentObject.TryGetProperty(property, out PropertyValue value) && !value.TypedValue.IsNULL())
+                {
+                    currentObject.SetProperty(property, MFDataType.MFDatatypeMultiSelectLookup, null);
+                    changed = true;
+                }
+            }
+            return changed;
+        }
+
+        /// <summary>
+        /// Adds the user objects with these Zalnomex IDs to the object's property of the role, the property of each
+        /// user's own rule; users without an object are skipped, and logged when importing. True when a lookup was added.
+        /// </summary>
+        public bool AddUsersToRoleLookups(EventHandlerEnvironment env, ObjVerEx currentObject, UserOrGroupRole role, IEnumerable<Guid> userIds, bool importing)
+        {
+            bool changed = false;
+            foreach (Guid userId in userIds)
+            {
+                ObjVerEx userObject = GetPersonByZalnomexGUID(env.Vault, userId.ToString());
+                if (userObject == null)
+                {
+                    if (importing) Logger.Info($"Zalnomex user {userId} has no object in the vault and is left out of {currentObject.Title}.");
+                    continue;
+                }
+                changed |= AddToLookups(currentObject, GetRoleProperty(GetMatchingUserObjectRule(userObject), role), userObject);
+            }
+            return changed;
+        }
+
+        /// <summary>
+        /// Removes the user objects with these Zalnomex IDs, deleted ones too, from the object's property of the role.
+        /// </summary>
+        public bool RemoveUsersFromRoleLookups(EventHandlerEnvironment env, ObjVerEx currentObject, UserOrGroupRole role, IEnumerable<Guid> userIds)
+        {
+            bool changed = false;
+            foreach (Guid userId in userIds)
+            {
+                ObjVerEx userObject = GetPersonByZalnomexGUID(env.Vault, userId.ToString(), true);
+                if (userObject != null)
+                {
+                    changed |= RemoveFromLookups(currentObject, GetRoleProperty(GetMatchingUserObjectRule(userObject), role), userObject);
+                }
+            }
+            return changed;
+        }
+
+        /// <summary>
+        /// Empties the object's properties of the role in every user rule.
+        /// </summary>
+        public bool ClearUserLookups(ObjVerEx currentObject, UserOrGroupRole role)
+        {
+            return ClearLookups(currentObject, Configuration.HubUserConfiguration.CreateOrUpdateRules.Select(rule => GetRoleProperty(rule, role)));
+        }
+
+        /// <summary>
+        /// Adds the group objects with these Zalnomex IDs to the object's group property of each group's own rule.
+        /// </summary>
+        public bool AddGroupsToLookups(EventHandlerEnvironment env, ObjVerEx currentObject, GroupPropertyToUse propertyToUse, IEnumerable<Guid> groupIds)
+        {
+            bool changed = false;
+            foreach (Guid groupId in groupIds)
+            {
+                ObjVerEx groupObject = GetUserGroupByZalnomexGUID(env.Vault, groupId.ToString());
+                if (groupObject != null)
+                {
+                    changed |= AddToLookups(currentObject, GetGroupProperty(GetMatchingGroupObjectRule(groupObject), propertyToUse), groupObject);
+                }
+            }
+            return changed;
+        }
+
+        /// <summary>
+        /// Empties the object's group properties of that kind in every group rule.
+        /// </summary>
+        public bool ClearGroupLookups(ObjVerEx currentObject, GroupPropertyToUse propertyToUse)
+        {
+            return ClearLookups(currentObject, (Configuration.HubGroupConfiguration?.CreateOrUpdateRules ?? new List<CreateOrUpdateUserGroupRule>()).Select(rule => GetGroupProperty(rule, propertyToUse)));
+        }
+
+        /// <summary>
+        /// Adds the group to the groups of the user objects with these Zalnomex IDs, and saves each user that changed;
+        /// users without an object are skipped, and logged when importing.
+        /// </summary>
+        public void AddGroupToUsersLookups(EventHandlerEnvironment env, ObjVerEx groupObject, IEnumerable<Guid> userIds, bool importing)
+        {
+            MFIdentifier groupProperty = GetMatchingGroupObjectRule(groupObject)?.GroupPropertyForUsers;
+            foreach (Guid userId in userIds)
+            {
+                ObjVerEx userObject = GetPersonByZalnomexGUID(env.Vault, userId.ToString());
+                if (userObject == null)
+                {
+                    if (importing) Logger.Info($"Zalnomex user {userId} has no object in the vault, so group {groupObject.Title} is not added to it.");
+                }
+                else if (AddToLookups(userObject, groupProperty, groupObject))
+                {
+                    SavePropertiesAsCurrentUser(env, userObject);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Removes the group from the groups of the user objects with these Zalnomex IDs, and saves each user that changed.
+        /// </summary>
+        public void RemoveGroupToUsersLookups(EventHandlerEnvironment env, ObjVerEx groupObject, IEnumerable<Guid> userIds, bool importing)
+        {
+            MFIdentifier groupProperty = GetMatchingGroupObjectRule(groupObject)?.GroupPropertyForUsers;
+            foreach (Guid userId in userIds)
+            {
+                ObjVerEx userObject = GetPersonByZalnomexGUID(env.Vault, userId.ToString());
+                if (userObject == null)
+                {
+                    if (importing) Logger.Info($"Zalnomex user {userId} has no object in the vault, so group {groupObject.Title} is not removed from it.");
+                }
+                else if (RemoveFromLookups(userObject, groupProperty, groupObject))
+                {
+                    SavePropertiesAsCurrentUser(env, userObject);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds the group objects with these Zalnomex IDs to the user's groups and saves the user when it changed; unless
+        /// only the target object is changed, the user is also added to the users of each group object, which is saved.
+        /// </summary>
+        public void AddUserToGroupsLookups(EventHandlerEnvironment env, ObjVerEx userObject, IEnumerable<Guid> groupIds, bool addToTargetObjectOnly)
+        {
+            if (AddGroupsToLookups(env, userObject, GroupPropertyToUse.GroupForUser, groupIds))
+            {
+                SavePropertiesAsCurrentUser(env, userObject);
+            }
+            Guid? userId = GetZalnomexId(userObject, out _);
+            if (addToTargetObjectOnly || userId == null)
+            {
+                return;
+            }
+            foreach (Guid groupId in groupIds)
+            {
+                ObjVerEx groupObject = GetUserGroupByZalnomexGUID(env.Vault, groupId.ToString());
+                if (groupObject != null && AddUsersToRoleLookups(env, groupObject, UserOrGroupRole.HubOrGroupUser, new[] { userId.Value }, false))
+                {
+                    SavePropertiesAsCurrentUser(env, groupObject);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Saves the changed properties of the object as a new version by the user of the event.
+        /// </summary>
+        public void SavePropertiesAsCurrentUser(EventHandlerEnvironment env, ObjVerEx currentObject)
+        {
+            currentObject.SetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy, MFDataType.MFDatatypeLookup, env.CurrentUserID);
+            currentObject.SaveProperties();
         }
     }
 }

@@ -159,7 +159,7 @@ namespace Zalnomex.VAF
 
 					IEnumerable<Lookup> lookups = new List<Lookup>();
 
-					if (userGroupRule.GroupPropertyForHubs != null && propertyToUse == GroupPropertyToUse.GroupForHub)
+					if (userGroupRule.GroupPropertyForHubs != null && propertyToUse == GroupPropertyToUse.CompanyGroupForHub)
 					{
 						lookups = currentObject.GetLookups(userGroupRule.GroupPropertyForHubs).Cast<Lookup>() ?? Array.Empty<Lookup>();
 					}
@@ -714,6 +714,216 @@ namespace Zalnomex.VAF
 			}
 
 			return buffer;
+		}
+
+		/// <summary>
+		/// The file types that a hub logo may have.
+		/// </summary>
+		internal static readonly string[] AllowedHubLogoFormats = { "png", "jpg", "jpeg" };
+
+		/// <summary>
+		/// The largest hub logo file, in bytes.
+		/// </summary>
+		internal const long MaxHubLogoFileSize = 1024 * 1024;
+
+		/// <summary>
+		/// Logs a failed Zalnomex call with what was being done.
+		/// </summary>
+		public void LogApiError(ErrorResultDTO apiError, string message)
+		{
+			Logger.Error($"{message} {apiError.FullError}");
+		}
+
+		/// <summary>
+		/// The message followed by the names and IDs of the items.
+		/// </summary>
+		public string GetErrorMessageWithList(string message, Dictionary<Guid, string> items)
+		{
+			return message + " " + string.Join(", ", items.Select(item => $"{item.Value} ({item.Key})"));
+		}
+
+		/// <summary>
+		/// The message format with the items, separated by commas, in its place {0}.
+		/// </summary>
+		public string GetErrorMessageFormatWithList(string messageFormat, IEnumerable<string> items)
+		{
+			return string.Format(messageFormat, string.Join(", ", items));
+		}
+
+		/// <summary>
+		/// The ID and account of the current user's Zalnomex account, found by the e-mail address of the user's login
+		/// account. Throws when the user has no e-mail address or no account.
+		/// </summary>
+		public (Guid?, UserDTO) GetCurrentUserGuidInZalnomex(EventHandlerEnvironment env)
+		{
+			string email = GetCurrentUserEmail(env).Item1;
+			if (string.IsNullOrEmpty(email))
+			{
+				throw new Exception(Resources.ErrorText_NoEmailForCurrentUser);
+			}
+			Guid? userId = zalnomexClient.SearchForUser(email, out ErrorResultDTO searchError);
+			if (searchError != null)
+			{
+				LogApiError(searchError, $"Failed to find the Zalnomex account of {email}.");
+			}
+			if (userId == null)
+			{
+				throw new Exception(Resources.ErrorText_NoZalnomexUserForCurrentUser);
+			}
+			UserDTO account = zalnomexClient.GetUserInZalnomex(userId.Value, out ErrorResultDTO userError);
+			if (userError != null)
+			{
+				LogApiError(userError, $"Failed to get the Zalnomex account {userId} of {email}.");
+				throw new Exception(Resources.ErrorText_FailedToGetUser);
+			}
+			return (userId, account);
+		}
+
+		/// <summary>
+		/// The role of a user or group in the hub, from the hub's identities (read from Zalnomex when not given). Hub
+		/// admins and owners have the designer and user manager roles too.
+		/// </summary>
+		public UserOrGroupRole GetRoleInHub(Guid hubGuid, Guid identityId, ICollection<HubUserDTO> hubUsers)
+		{
+			if (hubUsers == null)
+			{
+				hubUsers = zalnomexClient.GetHubUsers(hubGuid, out ErrorResultDTO usersError);
+				if (usersError != null)
+				{
+					LogApiError(usersError, $"Failed to get the users of hub {hubGuid} from Zalnomex.");
+					throw new Exception(Resources.ErrorText_FailedToGetHubUsers);
+				}
+			}
+			HubUserDTO identity = hubUsers.FirstOrDefault(user => user.Id == identityId && user.Enabled);
+			if (identity == null)
+			{
+				return UserOrGroupRole.NoHubAccess;
+			}
+			UserOrGroupRole role = UserOrGroupRole.HubOrGroupUser;
+			if (identity.RoomRoles?.Contains("Designer") == true) role |= UserOrGroupRole.HubDesigner;
+			if (identity.RoomRoles?.Contains("UserManager") == true) role |= UserOrGroupRole.HubUserManager;
+			if (identity.RoomAdmin || identity.RoomOwner) role |= UserOrGroupRole.HubAdmin | UserOrGroupRole.HubDesigner | UserOrGroupRole.HubUserManager;
+			if (identity.RoomOwner) role |= UserOrGroupRole.HubOwner;
+			return role;
+		}
+
+		/// <summary>
+		/// Whether the current user may carry out the operation in Zalnomex. Everything is allowed while
+		/// EnableZalnomexPermissionsCheck is off. Otherwise the user's Zalnomex account must be internal and enabled; an
+		/// administrator may do everything; creating hubs, and external users, needs the room creator right (an external
+		/// user invited to a hub may also be created by the hub's user managers); other user and company group operations
+		/// need an administrator; hub operations need a role in the hub: the logo a designer, access and hub group members
+		/// a user manager (an admin when the member gets a higher role than hub user), the rest an admin, and an admin
+		/// for everything while the hub is in its inactive status. missingRole names what the user lacks. Throws when the
+		/// current user has no Zalnomex account.
+		/// </summary>
+		public bool CurrentUserHasRights(EventHandlerEnvironment env, ZalnomexOperationType operation, out string missingRole, Guid? hubGuid = null, int hubStatus = -1, bool internalUser = false, bool viaHubInvite = false, UserOrGroupRole memberRole = UserOrGroupRole.NoHubAccess)
+		{
+			missingRole = string.Empty;
+			if (!Configuration.ZalnomexGlobalSettings.EnableZalnomexPermissionsCheck)
+			{
+				return true;
+			}
+			(Guid? currentUserGuid, UserDTO account) = GetCurrentUserGuidInZalnomex(env);
+			if (!account.Internal || !account.Enabled)
+			{
+				missingRole = Resources.ErrorText_CurrentUserMustBeInternalAndEnabled;
+				return false;
+			}
+			if (account.Admin)
+			{
+				return true;
+			}
+			UserOrGroupRole requiredRole;
+			switch (operation)
+			{
+				case ZalnomexOperationType.CreateUser when !internalUser && viaHubInvite && hubGuid.HasValue:
+					requiredRole = UserOrGroupRole.HubUserManager;
+					break;
+				case ZalnomexOperationType.CreateHub:
+				case ZalnomexOperationType.CreateUser when !internalUser:
+					missingRole = account.RoomCreator ? string.Empty : "Room Creator";
+					return account.RoomCreator;
+				case ZalnomexOperationType.CreateUser:
+				case ZalnomexOperationType.ChangeUserStatus:
+				case ZalnomexOperationType.ModifyUserCompanyGroups:
+				case ZalnomexOperationType.ModifyAccountData:
+				case ZalnomexOperationType.ModifyUserLanguage:
+				case ZalnomexOperationType.CreateCompanyGroup:
+				case ZalnomexOperationType.ModifyCompanyGroupUsers:
+				case ZalnomexOperationType.DeleteCompanyGroup:
+					missingRole = "Administrator";
+					return false;
+				case ZalnomexOperationType.ChangeHubLogo:
+					requiredRole = UserOrGroupRole.HubDesigner;
+					break;
+				case ZalnomexOperationType.ModifyHubAccess:
+				case ZalnomexOperationType.ModifyUserHubGroups:
+				case ZalnomexOperationType.ModifyHubGroupUsers:
+					requiredRole = (memberRole & ~UserOrGroupRole.HubOrGroupUser) == UserOrGroupRole.NoHubAccess ? UserOrGroupRole.HubUserManager : UserOrGroupRole.HubAdmin;
+					break;
+				default:
+					requiredRole = UserOrGroupRole.HubAdmin;
+					break;
+			}
+			if (hubStatus != -1 && hubStatus == Configuration.HubConfiguration.HubStatusConfiguration?.HubDisabledStatus)
+			{
+				requiredRole = UserOrGroupRole.HubAdmin;
+			}
+			if (hubGuid.HasValue && GetRoleInHub(hubGuid.Value, currentUserGuid.Value, null).HasFlag(requiredRole))
+			{
+				return true;
+			}
+			missingRole = new HubCreatorRoleOptions().GetOptions(null).First(option => (UserOrGroupRole)option.Value == requiredRole).Label;
+			return false;
+		}
+
+		/// <summary>
+		/// Adds ("Add") the users to the Zalnomex group, or removes ("Remove") them; the users whose change failed are
+		/// returned by the operation.
+		/// </summary>
+		public void AddOrRemoveUsersOfGroup(ObjVerEx groupObject, Guid groupId, Dictionary<Guid, string> users, string operation, out Dictionary<Guid, string> failedUsersToAdd, out Dictionary<Guid, string> failedUsersToRemove)
+		{
+			failedUsersToAdd = new Dictionary<Guid, string>();
+			failedUsersToRemove = new Dictionary<Guid, string>();
+			foreach (KeyValuePair<Guid, string> user in users)
+			{
+				ErrorResultDTO apiError;
+				if (operation == "Add" && !zalnomexClient.AddUserToGroup(groupId, user.Key, out apiError))
+				{
+					LogApiError(apiError, $"Failed to add user {user.Value} ({user.Key}) to group {groupObject.Title} ({groupId}).");
+					failedUsersToAdd.AddOrUpdate(user.Key, user.Value);
+				}
+				else if (operation == "Remove" && !zalnomexClient.RemoveUserFromGroup(groupId, user.Key, out apiError))
+				{
+					LogApiError(apiError, $"Failed to remove user {user.Value} ({user.Key}) from group {groupObject.Title} ({groupId}).");
+					failedUsersToRemove.AddOrUpdate(user.Key, user.Value);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Adds ("Add") the Zalnomex user to the groups, or removes ("Remove") the user from them; each group goes to the
+		/// failed or the done groups.
+		/// </summary>
+		public void AddOrRemoveGroupsOfUser(ObjVerEx userObject, Guid userId, Dictionary<Guid, string> groups, string operation, ref Dictionary<Guid, string> failedGroups, ref Dictionary<Guid, string> doneGroups)
+		{
+			foreach (KeyValuePair<Guid, string> group in groups)
+			{
+				ErrorResultDTO apiError;
+				bool done = operation == "Add"
+					? zalnomexClient.AddUserToGroup(group.Key, userId, out apiError)
+					: zalnomexClient.RemoveUserFromGroup(group.Key, userId, out apiError);
+				if (done)
+				{
+					doneGroups.AddOrUpdate(group.Key, group.Value);
+				}
+				else
+				{
+					LogApiError(apiError, $"Failed to {operation.ToLowerInvariant()} user {userObject.Title} ({userId}) in group {group.Value} ({group.Key}).");
+					failedGroups.AddOrUpdate(group.Key, group.Value);
+				}
+			}
 		}
 	}
 }

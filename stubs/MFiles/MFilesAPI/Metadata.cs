@@ -10,7 +10,7 @@ namespace MFilesAPI
     public enum MFContentType { MFContentTypeGeneric = 0, MFContentTypeURL = 1 }
     public enum MFMetadataStructureItem { MFMetadataStructureItemObjectType = 1, MFMetadataStructureItemClass = 2, MFMetadataStructureItemPropertyDef = 3, MFMetadataStructureItemValueList = 4, MFMetadataStructureItemValueListItem = 5 }
     public enum MFParentChildBehavior { MFParentChildBehaviorNone = 0 }
-    public enum MFBuiltInPropertyDef { MFBuiltInPropertyDefNameOrTitle = 0, MFBuiltInPropertyDefComment = 33, MFBuiltInPropertyDefClassAssignmentComment = 89, MFBuiltInPropertyDefClass = 100 }
+    public enum MFBuiltInPropertyDef { MFBuiltInPropertyDefNameOrTitle = 0, MFBuiltInPropertyDefLastModifiedBy = 23, MFBuiltInPropertyDefComment = 33, MFBuiltInPropertyDefClassAssignmentComment = 89, MFBuiltInPropertyDefClass = 100 }
 
     /// <summary>Aliases separated by semicolons.</summary>
     public class SemanticAliases
@@ -148,9 +148,11 @@ namespace MFilesAPI
             ObjectTypes[0] = new ObjTypeAdmin { ObjectType = new ObjType { ID = 0, NameSingular = "Document", NamePlural = "Documents", RealObjectType = true } };
             Classes[0] = new ObjectClassAdmin { ID = 0, Name = "Unclassified Document", ObjectType = 0, Predefined = true };
             AddBuiltInProperty(MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle, "Name or title", MFDataType.MFDatatypeText);
+            AddBuiltInProperty(MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy, "Last modified by", MFDataType.MFDatatypeLookup);
             AddBuiltInProperty(MFBuiltInPropertyDef.MFBuiltInPropertyDefComment, "Comment", MFDataType.MFDatatypeMultiLineText);
             AddBuiltInProperty(MFBuiltInPropertyDef.MFBuiltInPropertyDefClassAssignmentComment, "Version comment", MFDataType.MFDatatypeMultiLineText);
             AddBuiltInProperty(MFBuiltInPropertyDef.MFBuiltInPropertyDefClass, "Class", MFDataType.MFDatatypeLookup);
+            PropertyDefs[(int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy].PropertyDef.ValueList = 16;
         }
 
         private void AddBuiltInProperty(MFBuiltInPropertyDef id, string name, MFDataType type) =>

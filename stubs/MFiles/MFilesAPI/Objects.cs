@@ -29,6 +29,8 @@ namespace MFilesAPI
         public TypedValue Value { get => TypedValue; set => TypedValue = value; }
         public string GetValueAsLocalizedText() => TypedValue.DisplayValue;
         public string GetValueAsUnlocalizedText() => TypedValue.DisplayValue;
+        /// <summary>The value as T; a text value is converted.</summary>
+        public T GetValue<T>() => TypedValue.Value is T value ? value : (T)Convert.ChangeType(TypedValue.Value, typeof(T));
         internal PropertyValue Copy() => new PropertyValue { PropertyDef = PropertyDef, TypedValue = TypedValue.Clone() };
     }
 
@@ -60,8 +62,11 @@ namespace MFilesAPI
         public string Title { get; set; }
         public string Extension { get; set; }
         public long LogicalSize { get; set; }
+        public FileSize LogicalSizeEx => new FileSize { Size = LogicalSize };
         internal byte[] Content;
     }
+
+    public class FileSize { public long Size { get; set; } }
 
     public class ObjectFiles : List<ObjectFile> { }
 

@@ -134,6 +134,7 @@ namespace MFiles.VAF.Common
     {
         private readonly ObjVerEx current;
         public ObjVerChanges(ObjVerEx current) { this.current = current; }
+        public ObjVerEx OldVersion => current.PreviousVersion;
 
         public bool HasChanged(MFIdentifier property)
         {

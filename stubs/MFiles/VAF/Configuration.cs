@@ -261,8 +261,14 @@ namespace MFiles.VAF.Extensions.Configuration
     [DataContract]
     public abstract class VersionedConfigurationBase
     {
+        /// <summary>A new configuration is of the version that its type's attribute names.</summary>
         [DataMember]
         public string Version { get; set; }
+
+        protected VersionedConfigurationBase()
+        {
+            Version = System.Reflection.CustomAttributeExtensions.GetCustomAttribute<MFiles.VAF.Configuration.ConfigurationVersionAttribute>(GetType())?.Version;
+        }
     }
 
     [DataContract]

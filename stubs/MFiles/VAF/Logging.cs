@@ -12,6 +12,11 @@ namespace MFiles.VAF.Configuration.Logging
         void Error(string message, params object[] args);
     }
 
+    public static class LoggerExtensions
+    {
+        public static void Info(this ILogger logger, FormattableString message) => logger.Info(message.ToString());
+    }
+
     /// <summary>Writes each entry to standard error and keeps it in <see cref="Entries"/>.</summary>
     public class ConsoleLogger : ILogger
     {
