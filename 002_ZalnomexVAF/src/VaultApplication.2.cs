@@ -103,6 +103,17 @@ namespace Zalnomex.VAF
         }
 
         /// <summary>
+        /// Writes the URL of the hub's Zalnomex room into the hub URL property, when one is configured.
+        /// </summary>
+        internal void SetHubUrl(ObjVerEx hubObject, Guid hubGuid)
+        {
+            if (Configuration.HubConfiguration.HubUrlProperty != null)
+            {
+                hubObject.SetProperty(Configuration.HubConfiguration.HubUrlProperty, MFDataType.MFDatatypeText, GetZalnomexRoomUrl(hubGuid));
+            }
+        }
+
+        /// <summary>
         /// Get the name of a property identified by <see cref="MFIdentifier"/>
         /// </summary>
         public string GetPropertyName(Vault vault, MFIdentifier property)

@@ -93,5 +93,37 @@ namespace Zalnomex.VAF {
 
             this.ImportConfiguration(Vault, newConfiguration);
         }
+
+        /// <summary>
+        /// Creates the metadata structure that the configuration builders look for: the mandatory items, and with full
+        /// the optional ones too.
+        /// </summary>
+        private void ImportMetadata(Vault vault, bool full)
+        {
+            var manager = new MetadataStructureManager(vault);
+            if (full)
+            {
+                manager.CreateMetadataStructure(DefaultMetadataStructureInformation.MandatoryObjectTypes.Concat(DefaultMetadataStructureInformation.OptionalObjectTypes),
+                    DefaultMetadataStructureInformation.MandatoryValueLists.Concat(DefaultMetadataStructureInformation.OptionalValueLists),
+                    DefaultMetadataStructureInformation.MandatoryPropertyDefs.Concat(DefaultMetadataStructureInformation.OptionalPropertyDefs),
+                    DefaultMetadataStructureInformation.MandatoryLookupPropertyDefs.Concat(DefaultMetadataStructureInformation.OptionalLookupPropertyDefs),
+                    DefaultMetadataStructureInformation.MandatoryLookupPropertyDefFilters.Concat(DefaultMetadataStructureInformation.OptionalLookupPropertyDefFilters),
+                    DefaultMetadataStructureInformation.FullClasses);
+            }
+            else
+            {
+                manager.CreateMetadataStructure(DefaultMetadataStructureInformation.MandatoryObjectTypes, DefaultMetadataStructureInformation.MandatoryValueLists,
+                    DefaultMetadataStructureInformation.MandatoryPropertyDefs, DefaultMetadataStructureInformation.MandatoryLookupPropertyDefs,
+                    DefaultMetadataStructureInformation.MandatoryLookupPropertyDefFilters, DefaultMetadataStructureInformation.MinimalClasses);
+            }
+        }
+
+        /// <summary>
+        /// Saves the configuration as the application's own, which is used from then on.
+        /// </summary>
+        private void ImportConfiguration(Vault vault, AppConfiguration newConfiguration)
+        {
+            SaveConfiguration(JsonConvert.SerializeObject(newConfiguration));
+        }
     }
 }

@@ -17,6 +17,8 @@ namespace Zalnomex.VAF
         public const string QueueId = "Zalnomex.VAF.VaultApplication";
         public const string TaskTypeSyncItems = "SyncItems";
         public const string TaskTypeUpdateGeneralHub = "UpdateGeneralHub";
+        public const string TaskTypeImportMetadataAndConfiguration = "ImportMetadataAndConfiguration";
+        public const string TaskTypeRepair = "Repair";
 
         /// <summary>
         /// The client of the configured Zalnomex connection; null while the application is disabled.

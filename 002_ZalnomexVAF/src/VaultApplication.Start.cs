@@ -1,10 +1,19 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using MFiles.VAF.AppTasks;
+using MFiles.VAF.Common;
+using MFiles.VAF.Configuration;
+using MFiles.VAF.Extensions;
+using MFilesAPI;
 using Zalnomex.VAF.Classes.ClientBuilder;
+using Zalnomex.VAF.Properties;
 
 namespace Zalnomex.VAF
 {
     /// <summary>
-    /// The entry points that the server calls: the start and the reload of the configuration.
+    /// The entry points that the server calls: the start, the reload of the configuration, the admin commands and the
+    /// task processors.
     /// </summary>
     public partial class VaultApplication
     {
@@ -38,6 +47,80 @@ namespace Zalnomex.VAF
             {
                 Logger.Error($"Failed to connect to Zalnomex at {Configuration.ZalnomexConnectionSettings.ZalnomexApiUrl}: {ex.Message}");
             }
+        }
+
+        /// <summary>
+        /// The admin commands: the metadata imports, with or without the configuration (which runs as a task), and the
+        /// repair of hub URLs (a task).
+        /// </summary>
+        public override IEnumerable<CustomDomainCommand> GetCommands(IConfigurationRequestContext context)
+        {
+            return base.GetCommands(context).Concat(new[]
+            {
+                Command(importRequiredMetadataAndConfiguration, Resources.Dashboard_ImportBothRequiredStructureAndConfig_Description, vault =>
+                    TaskManager.AddTask(vault, QueueId, TaskTypeImportMetadataAndConfiguration, new ImportMetadataAndConfigurationDirective(ImportMetadataAndConfigurationDirective.ImportType.Required))),
+                Command(importRequiredMetadata, Resources.Dashboard_ImportOnlyRequiredStructure_Description, vault =>
+                {
+                    ImportMetadata(vault, false);
+                    Logger.Info(Resources.Dashboard_ImportOnlyStructure_Complete);
+                }),
+                Command(importFullMetadataAndConfiguration, Resources.Dashboard_ImportBothFullStructureAndConfig_Description, vault =>
+                    TaskManager.AddTask(vault, QueueId, TaskTypeImportMetadataAndConfiguration, new ImportMetadataAndConfigurationDirective(ImportMetadataAndConfigurationDirective.ImportType.Full))),
+                Command(importFullMetadata, Resources.Dashboard_ImportOnlyFullStructure_Description, vault =>
+                {
+                    ImportMetadata(vault, true);
+                    Logger.Info(Resources.Dashboard_ImportOnlyStructure_Complete);
+                }),
+                Command(repairHubUrl, Resources.Dashboard_RepairOperation_HubUrl_Title, vault =>
+                    TaskManager.AddTask(vault, QueueId, TaskTypeRepair, new RepairTaskDirective(RepairTaskDirective.RepairType.HubUrl)))
+            });
+        }
+
+        private static CustomDomainCommand Command(string id, string displayName, Action<Vault> execute)
+        {
+            return new CustomDomainCommand { ID = id, DisplayName = displayName, Execute = execute };
+        }
+
+        [TaskProcessor(QueueId, TaskTypeImportMetadataAndConfiguration)]
+        public void ProcessImportMetadataAndConfiguration(TaskProcessorJob<ImportMetadataAndConfigurationDirective> job)
+        {
+            bool full = job.Directive.Type == ImportMetadataAndConfigurationDirective.ImportType.Full;
+            ImportMetadata(job.Vault, full);
+            if (full)
+            {
+                ImportFullMetadataAndConfiguration(job.Vault);
+            }
+            else
+            {
+                ImportRequiredMetadataAndConfiguration(job.Vault);
+            }
+            Logger.Info(Resources.Dashboard_ImportBothStructureAndConfig_Complete);
+        }
+
+        /// <summary>
+        /// Gives every hub object with a Zalnomex ID the URL of its room; hubs whose URL is right stay as they are.
+        /// </summary>
+        [TaskProcessor(QueueId, TaskTypeRepair)]
+        public void ProcessRepair(TaskProcessorJob<RepairTaskDirective> job)
+        {
+            if (job.Directive.Type != RepairTaskDirective.RepairType.HubUrl || Configuration.HubConfiguration.HubUrlProperty == null)
+            {
+                return;
+            }
+            int repaired = 0;
+            foreach (ObjVerEx hub in GetHubsInVault(job.Vault))
+            {
+                Guid? hubGuid = GetZalnomexId(hub, out _);
+                if (hubGuid == null || hub.GetPropertyText(Configuration.HubConfiguration.HubUrlProperty) == GetZalnomexRoomUrl(hubGuid))
+                {
+                    continue;
+                }
+                Logger.Info(string.Format(Resources.Dashboard_AsyncTask_RepairTasks_HubUrl_Updating_Message, hub.Title));
+                SetHubUrl(hub, hubGuid.Value);
+                hub.SaveProperties();
+                repaired++;
+            }
+            Logger.Info(string.Format(Resources.Dashboard_AsyncTask_RepairTasks_HubUrl_Finished_Message, repaired));
         }
     }
 }
