@@ -75,6 +75,8 @@ namespace Zalnomex.VAF
         [DataMember]
         public Dictionary<Guid, string> NewGroupsToZalnomex { get; set; } = new Dictionary<Guid, string>();
         [DataMember]
+        public Dictionary<Guid, string> RemovedGroupsToZalnomex { get; set; } = new Dictionary<Guid, string>();
+        [DataMember]
         public Dictionary<Guid, string> NewGroupsToMFiles { get; set; } = new Dictionary<Guid, string>();
     }
 }

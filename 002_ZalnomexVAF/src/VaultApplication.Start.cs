@@ -7,6 +7,7 @@ using MFiles.VAF.Configuration;
 using MFiles.VAF.Extensions;
 using MFilesAPI;
 using Zalnomex.VAF.Classes.ClientBuilder;
+using Zalnomex.VAF.Configuration;
 using Zalnomex.VAF.Properties;
 
 namespace Zalnomex.VAF
@@ -46,6 +47,33 @@ namespace Zalnomex.VAF
             catch (Exception ex)
             {
                 Logger.Error($"Failed to connect to Zalnomex at {Configuration.ZalnomexConnectionSettings.ZalnomexApiUrl}: {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// A new object of a user rule's type becomes a Zalnomex account, while the application is enabled.
+        /// </summary>
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeCreateNewObjectFinalize)]
+        public void OnNewUserObject(EventHandlerEnvironment env)
+        {
+            CreateOrUpdateUserRule matchingRule = Configuration.EnableVAF ? GetMatchingUserObjectRule(env.ObjVerEx) : null;
+            if (matchingRule != null)
+            {
+                CreateNewUser(env, matchingRule);
+            }
+        }
+
+        /// <summary>
+        /// The checked-in changes of a user object with a Zalnomex ID go to its account, while the application is enabled.
+        /// </summary>
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeCheckInChangesFinalize)]
+        public void OnUserObjectChanged(EventHandlerEnvironment env)
+        {
+            CreateOrUpdateUserRule matchingRule = Configuration.EnableVAF ? GetMatchingUserObjectRule(env.ObjVerEx) : null;
+            Guid? zalnomexId = matchingRule == null ? null : GetZalnomexId(env.ObjVerEx, out _);
+            if (zalnomexId != null)
+            {
+                UpdateUser(env, matchingRule, zalnomexId.Value);
             }
         }
 

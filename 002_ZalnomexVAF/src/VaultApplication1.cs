@@ -21,7 +21,7 @@ namespace Zalnomex.VAF
         {
             this.Logger.Info($"CreateNewUser triggered.");
 
-            const int operationType = (int)ZalnomexOperationType.AddNewUsers;
+            const int operationType = (int)ZalnomexOperationType.CreateUser;
 
             var hubUserConfiguration = this.Configuration.HubUserConfiguration;
 
@@ -124,7 +124,7 @@ namespace Zalnomex.VAF
             // handler returns without touching the sharing portal.
             if (!noRights)
             {
-                AddZalnomexCreationFailureComment(env, ZalnomexObjectType.User, commentForTarget: false, errorMsg, notEnabledRoleName: groupName);
+                AddZalnomexCreationFailureComment(env, ZalnomexObjectType.User, isGroupHubSpecific: false, errorMsg, details: groupName);
                 return;
             }
 
@@ -311,7 +311,7 @@ namespace Zalnomex.VAF
                     var mapping = GetZalnomexId(objverGroup, out var failure);
                     // Groups already sent through NewGroupsToZalnomex are skipped so the user is
                     // not added to the same group twice.
-                    if (failure == ZalnomexIdFailure.None && !newUserData.NewGroupsToZalnomex.ContainsKey(mapping.Value))
+                    if (failure == ZalnomexIdFailure.NoFailure && !newUserData.NewGroupsToZalnomex.ContainsKey(mapping.Value))
                     {
                         zalnomexClient.AddUserToGroup(mapping.Value, zalnomexId, out var err7);
                         if (err7 != null)
@@ -337,6 +337,185 @@ namespace Zalnomex.VAF
 
             var userType = newUserData.SetInternalInMFiles ? "internal" : "external";
             this.Logger.Info($"Created a new {userType} user ({zalnomexId}) with email {newUserData.Email}.");
+        }
+    
+
+        /// <summary>
+        /// Sends to Zalnomex what the checked-in changes of a user object changed: account data, language, enabled state
+        /// or activity status, and the groups selected on the user. Each kind of change needs its right; a refusal or a
+        /// failed call throws, which cancels the check-in.
+        /// </summary>
+        public void UpdateUser(EventHandlerEnvironment env, CreateOrUpdateUserRule matchingRule, Guid zalnomexId)
+        {
+            var hubUserConfiguration = this.Configuration.HubUserConfiguration;
+            var currentObject = env.ObjVerEx;
+            var changes = new ObjVerChanges(currentObject);
+            bool Changed(MFIdentifier property) => property != null && changes.HasChanged(property);
+            string ChangedText(MFIdentifier property) => Changed(property) ? currentObject.GetPropertyText(property) : null;
+            var updatedUserData = new UserStateData
+            {
+                Email = ChangedText(hubUserConfiguration.EmailAddressProperty),
+                FirstName = ChangedText(hubUserConfiguration.FirstNameProperty),
+                LastName = ChangedText(hubUserConfiguration.LastNameProperty),
+                Phone = ChangedText(hubUserConfiguration.PhoneProperty)
+            };
+            string noRightsRole;
+            if ((updatedUserData.Email ?? updatedUserData.FirstName ?? updatedUserData.LastName ?? updatedUserData.Phone) != null &&
+                !CurrentUserHasRights(env, ZalnomexOperationType.ModifyAccountData, out noRightsRole))
+            {
+                throw new Exception(Resources.ErrorText_NoRightsToModifyUserAccountData + (string.IsNullOrWhiteSpace(noRightsRole) ? "" : $" ({noRightsRole})"));
+            }
+
+            if (Changed(hubUserConfiguration.ProfileLanguage) && currentObject.HasValue(hubUserConfiguration.ProfileLanguage))
+            {
+                if (!CurrentUserHasRights(env, ZalnomexOperationType.ModifyUserLanguage, out noRightsRole))
+                {
+                    throw new Exception(Resources.ErrorText_NoRightsToChangeUserLanguage + (string.IsNullOrWhiteSpace(noRightsRole) ? "" : $" ({noRightsRole})"));
+                }
+                updatedUserData.LanguageLocale = GetSelectedLanguageLocale(currentObject);
+            }
+
+            // The enabled flag of the rule decides when it changed; otherwise a change of the activity status to enabled
+            // or disabled does.
+            if (Changed(matchingRule.UserEnabledProperty) && currentObject.HasValue(matchingRule.UserEnabledProperty))
+            {
+                updatedUserData.EnableInZalnomex = currentObject.GetProperty(matchingRule.UserEnabledProperty).GetValue<bool>() ? UserEnabledStatus.Enabled : UserEnabledStatus.Disabled;
+            }
+            else if (hubUserConfiguration.UserStatusConfiguration != null && Changed(hubUserConfiguration.ActivityStatus))
+            {
+                var activityStatus = GetUserActivityStatusFromLookup(currentObject);
+                updatedUserData.EnableInZalnomex = activityStatus == ZalnomexActivityStatus.Enabled ? UserEnabledStatus.Enabled :
+                    activityStatus == ZalnomexActivityStatus.Disabled ? UserEnabledStatus.Disabled : UserEnabledStatus.NoChange;
+            }
+            if (updatedUserData.EnableInZalnomex != UserEnabledStatus.NoChange && !CurrentUserHasRights(env, ZalnomexOperationType.ChangeUserStatus, out noRightsRole))
+            {
+                throw new Exception(Resources.ErrorText_NoRightsToChangeUserStatus + (string.IsNullOrWhiteSpace(noRightsRole) ? "" : $" ({noRightsRole})"));
+            }
+
+            // Groups are compared with the previous version; a company group needs the right for company groups, a hub
+            // group the right in its hub for the group's role there.
+            var newGroups = GetGroupsForUserInObjectVersion(env, currentObject);
+            var oldGroups = GetGroupsForUserInObjectVersion(env, changes.OldVersion);
+            var changedGroups = newGroups.Where(g => !oldGroups.ContainsKey(g.Key)).Concat(oldGroups.Where(g => !newGroups.ContainsKey(g.Key))).ToList();
+            foreach (var group in changedGroups)
+            {
+                bool allowed = group.Value.Data.HasValue
+                    ? CurrentUserHasRights(env, ZalnomexOperationType.ModifyUserHubGroups, out noRightsRole, group.Value.Data.Value, GetHubStatusFromZalnomex(group.Value.Data.Value), false, false, GetRoleInHub(group.Value.Data.Value, group.Key, null))
+                    : CurrentUserHasRights(env, ZalnomexOperationType.ModifyUserCompanyGroups, out noRightsRole);
+                if (!allowed)
+                {
+                    throw new Exception(Resources.ErrorText_NoRightsToModifyUserGroups + (string.IsNullOrWhiteSpace(noRightsRole) ? "" : $" ({noRightsRole})"));
+                }
+            }
+            updatedUserData.NewGroupsToZalnomex = newGroups.Where(g => !oldGroups.ContainsKey(g.Key)).ToDictionary(g => g.Key, g => g.Value.Name);
+            updatedUserData.RemovedGroupsToZalnomex = oldGroups.Where(g => !newGroups.ContainsKey(g.Key)).ToDictionary(g => g.Key, g => g.Value.Name);
+
+            UpdateUserImpl(currentObject, zalnomexId, updatedUserData);
+        }
+
+        private void UpdateUserImpl(ObjVerEx currentObject, Guid zalnomexId, UserStateData updatedUserData)
+        {
+            ErrorResultDTO error;
+            if ((updatedUserData.Email ?? updatedUserData.FirstName ?? updatedUserData.LastName ?? updatedUserData.Phone) != null &&
+                !zalnomexClient.UpdateZalnomexUserAccountData(zalnomexId, updatedUserData.Email, updatedUserData.FirstName, updatedUserData.LastName, updatedUserData.Phone, out error))
+            {
+                LogApiError(error, $"Failed to change the account data of user {zalnomexId}.");
+                throw new Exception(Resources.ErrorText_FailedToChangeUserAccountData);
+            }
+            if (updatedUserData.LanguageLocale != null && !zalnomexClient.UpdateUserLanguage(zalnomexId, updatedUserData.LanguageLocale, out error))
+            {
+                LogApiError(error, $"Failed to change the language of user {zalnomexId}.");
+                throw new Exception(Resources.ErrorText_FailedToChangeUserLanguage);
+            }
+            if (updatedUserData.EnableInZalnomex != UserEnabledStatus.NoChange)
+            {
+                var userInZalnomex = zalnomexClient.GetUserInZalnomex(zalnomexId, out error);
+                if (userInZalnomex == null || !zalnomexClient.UpdateUserEnabledStatus(userInZalnomex, updatedUserData.EnableInZalnomex == UserEnabledStatus.Enabled, out error))
+                {
+                    LogApiError(error, $"Failed to change the enabled status of user {zalnomexId}.");
+                    throw new Exception(Resources.ErrorText_FailedToChangeUserEnabledStatus);
+                }
+            }
+            var failed = new Dictionary<Guid, string>();
+            var done = new Dictionary<Guid, string>();
+            AddOrRemoveGroupsOfUser(currentObject, zalnomexId, updatedUserData.NewGroupsToZalnomex, "Add", ref failed, ref done);
+            if (failed.Count > 0)
+            {
+                throw new Exception(GetErrorMessageFormatWithList(Resources.ErrorText_UserAdditionToGroupFailed, failed.Select(kv => $"{kv.Value} ({kv.Key})")));
+            }
+            AddOrRemoveGroupsOfUser(currentObject, zalnomexId, updatedUserData.RemovedGroupsToZalnomex, "Remove", ref failed, ref done);
+            if (failed.Count > 0)
+            {
+                throw new Exception(GetErrorMessageFormatWithList(Resources.ErrorText_UserRemovalFromGroupFailed, failed.Select(kv => $"{kv.Value} ({kv.Key})")));
+            }
+            this.Logger.Info($"Updated user {zalnomexId} in Zalnomex.");
+        }
+
+        /// <summary>
+        /// The Zalnomex locale of the language selected on the user: the language of the stored Zalnomex languages with
+        /// the name of the selected item.
+        /// </summary>
+        public string GetSelectedLanguageLocale(ObjVerEx userObject)
+        {
+            var languageLookups = userObject.GetLookups(this.Configuration.HubUserConfiguration.ProfileLanguage).Cast<Lookup>().ToList();
+            if (languageLookups.Count > 1)
+            {
+                throw new Exception(Resources.ErrorText_OnlyOneLanguage);
+            }
+            var valueList = userObject.Vault.PropertyDefOperations.GetPropertyDef(this.Configuration.HubUserConfiguration.ProfileLanguage).ValueList;
+            var languageName = userObject.Vault.ValueListItemOperations.GetValueListItemByID(valueList, languageLookups[0].Item).Name;
+            return new StorageManager(userObject.Vault).Languages?.FirstOrDefault(l => l.Name == languageName)?.Code
+                ?? throw new Exception(Resources.ErrorText_NotZalnomexLanguage);
+        }
+
+        /// <summary>
+        /// The language property of a user set to the item of the Zalnomex locale; the error text says whether a task or
+        /// a person's change asked for it.
+        /// </summary>
+        public PropertyValue GetUpdatedLanguageProperty(Vault vault, string locale, bool fromTask = true)
+        {
+            var languageProperty = vault.PropertyDefOperations.GetPropertyDef(this.Configuration.HubUserConfiguration.ProfileLanguage);
+            var languageName = new StorageManager(vault).Languages?.FirstOrDefault(l => l.Code == locale)?.Name;
+            var item = vault.ValueListItemOperations.GetValueListItems(languageProperty.ValueList).Cast<ValueListItem>().FirstOrDefault(i => i.Name == languageName)
+                ?? throw new Exception(string.Format(fromTask ? Resources.ErrorTextTask_NotMFilesLanguage : Resources.ErrorText_NotMFilesLanguage, locale));
+            var value = new PropertyValue { PropertyDef = languageProperty.ID };
+            value.TypedValue.SetValue(languageProperty.DataType, item.ID);
+            return value;
+        }
+
+        /// <summary>
+        /// The activity status selected on the user, by the items of <see cref="UserStatusConfiguration"/>.
+        /// </summary>
+        public ZalnomexActivityStatus GetUserActivityStatusFromLookup(ObjVerEx userObject)
+        {
+            var statuses = this.Configuration.HubUserConfiguration.UserStatusConfiguration;
+            int status = this.Configuration.HubUserConfiguration.ActivityStatus == null ? -1 : userObject.GetLookupID(this.Configuration.HubUserConfiguration.ActivityStatus);
+            if (statuses == null || status == -1) return ZalnomexActivityStatus.NotDefined;
+            if (status == statuses.UserWaitingStatus) return ZalnomexActivityStatus.Waiting;
+            if (status == statuses.UserEnabledStatus) return ZalnomexActivityStatus.Enabled;
+            if (status == statuses.UserDisabledStatus) return ZalnomexActivityStatus.Disabled;
+            return ZalnomexActivityStatus.NotDefined;
+        }
+
+        /// <summary>
+        /// The activity status of a Zalnomex account: disabled, waiting until activated, or enabled.
+        /// </summary>
+        public ZalnomexActivityStatus GetUserActivityStatusInZalnomex(UserDTO userInZalnomex)
+        {
+            return !userInZalnomex.Enabled ? ZalnomexActivityStatus.Disabled :
+                !userInZalnomex.Activated ? ZalnomexActivityStatus.Waiting : ZalnomexActivityStatus.Enabled;
+        }
+
+        /// <summary>
+        /// Selects the item of the activity status on the user.
+        /// </summary>
+        public void SetActivityLookupProperty(Vault vault, ObjVerEx userObject, ZalnomexActivityStatus activityStatus)
+        {
+            var statuses = this.Configuration.HubUserConfiguration.UserStatusConfiguration;
+            MFIdentifier item = activityStatus == ZalnomexActivityStatus.Waiting ? statuses.UserWaitingStatus :
+                activityStatus == ZalnomexActivityStatus.Enabled ? statuses.UserEnabledStatus :
+                activityStatus == ZalnomexActivityStatus.Disabled ? statuses.UserDisabledStatus : statuses.UserNotDefinedStatus;
+            userObject.SetProperty(this.Configuration.HubUserConfiguration.ActivityStatus, vault.PropertyDefOperations.GetPropertyDef(this.Configuration.HubUserConfiguration.ActivityStatus).DataType, (int)item);
         }
     }
 }

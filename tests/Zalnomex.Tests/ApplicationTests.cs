@@ -24,12 +24,12 @@ namespace Zalnomex.Tests
             server = fixture.Server;
         }
 
-        internal static VaultApplication Started(ZalnomexServer server, bool enabled = true, bool rightsCheck = false, Action<AppConfiguration> change = null)
+        internal static VaultApplication Started(ZalnomexServer server, bool enabled = true, bool rightsCheck = false, Action<AppConfiguration> change = null, bool full = false)
         {
-            var vault = StructureTests.VaultWithStructure();
+            var vault = StructureTests.VaultWithStructure(full);
             var application = new VaultApplication();
             application.Install(vault);
-            var configuration = new MinimalConfigurationBuilder(vault).BuildConfiguration();
+            var configuration = full ? new FullConfigurationBuilder(vault).BuildConfiguration() : new MinimalConfigurationBuilder(vault).BuildConfiguration();
             configuration.EnableVAF = enabled;
             configuration.ZalnomexConnectionSettings.AuthenticationKind = AuthenticationKind.IntegrationAccount;
             configuration.ZalnomexConnectionSettings.ZalnomexApiUrl = server.BaseUrl;
@@ -43,7 +43,11 @@ namespace Zalnomex.Tests
         internal static EventHandlerEnvironment As(VaultApplication application, string email) =>
             new EventHandlerEnvironment { Vault = application.PermanentVault, CurrentUserID = application.PermanentVault.AddLoginAccount(email, email).UserID };
 
-        internal static ObjVerEx Create(VaultApplication application, string typeAlias, params (string Alias, MFDataType Type, object Value)[] values)
+        internal static ObjVerEx Create(VaultApplication application, string typeAlias, params (string Alias, MFDataType Type, object Value)[] values) =>
+            CreateAs(application, "admin", typeAlias, values);
+
+        /// <summary>Creates an object as the vault user with that login, as the host's create does.</summary>
+        internal static ObjVerEx CreateAs(VaultApplication application, string login, string typeAlias, params (string Alias, MFDataType Type, object Value)[] values)
         {
             var vault = application.PermanentVault;
             int type = vault.GetMetadataStructureItemIDByAlias(MFMetadataStructureItem.MFMetadataStructureItemObjectType, typeAlias);
@@ -57,7 +61,7 @@ namespace Zalnomex.Tests
                 property.TypedValue.SetValue(dataType, value);
                 properties.SetProperty(property);
             }
-            return application.CreateObject(application.PermanentVault.AddLoginAccount("admin", "Administrator").UserID, type, properties);
+            return application.CreateObject(application.PermanentVault.AddLoginAccount(login, login).UserID, type, properties);
         }
 
         [Fact]

@@ -54,10 +54,10 @@ namespace MFiles.VAF.Common
         public string GetPropertyText(MFIdentifier property) => GetProperty(property)?.GetValueAsLocalizedText() ?? "";
         public int GetLookupID(MFIdentifier property) => TryGetProperty(property, out var value) && !value.TypedValue.IsNULL() ? value.TypedValue.GetLookupID() : -1;
 
-        /// <summary>The lookups the property holds, with their object types, or null when the object lacks it.</summary>
+        /// <summary>The lookups the property holds, with their object types; none when the object lacks it.</summary>
         public Lookups GetLookups(MFIdentifier property)
         {
-            if (!TryGetProperty(property, out var value)) return null;
+            if (!TryGetProperty(property, out var value)) return new Lookups();
             var valueList = Vault.PropertyDefOperations.GetPropertyDef(property).ValueList;
             var lookups = value.TypedValue.GetValueAsLookups();
             foreach (Lookup lookup in lookups) lookup.ObjectType = valueList;
