@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using MFiles.VAF.Common;
+using MFilesAPI;
+using Zalnomex.VAF.Configuration;
 
 namespace Zalnomex.VAF
 {
@@ -49,6 +52,12 @@ namespace Zalnomex.VAF
         public Dictionary<Guid, string> NewHubGroups { get; set; } = new Dictionary<Guid, string>();
         [DataMember]
         public Dictionary<Guid, string> RemovedHubGroups { get; set; } = new Dictionary<Guid, string>();
+        /// <summary>
+        /// The groups and users that the hub object names but Zalnomex lacks, by rule; they are created with the hub and
+        /// do not travel with the directives.
+        /// </summary>
+        public Dictionary<CreateOrUpdateUserGroupRule, List<Lookup>> _HubGroupsToBeCreated { get; set; } = new Dictionary<CreateOrUpdateUserGroupRule, List<Lookup>>();
+        public Dictionary<CreateOrUpdateUserRule, List<ObjVerEx>> _HubGroupUsersToBeCreated { get; set; } = new Dictionary<CreateOrUpdateUserRule, List<ObjVerEx>>();
     }
 
     /// <summary>

@@ -9,6 +9,8 @@ using Zalnomex.API.Client.DTO;
 using Zalnomex.VAF.Utility;
 using Zalnomex.VAF.Classes.Model;
 using Zalnomex.VAF.Properties;
+using Zalnomex.VAF.Configuration;
+using Zalnomex.API.Client;
 
 namespace Zalnomex.VAF
 {
@@ -208,6 +210,374 @@ namespace Zalnomex.VAF
             Logger.Info($"Created a new hub {newHubInfo} in status {newHubData.HubStatus}",
                     $" using template {newHubData.HubTemplate.Value}.",
                     $" Users, groups, and user roles are added as a background task.");
+        }
+
+        /// <summary>
+        /// Creates the room of a new hub object. The CreateHub right comes first: a refusal, or a current user without a
+        /// Zalnomex account while rights are checked, leaves the failure comment and no room. Then the hub's data is
+        /// gathered from the object, and the lookups that the creation adds are saved.
+        /// </summary>
+        public void CreateNewHub(EventHandlerEnvironment env, CreateOrUpdateHubRule matchingRule)
+        {
+            var vault = env.Vault;
+            var currentObject = env.ObjVerEx;
+            var hubConfiguration = Configuration.HubConfiguration;
+
+            bool allowed = false;
+            string errorMessage = string.Empty;
+            string missingRole = null;
+            try
+            {
+                allowed = CurrentUserHasRights(env, ZalnomexOperationType.CreateHub, out missingRole);
+            }
+            catch (Exception ex)
+            {
+                errorMessage = ex.Message;
+            }
+            if (!allowed)
+            {
+                AddZalnomexCreationFailureComment(env, ZalnomexObjectType.Hub, false, errorMessage, missingRole);
+                return;
+            }
+
+            var templates = currentObject.GetLookups(hubConfiguration.HubTemplateSelectorProperty).Cast<Lookup>().ToList();
+            if (templates.Count == 0)
+            {
+                throw new Exception(Resources.ErrorText_MissingRequiredTemplateForNewHub);
+            }
+            if (templates.Count > 1)
+            {
+                throw new Exception(Resources.ErrorText_OnlyOneTemplate);
+            }
+            Guid templateId = GetZalnomexId(templates[0].ToObjVerEx(vault), out _) ?? throw new Exception(Resources.ErrorText_InvalidTemplateGuid);
+
+            var newHubData = new HubStateData
+            {
+                HubName = matchingRule.HubNameProperty != null && currentObject.HasValue(matchingRule.HubNameProperty)
+                    ? currentObject.GetPropertyText(matchingRule.HubNameProperty) : currentObject.Title,
+                HubTemplate = templateId,
+                HubStatusInt = currentObject.GetLookupID(hubConfiguration.HubStatusProperty)
+            };
+            // Without a selected status the hub is created active.
+            if (newHubData.HubStatusInt == -1)
+            {
+                newHubData.HubStatusInt = hubConfiguration.HubStatusConfiguration.HubActiveStatus;
+            }
+            newHubData.HubStatus = GetHubStatusStringFromInt(newHubData.HubStatusInt);
+            if (newHubData.HubStatus == "Inactive")
+            {
+                throw new Exception(Resources.ErrorText_HubMustBeNotCreatedDisabled);
+            }
+            if (matchingRule.HubParentProperty != null && currentObject.HasValue(matchingRule.HubParentProperty))
+            {
+                newHubData.HubParent = GetZalnomexId(currentObject.GetLookups(matchingRule.HubParentProperty).Cast<Lookup>().First().ToObjVerEx(vault), out _)
+                    ?? throw new Exception(Resources.ErrorText_InvalidParentHubID);
+            }
+
+            newHubData.NewUsers = GetUsersInObjectVersion(env, currentObject, true);
+            newHubData.NewAdmins = GetAdminsInObjectVersion(env, currentObject);
+            newHubData.NewHubDesigners = GetHubDesignersInObjectVersion(env, currentObject);
+            newHubData.NewUserManagers = GetUserManagersInObjectVersion(env, currentObject);
+            newHubData.NewCompanyGroups = GetCompanyGroupsForHubInObjectVersion(env, currentObject);
+            newHubData.NewHubGroups = GetHubGroupsForHubCreationInObjectVersion(env, currentObject);
+            newHubData._HubGroupUsersToBeCreated = GetUncreatedHubUserLookups(env, currentObject)
+                .ToDictionary(rule => rule.Key, rule => rule.Value.Select(lookup => lookup.ToObjVerEx(vault)).ToList());
+            AddUncreatedDirectGroupUsers(env, currentObject, newHubData._HubGroupUsersToBeCreated);
+            foreach (var propertyToUse in new[] { GroupPropertyToUse.CompanyGroupForHub, GroupPropertyToUse.HubGroupForHub })
+            {
+                foreach (var rule in GetUncreatedUserGroupLookupsOnHubObject(env, currentObject, propertyToUse))
+                {
+                    newHubData._HubGroupsToBeCreated[rule.Key] = (newHubData._HubGroupsToBeCreated.TryGetValue(rule.Key, out var groups) ? groups : new List<Lookup>()).Concat(rule.Value).ToList();
+                }
+            }
+            if (hubConfiguration.HubLogoProperty != null)
+            {
+                newHubData.HubLogo = GetHubLogoInMFiles(env, currentObject);
+            }
+
+            Guid serviceAccountId = zalnomexClient.GetServiceAccountId(out ErrorResultDTO serviceAccountError);
+            if (serviceAccountError != null)
+            {
+                LogApiError(serviceAccountError, "Failed to get the service account of Zalnomex.");
+                throw new Exception(Resources.ErrorText_FailedToGetServiceAccount);
+            }
+            Guid? currentUserGuid = null;
+            string currentUserName = null;
+            try
+            {
+                (Guid? creatorId, UserDTO creator) = GetCurrentUserGuidInZalnomex(env);
+                currentUserGuid = creatorId;
+                currentUserName = $"{creator.FirstName} {creator.LastName}";
+            }
+            catch (Exception ex)
+            {
+                Logger.Info($"The creator of hub {newHubData.HubName} gets no role in it: {ex.Message}");
+            }
+            var hubRoleForCreator = matchingRule.GiveHubCreatorCustomRights ? matchingRule.HubRoles : UserOrGroupRole.NoHubAccess;
+
+            CreateNewHubImpl(env, matchingRule, currentObject, currentObject, serviceAccountId, currentUserGuid, currentUserName, hubRoleForCreator, newHubData);
+            SavePropertiesAsCurrentUser(env, currentObject);
+        }
+
+        /// <summary>
+        /// Creates the room from the template, waits up to <see cref="Classes.Constants.HubCreationTimeout"/> seconds for
+        /// Zalnomex to finish it, and sets its status.
+        /// </summary>
+        private Guid CreateHubInZalnomex(string hubName, string hubStatus, Guid templateId, Guid? parentId)
+        {
+            Guid? hubId = zalnomexClient.CreateHub(hubName, out Guid? asyncTaskId, out ErrorResultDTO createError, templateId, parentId);
+            if (createError != null || hubId == null)
+            {
+                if (createError != null)
+                {
+                    LogApiError(createError, $"Failed to create the hub {hubName} in Zalnomex.");
+                }
+                throw new Exception(string.Format(Resources.ErrorText_HubCreationFailed, createError?.Message));
+            }
+            DateTime deadline = DateTime.UtcNow.AddSeconds(Classes.Constants.HubCreationTimeout);
+            while (asyncTaskId.HasValue && zalnomexClient.GetAsyncTaskStatus(asyncTaskId.Value, out _) != "Completed")
+            {
+                if (DateTime.UtcNow > deadline)
+                {
+                    throw new Exception(Resources.ErrorText_FailedToFinalizeHub);
+                }
+                System.Threading.Thread.Sleep(1000);
+            }
+            if (!string.IsNullOrEmpty(hubStatus) && !zalnomexClient.UpdateHubStatusInZalnomex(hubId.Value, hubStatus, out ErrorResultDTO statusError))
+            {
+                LogApiError(statusError, $"Failed to set the status {hubStatus} of the new hub {hubName} ({hubId}).");
+                throw new Exception(Resources.ErrorText_FailedToSetHubStatus);
+            }
+            Logger.Info(string.Format(Resources.LogText_HubCreated, new HubInfo(hubId.Value, hubName)));
+            return hubId.Value;
+        }
+
+        /// <summary>
+        /// Queues the changes of the hub's users and their roles.
+        /// </summary>
+        private void UpdateHubUserAccess(HubInfo hubInfo, Dictionary<Guid, string> newUsers, Dictionary<Guid, string> removedUsers, Dictionary<Guid, string> newHubDesigners, Dictionary<Guid, string> removedHubDesigners, Dictionary<Guid, string> unchangedHubDesigners,
+            Dictionary<Guid, string> newUserManagers, Dictionary<Guid, string> removedUserManagers, Dictionary<Guid, string> unchangedUserManagers, Dictionary<Guid, string> newAdmins, Dictionary<Guid, string> removedAdmins, Dictionary<Guid, string> newOwners, Dictionary<Guid, string> removedOwners)
+        {
+            TaskManager.AddTask(PermanentVault, QueueId, TaskTypeHubUserAccess, new HubUserAccessTaskDirective(hubInfo.Identifier,
+                newUsers.Keys.ToList(), removedUsers.Keys.ToList(), newHubDesigners.Keys.ToList(), removedHubDesigners.Keys.ToList(), unchangedHubDesigners.Keys.ToList(),
+                newUserManagers.Keys.ToList(), removedUserManagers.Keys.ToList(), unchangedUserManagers.Keys.ToList(), newAdmins.Keys.ToList(), removedAdmins.Keys.ToList(),
+                newOwners.Keys.ToList(), removedOwners.Keys.ToList(), new ObjID(), hubInfo.Name));
+        }
+
+        /// <summary>
+        /// Queues the groups added to and removed from the hub.
+        /// </summary>
+        private void UpdateHubGroupAccess(HubInfo hubInfo, Dictionary<Guid, string> addedGroups, Dictionary<Guid, string> removedGroups)
+        {
+            TaskManager.AddTask(PermanentVault, QueueId, TaskTypeHubGroupAccess, new HubGroupAccessTaskDirective(hubInfo.Identifier, addedGroups.Keys.ToList(), removedGroups.Keys.ToList(), new ObjID(), hubInfo.Name));
+        }
+
+        /// <summary>
+        /// Applies a hub's user and role changes: invites, admins and owners (owners are admins), the designer and user
+        /// manager roles of everyone whose roles changed, then removals. Every failure is logged; together they throw.
+        /// </summary>
+        private void ApplyHubUserAccess(HubUserAccessTaskDirective directive)
+        {
+            Guid hubGuid = directive.HubGUID;
+            var errors = new List<string>();
+            ApplyToIdentities(directive.NewUsers, Resources.ErrorTextTask_FailedToAddUsersToHub, errors, id => { zalnomexClient.InviteToHub(hubGuid, id, out ErrorResultDTO error); return error; });
+            ApplyToIdentities(directive.NewAdmins.Concat(directive.NewHubOwners), Resources.ErrorTextTask_FailedToAddAdminsToHub, errors, id => { zalnomexClient.AddHubAdmin(hubGuid, id, out ErrorResultDTO error); return error; });
+            ApplyToIdentities(directive.RemovedAdmins.Concat(directive.RemovedHubOwners), Resources.ErrorTextTask_FailedToRemoveAdminsFromHub, errors, id => { zalnomexClient.RemoveHubAdmin(hubGuid, id, out ErrorResultDTO error); return error; });
+
+            var designers = directive.NewHubDesigners.Concat(directive.UnchangedHubDesigners).ToList();
+            var userManagers = directive.NewUserManagers.Concat(directive.UnchangedUserManagers).ToList();
+            var roleChanges = new DictionaryWithName<Guid, HubUserRoleDTO>();
+            foreach (Guid id in designers.Concat(userManagers).Concat(directive.RemovedHubDesigners).Concat(directive.RemovedUserManagers).Distinct())
+            {
+                var roles = new List<string>();
+                if (designers.Contains(id)) roles.Add("Designer");
+                if (userManagers.Contains(id)) roles.Add("UserManager");
+                roleChanges.AddOrUpdate(id, new DictionaryWithNameData<HubUserRoleDTO>(new HubUserRoleDTO { id = id, roomRoles = roles }, id.ToString()));
+            }
+            if (roleChanges.Count > 0)
+            {
+                var failedRoles = new Dictionary<Guid, string>();
+                zalnomexClient.UpdateUserRoles(hubGuid, roleChanges, failedRoles, out ErrorResultDTO rolesError);
+                if (rolesError != null)
+                {
+                    LogApiError(rolesError, $"Failed to set the designer and user manager roles in hub {hubGuid}.");
+                }
+                if (rolesError != null || failedRoles.Count > 0)
+                {
+                    errors.Add(string.Format(Resources.ErrorTextTask_FailedToUpdateHubDesignersUserManagers, string.Join(", ", failedRoles.Count > 0 ? failedRoles.Keys : roleChanges.Keys)));
+                }
+            }
+            ApplyToIdentities(directive.RemovedUsers, Resources.ErrorTextTask_FailedToRemoveUsersFromHub, errors, id => RemoveFromHub(hubGuid, id));
+            if (errors.Count > 0)
+            {
+                throw new Exception(string.Join(" ", errors));
+            }
+        }
+
+        /// <summary>
+        /// Applies the groups added to and removed from a hub.
+        /// </summary>
+        private void ApplyHubGroupAccess(HubGroupAccessTaskDirective directive)
+        {
+            var errors = new List<string>();
+            ApplyToIdentities(directive.AddedGroups, Resources.ErrorTextTask_FailedToAddGroupsToHub, errors, id => { zalnomexClient.InviteToHub(directive.HubGUID, id, out ErrorResultDTO error); return error; });
+            ApplyToIdentities(directive.RemovedGroups, Resources.ErrorTextTask_FailedToRemoveGroupsFromHub, errors, id => RemoveFromHub(directive.HubGUID, id));
+            if (errors.Count > 0)
+            {
+                throw new Exception(string.Join(" ", errors));
+            }
+        }
+
+        /// <summary>
+        /// Calls Zalnomex for each identity; the identities whose call failed are logged and listed in one error.
+        /// </summary>
+        private void ApplyToIdentities(IEnumerable<Guid> identities, string failureFormat, List<string> errors, Func<Guid, ErrorResultDTO> call)
+        {
+            var failed = new List<Guid>();
+            foreach (Guid id in identities ?? Enumerable.Empty<Guid>())
+            {
+                ErrorResultDTO error = call(id);
+                if (error != null)
+                {
+                    LogApiError(error, string.Format(failureFormat, id));
+                    failed.Add(id);
+                }
+            }
+            if (failed.Count > 0)
+            {
+                errors.Add(string.Format(failureFormat, string.Join(", ", failed)));
+            }
+        }
+
+        /// <summary>
+        /// Removes every share of the user or group in the hub.
+        /// </summary>
+        private ErrorResultDTO RemoveFromHub(Guid hubGuid, Guid identityId)
+        {
+            ICollection<ShareDTO> shares = zalnomexClient.GetAllZalnoMexsOfUserOrGroup(hubGuid, identityId, out ErrorResultDTO error);
+            foreach (ShareDTO share in shares)
+            {
+                if (error == null)
+                {
+                    zalnomexClient.RemoveFromHub(share.ShareID, out error);
+                }
+            }
+            return error;
+        }
+
+        /// <summary>
+        /// Creates in Zalnomex the users and groups that the new hub names but Zalnomex lacks, each through the creation
+        /// of its own object, and grants them their roles in the hub.
+        /// </summary>
+        private void AutomaticHubGroupAndUserCreation(EventHandlerEnvironment env, Dictionary<CreateOrUpdateUserGroupRule, List<Lookup>> hubGroupsToBeCreated, Dictionary<CreateOrUpdateUserRule, List<ObjVerEx>> hubGroupUsersToBeCreated)
+        {
+            ObjVerEx hubObject = env.ObjVerEx;
+            var hubInfo = new HubInfo(GetZalnomexId(hubObject, out _).Value, hubObject.Title);
+            var noOne = new Dictionary<Guid, string>();
+            var users = new Dictionary<Guid, string>();
+            var designers = new Dictionary<Guid, string>();
+            var userManagers = new Dictionary<Guid, string>();
+            var admins = new Dictionary<Guid, string>();
+            foreach (var rule in hubGroupUsersToBeCreated)
+            {
+                foreach (ObjVerEx userObject in rule.Value.Distinct())
+                {
+                    Guid? userId = CreateObjectNamedByHub(env, userObject, Resources.ErrorText_CouldNotCreateUserViaInvite, userEnv => CreateNewUser(userEnv, rule.Key));
+                    if (userId == null)
+                    {
+                        continue;
+                    }
+                    bool Holds(MFIdentifier property) => property != null && hubObject.GetLookups(property).Cast<Lookup>().Any(l => l.Item == userObject.ID);
+                    users.AddOrUpdate(userId.Value, userObject.Title);
+                    if (Holds(rule.Key.HubDesignersProperty)) designers.AddOrUpdate(userId.Value, userObject.Title);
+                    if (Holds(rule.Key.UserManagersProperty)) userManagers.AddOrUpdate(userId.Value, userObject.Title);
+                    if (Holds(rule.Key.HubAdminProperty)) admins.AddOrUpdate(userId.Value, userObject.Title);
+                }
+            }
+            if (users.Count > 0)
+            {
+                UpdateHubUserAccess(hubInfo, users, noOne, designers, noOne, noOne, userManagers, noOne, noOne, admins, noOne, noOne, noOne);
+            }
+
+            var groups = new Dictionary<Guid, string>();
+            foreach (var rule in hubGroupsToBeCreated)
+            {
+                foreach (Lookup groupLookup in rule.Value)
+                {
+                    ObjVerEx groupObject = groupLookup.ToObjVerEx(env.Vault);
+                    Guid? groupId = CreateObjectNamedByHub(env, groupObject, Resources.ErrorText_CouldNotCreateGroupViaInvite, groupEnv => CreateNewGroup(groupEnv, rule.Key));
+                    if (groupId != null)
+                    {
+                        groups.AddOrUpdate(groupId.Value, groupObject.Title);
+                    }
+                }
+            }
+            if (groups.Count > 0)
+            {
+                UpdateHubGroupAccess(hubInfo, groups, noOne);
+            }
+        }
+
+        /// <summary>
+        /// Runs the creation of a user or group object as if it were new, by the creator of the hub; gives its Zalnomex
+        /// ID, or null when the creation was refused for want of rights.
+        /// </summary>
+        private Guid? CreateObjectNamedByHub(EventHandlerEnvironment env, ObjVerEx namedObject, string failureFormat, Action<EventHandlerEnvironment> create)
+        {
+            try
+            {
+                create(new EventHandlerEnvironment { Vault = env.Vault, CurrentUserID = env.CurrentUserID, ObjVerEx = namedObject });
+            }
+            catch (Exception ex)
+            {
+                throw new Exception(string.Format(failureFormat, namedObject.Title, ex.Message));
+            }
+            return GetZalnomexId(new ObjVerEx(env.Vault, namedObject.Type, namedObject.ID, -1), out _);
+        }
+
+        /// <summary>
+        /// The Zalnomex IDs of the room's hub groups; a group without an object gets one of the first group rule that
+        /// selects hubs.
+        /// </summary>
+        private List<Guid> ImportHubGroupsOfHub(Vault vault, ObjVerEx hubObject, Guid hubGuid)
+        {
+            List<GroupDTO> groupsInZalnomex = zalnomexClient.GetAllGroupsInZalnomex(out ErrorResultDTO groupsError);
+            if (groupsError != null)
+            {
+                LogApiError(groupsError, $"Failed to get the groups of hub {hubGuid} from Zalnomex.");
+                throw new Exception(Resources.ErrorText_FailedToGetGroups);
+            }
+            var groupRule = Configuration.HubGroupConfiguration?.CreateOrUpdateRules?.FirstOrDefault(rule => rule.HubSelectorForHubGroup != null);
+            var hubGroupIds = new List<Guid>();
+            foreach (GroupDTO group in groupsInZalnomex.Where(g => g.RoomId == hubGuid))
+            {
+                if (GetUserGroupByZalnomexGUID(vault, group.Id.ToString()) == null)
+                {
+                    if (groupRule == null)
+                    {
+                        continue;
+                    }
+                    int groupClass = vault.ClassOperations.GetObjectClassesAdmin(groupRule.OTUserGroup).Cast<ObjectClassAdmin>().FirstOrDefault()?.ID
+                        ?? throw new Exception(Resources.ErrorText_CannotGetDefaultClass);
+                    var groupObject = new PropertyValues();
+                    var values = new[]
+                    {
+                        ((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass, MFDataType.MFDatatypeLookup, (object)groupClass),
+                        (GetNameProperty(vault, groupClass).ID, MFDataType.MFDatatypeText, GetModifiedGroupName(group.Name, hubGuid)),
+                        ((int)Configuration.ZalnomexGlobalSettings.ZalnomexId, MFDataType.MFDatatypeText, group.Id.ToString()),
+                        ((int)groupRule.HubSelectorForHubGroup, MFDataType.MFDatatypeLookup, hubObject.ID)
+                    };
+                    foreach (var (property, dataType, value) in values)
+                    {
+                        var propertyValue = new PropertyValue { PropertyDef = property };
+                        propertyValue.TypedValue.SetValue(dataType, value);
+                        groupObject.SetProperty(propertyValue);
+                    }
+                    vault.ObjectOperations.CreateNewObjectEx(groupRule.OTUserGroup, groupObject);
+                }
+                hubGroupIds.Add(group.Id);
+            }
+            return hubGroupIds;
         }
         #endregion
     }

@@ -119,6 +119,71 @@ namespace Zalnomex.VAF {
         }
 
         /// <summary>
+        /// Creates the group of a new group object in Zalnomex: a hub group of the hub that the rule's hub selector
+        /// chooses, else a company group, behind the right to create it (a refusal leaves the failure comment). The ID
+        /// goes back onto the object and the users that the object names join the group.
+        /// </summary>
+        public void CreateNewGroup(EventHandlerEnvironment env, CreateOrUpdateUserGroupRule matchingRule)
+        {
+            var currentObject = env.ObjVerEx;
+            Guid? hubId = null;
+            if (matchingRule.HubSelectorForHubGroup != null && currentObject.HasValue(matchingRule.HubSelectorForHubGroup))
+            {
+                hubId = GetHubIdOfGroup(env.Vault, currentObject, matchingRule) ?? throw new Exception(Properties.Resources.ErrorText_SelectedHubHasNoGuid);
+            }
+            bool allowed = false;
+            string errorMessage = string.Empty;
+            string missingRole = null;
+            try
+            {
+                allowed = CurrentUserHasRights(env, hubId.HasValue ? ZalnomexOperationType.CreateHubSpecificGroup : ZalnomexOperationType.CreateCompanyGroup, out missingRole, hubId);
+            }
+            catch (Exception ex)
+            {
+                errorMessage = ex.Message;
+            }
+            if (!allowed)
+            {
+                AddZalnomexCreationFailureComment(env, ZalnomexObjectType.Group, hubId.HasValue, errorMessage, missingRole);
+                return;
+            }
+
+            var descriptionProperty = Configuration.HubGroupConfiguration.GroupDescriptionProperty;
+            string description = descriptionProperty != null && currentObject.HasValue(descriptionProperty) ? currentObject.GetPropertyText(descriptionProperty)
+                : hubId.HasValue ? Properties.Resources.HubGroupDescriptionDefault : Properties.Resources.CompanyGroupDescriptionDefault;
+            Guid? groupId = zalnomexClient.CreateZalnomexGroup(currentObject.Title, description, hubId, out var createError);
+            if (createError != null || groupId == null)
+            {
+                if (createError != null)
+                {
+                    LogApiError(createError, $"Failed to create the group {currentObject.Title} in Zalnomex.");
+                }
+                throw new Exception(Properties.Resources.ErrorText_FailedToCreateGroup);
+            }
+            currentObject.SetProperty(Configuration.ZalnomexGlobalSettings.ZalnomexId, MFDataType.MFDatatypeText, groupId.Value.ToString());
+            SavePropertiesAsCurrentUser(env, currentObject);
+
+            var members = GetUsersInObjectVersion(env, currentObject, true);
+            if (members.Count > 0)
+            {
+                AddOrRemoveUsersOfGroup(currentObject, groupId.Value, members, "Add", out var failedMembers, out _);
+                if (failedMembers.Count > 0)
+                {
+                    throw new Exception(GetErrorMessageWithList(Properties.Resources.ErrorText_AddingUsersToGroupFailed, failedMembers));
+                }
+            }
+            this.Logger.Info($"Created the group {currentObject.Title} ({groupId}) in Zalnomex.");
+        }
+
+        /// <summary>
+        /// The title of a hub group: its name with the ID of its hub.
+        /// </summary>
+        public string GetModifiedGroupName(string groupName, Guid hubId)
+        {
+            return $"{groupName} ({hubId})";
+        }
+
+        /// <summary>
         /// Saves the configuration as the application's own, which is used from then on.
         /// </summary>
         private void ImportConfiguration(Vault vault, AppConfiguration newConfiguration)

@@ -19,6 +19,8 @@ namespace Zalnomex.VAF
         public const string TaskTypeUpdateGeneralHub = "UpdateGeneralHub";
         public const string TaskTypeImportMetadataAndConfiguration = "ImportMetadataAndConfiguration";
         public const string TaskTypeRepair = "Repair";
+        public const string TaskTypeHubUserAccess = "HubUserAccess";
+        public const string TaskTypeHubGroupAccess = "HubGroupAccess";
 
         /// <summary>
         /// The client of the configured Zalnomex connection; null while the application is disabled.

@@ -78,6 +78,19 @@ namespace Zalnomex.VAF
         }
 
         /// <summary>
+        /// A new object of a hub rule's type gets its room in Zalnomex, while the application is enabled.
+        /// </summary>
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeCreateNewObjectFinalize)]
+        public void OnNewHubObject(EventHandlerEnvironment env)
+        {
+            CreateOrUpdateHubRule matchingRule = Configuration.EnableVAF ? GetMatchingHubObjectRule(env.ObjVerEx) : null;
+            if (matchingRule != null)
+            {
+                CreateNewHub(env, matchingRule);
+            }
+        }
+
+        /// <summary>
         /// The admin commands: the metadata imports, with or without the configuration (which runs as a task), and the
         /// repair of hub URLs (a task).
         /// </summary>
@@ -107,6 +120,32 @@ namespace Zalnomex.VAF
         private static CustomDomainCommand Command(string id, string displayName, Action<Vault> execute)
         {
             return new CustomDomainCommand { ID = id, DisplayName = displayName, Execute = execute };
+        }
+
+        [TaskProcessor(QueueId, TaskTypeHubUserAccess)]
+        public void ProcessHubUserAccess(TaskProcessorJob<HubUserAccessTaskDirective> job)
+        {
+            ApplyHubUserAccess(job.Directive);
+        }
+
+        [TaskProcessor(QueueId, TaskTypeHubGroupAccess)]
+        public void ProcessHubGroupAccess(TaskProcessorJob<HubGroupAccessTaskDirective> job)
+        {
+            ApplyHubGroupAccess(job.Directive);
+        }
+
+        /// <summary>
+        /// Sends the logo of a hub.
+        /// </summary>
+        [TaskProcessor(QueueId, TaskTypeUpdateGeneralHub)]
+        public void ProcessUpdateGeneralHub(TaskProcessorJob<UpdateGeneralHubTaskDirective> job)
+        {
+            byte[] logo = job.Directive.HubStateData.HubLogo;
+            if (logo != null && !(logo.Length > 0 ? zalnomexClient.ChangeHubLogo(job.Directive.HubGuid, logo, out var logoError) : zalnomexClient.DeleteHubLogo(job.Directive.HubGuid, out logoError)))
+            {
+                LogApiError(logoError, $"Failed to set the logo of hub {job.Directive.HubGuid}.");
+                throw new Exception(string.Format(Resources.ErrorTextTask_FailedToSetHubLogo, job.Directive.HubGuid));
+            }
         }
 
         [TaskProcessor(QueueId, TaskTypeImportMetadataAndConfiguration)]

@@ -217,7 +217,7 @@ namespace MFilesAPI
             vault.ObjectTypes[added.ObjectType.ID] = added;
             var lookup = vault.PropertyDefOperations.AddPropertyDefAdmin(new PropertyDefAdmin
             {
-                PropertyDef = new PropertyDef { Name = added.ObjectType.NameSingular, DataType = MFDataType.MFDatatypeLookup, BasedOnValueList = true, ValueList = added.ObjectType.ID }
+                PropertyDef = new PropertyDef { Name = added.ObjectType.NameSingular, DataType = MFDataType.MFDatatypeMultiSelectLookup, BasedOnValueList = true, ValueList = added.ObjectType.ID }
             }, null);
             added.ObjectType.DefaultPropertyDef = lookup.PropertyDef.ID;
             var cls = new ObjectClassAdmin { ID = ++vault.NextId, Name = added.ObjectType.NameSingular, ObjectType = added.ObjectType.ID, Predefined = true };

@@ -100,7 +100,6 @@ namespace MFilesAPI
         public int Version;
         public PropertyValues Properties;
         public ObjectFiles Files = new ObjectFiles();
-        public string Comment;
     }
 
     internal class StoredObject
@@ -203,6 +202,9 @@ namespace MFilesAPI
         }
 
         public int GetLatestVersion(ObjID objID) => vault.Stored(objID.Type, objID.ID).Latest.Version;
+        /// <summary>An object that the application itself creates: stored at once, with no events.</summary>
+        public ObjectVersionAndProperties CreateNewObjectEx(int objectType, PropertyValues properties, object sourceFiles = null, bool sfd = false, bool checkIn = true) =>
+            GetObjectVersionAndProperties(vault.AddObject(objectType, properties, null));
     }
 
     public class ObjectPropertyOperations
@@ -210,7 +212,12 @@ namespace MFilesAPI
         private readonly Vault vault;
         internal ObjectPropertyOperations(Vault vault) { this.vault = vault; }
 
-        public void SetVersionComment(ObjVer objVer, PropertyValue comment) => vault.StoredVersion(objVer).Comment = comment.GetValueAsLocalizedText();
+        /// <summary>Sets the version comment of that version, as its "Version comment" property.</summary>
+        public ObjectVersionAndProperties SetVersionComment(ObjVer objVer, PropertyValue comment)
+        {
+            vault.StoredVersion(objVer).Properties.SetProperty(new PropertyValue { PropertyDef = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClassAssignmentComment, TypedValue = comment.TypedValue });
+            return vault.ObjectOperations.GetObjectVersionAndProperties(objVer);
+        }
 
         public PropertyValues GetProperties(ObjVer objVer) => vault.StoredVersion(objVer).Properties.Copy();
     }

@@ -28,6 +28,9 @@ namespace MFiles.VAF.Common
         public ObjVerEx(Vault vault, Lookup lookup) : this(vault, new ObjVer { Type = lookup.ObjectType, ID = lookup.Item }) { }
         public ObjVerEx(Vault vault, int type, int id, int version) : this(vault, new ObjVer { Type = type, ID = id, Version = version }) { }
 
+        public override bool Equals(object obj) => obj is ObjVerEx other && other.Type == Type && other.ID == ID && other.Version == Version;
+        public override int GetHashCode() => (Type, ID, Version).GetHashCode();
+
         public ObjID ObjID => ObjVer.ObjID;
         public int Type => ObjVer.Type;
         public int ID => ObjVer.ID;
@@ -60,7 +63,11 @@ namespace MFiles.VAF.Common
             if (!TryGetProperty(property, out var value)) return new Lookups();
             var valueList = Vault.PropertyDefOperations.GetPropertyDef(property).ValueList;
             var lookups = value.TypedValue.GetValueAsLookups();
-            foreach (Lookup lookup in lookups) lookup.ObjectType = valueList;
+            foreach (Lookup lookup in lookups)
+            {
+                lookup.ObjectType = valueList;
+                lookup.ItemGUID = new Guid(lookup.Item, (short)valueList, 0, new byte[8]).ToString("B").ToUpperInvariant();
+            }
             return lookups;
         }
 

@@ -22,7 +22,12 @@ namespace MFiles.VAF.Configuration
         public bool IsResolved => ID != -1;
 
         public MFIdentifier() { }
-        public MFIdentifier(string aliasOrGuidOrId) { Alias = aliasOrGuidOrId; }
+        /// <summary>A number is an id at once; an alias or GUID waits for <see cref="Resolve"/>.</summary>
+        public MFIdentifier(string aliasOrGuidOrId)
+        {
+            Alias = aliasOrGuidOrId;
+            if (int.TryParse(aliasOrGuidOrId, out int id)) ID = id;
+        }
         public MFIdentifier(int id) { Alias = id.ToString(); ID = id; }
 
         public static implicit operator int(MFIdentifier identifier) => identifier?.ID ?? -1;

@@ -1,0 +1,85 @@
+using MFiles.VAF.Common;
+using MFilesAPI;
+using System;
+using System.Linq;
+using Xunit;
+using Zalnomex.Stub;
+using Zalnomex.VAF;
+using Zalnomex.VAF.Classes.MetadataStructure;
+using Zalnomex.VAF.Properties;
+using static Zalnomex.Tests.ApplicationTests;
+
+namespace Zalnomex.Tests
+{
+    /// <summary>Hub objects created through the host's calls, with the full structure and configuration.</summary>
+    public class HubTests : IClassFixture<ServerFixture>
+    {
+        private readonly ZalnomexServer server;
+
+        public HubTests(ServerFixture fixture)
+        {
+            server = fixture.Server;
+        }
+
+        private ObjVerEx Template(VaultApplication application) =>
+            Create(application, Aliases.OTHubTemplate, (Aliases.PDZalnomexID, MFDataType.MFDatatypeText, server.Rooms.Values.Single(r => r.Template).Id.ToString()));
+
+        private static ObjVerEx User(VaultApplication application, string email) =>
+            Create(application, Aliases.OTZalnomexUser, (Aliases.PDEmailAddress, MFDataType.MFDatatypeText, email),
+                (Aliases.PDFirstName, MFDataType.MFDatatypeText, "Hub"), (Aliases.PDLastName, MFDataType.MFDatatypeText, "User"));
+
+        private Guid IdOf(VaultApplication application, ObjVerEx obj) =>
+            application.GetZalnomexId(new ObjVerEx(application.PermanentVault, obj.Type, obj.ID, -1), out _).Value;
+
+        [Fact]
+        public void NewHubGetsItsRoomAndPeople()
+        {
+            var application = Started(server, full: true);
+            var statuses = application.Configuration.HubConfiguration.HubStatusConfiguration;
+            var (first, second, admin) = (User(application, "hub.first@example.com"), User(application, "hub.second@example.com"), User(application, "hub.admin@example.com"));
+
+            var hub = Create(application, Aliases.OTHub, (Aliases.PDHubName, MFDataType.MFDatatypeText, "Apollo"),
+                (Aliases.PDHubTemplateDefault, MFDataType.MFDatatypeLookup, Template(application).ID),
+                (Aliases.PDLookupHubStatus, MFDataType.MFDatatypeLookup, (int)statuses.HubDesignStatus),
+                (Aliases.PDZalnomexUserDefault, MFDataType.MFDatatypeMultiSelectLookup, new[] { first.ID, second.ID }),
+                (Aliases.PDLookupHubAdminUsers, MFDataType.MFDatatypeMultiSelectLookup, new[] { admin.ID }));
+
+            var room = server.Rooms[IdOf(application, hub)];
+            Assert.Equal(("Apollo", "Design"), (room.Name, room.Status));
+            Assert.True(room.Identities[server.ServiceAccountId].RoomOwner);
+            Assert.Equal($"{server.BaseUrl}Hub/{room.Id}", hub.GetPropertyText(application.Configuration.HubConfiguration.HubUrlProperty));
+            Assert.Equal((int)statuses.HubDesignStatus, hub.GetLookupID(application.Configuration.HubConfiguration.HubStatusProperty));
+
+            Assert.All(application.RunPendingTasks(), result => Assert.EndsWith(": done", result));
+            Assert.Contains(IdOf(application, first), room.Identities.Keys);
+            Assert.Contains(IdOf(application, second), room.Identities.Keys);
+            Assert.True(room.Identities[IdOf(application, admin)].RoomAdmin);
+        }
+
+        [Fact]
+        public void HubWithoutTemplateIsRefused()
+        {
+            var application = Started(server, full: true);
+            int rooms = server.Rooms.Count;
+            var refusal = Assert.Throws<Exception>(() => Create(application, Aliases.OTHub, (Aliases.PDHubName, MFDataType.MFDatatypeText, "No template")));
+            Assert.Equal(Resources.ErrorText_MissingRequiredTemplateForNewHub, refusal.Message);
+            Assert.Equal(rooms, server.Rooms.Count);
+        }
+
+        [Fact]
+        public void CreatorWithoutTheRightGetsTheComment()
+        {
+            var application = Started(server, full: true, rightsCheck: true);
+            var template = Create(application, Aliases.OTHubTemplate, (Aliases.PDZalnomexID, MFDataType.MFDatatypeText, server.Rooms.Values.Single(r => r.Template).Id.ToString()));
+            server.AddAccount("no.creator@example.com", "Nora", "Creator", true);
+            int rooms = server.Rooms.Count;
+
+            var hub = CreateAs(application, "no.creator@example.com", Aliases.OTHub, (Aliases.PDHubName, MFDataType.MFDatatypeText, "Refused"),
+                (Aliases.PDHubTemplateDefault, MFDataType.MFDatatypeLookup, template.ID));
+
+            Assert.Equal(rooms, server.Rooms.Count);
+            Assert.Contains("Room Creator", hub.GetPropertyText((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClassAssignmentComment));
+            Assert.Null(application.GetZalnomexId(hub, out _));
+        }
+    }
+}
