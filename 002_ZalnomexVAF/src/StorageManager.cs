@@ -99,11 +99,11 @@ namespace Zalnomex.VAF
 
         /// <summary>
         /// Read-modify-write of the whole list, so a concurrent call can overwrite this addition.
-        /// If the setting was never stored and Get returns null, Add throws. Always returns true.
+        /// A list that was never stored starts empty. Always returns true.
         /// </summary>
         public bool StoreInNvs(Hub newHub)
         {
-            List<Hub> currentHubs = Hubs;
+            List<Hub> currentHubs = Hubs ?? new List<Hub>();
             currentHubs.Add(newHub);
             Hubs = currentHubs;
             return true;
@@ -115,7 +115,7 @@ namespace Zalnomex.VAF
         /// </summary>
         public bool AddErrorInNvs(TaskError taskError)
         {
-            List<TaskError> currentErrors = TaskErrors;
+            List<TaskError> currentErrors = TaskErrors ?? new List<TaskError>();
             currentErrors.Add(taskError);
             TaskErrors = currentErrors;
             return true;

@@ -547,5 +547,195 @@ namespace Zalnomex.VAF
             // sets.
             UpdateHubImpl(env, objectVersion, objectVersion, matchingRule, hubInfo, mFilesUpdateData, zalnomexUpdateData, unchangedUserManagers, unchangedHubDesigners, hubUsers);
         }
+    
+
+        /// <summary>
+        /// The status item of the hub's status in Zalnomex when it differs from the status of the object; -1 when not.
+        /// </summary>
+        private int GetNewHubStatusFromZalnomex(Guid hubGuid, ObjVerChanges changedProperties)
+        {
+            int statusInZalnomex = GetHubStatusFromZalnomex(hubGuid);
+            int statusInMFiles = changedProperties.OldVersion?.GetLookupID(Configuration.HubConfiguration.HubStatusProperty) ?? -1;
+            return statusInZalnomex != statusInMFiles ? statusInZalnomex : -1;
+        }
+
+        /// <summary>
+        /// The logo of the hub in Zalnomex; empty when it has none.
+        /// </summary>
+        private byte[] GetHubLogoInZalnomex(Guid hubGuid, out ErrorResultDTO logoError)
+        {
+            return zalnomexClient.GetHubLogo(hubGuid, out logoError) ?? new byte[0];
+        }
+
+        /// <summary>
+        /// Creates in Zalnomex the users and groups that the hub object names but Zalnomex lacks, so that the comparison
+        /// that follows finds their IDs: the invited users, or with a higher role the holders of every role, and the
+        /// company and hub groups; the groups made are handed back by rule.
+        /// </summary>
+        private void AutomaticZalnomexObjectCreation(EventHandlerEnvironment env, ObjVerEx hubObject, Guid hubGuid, UserOrGroupRole highestRole, ref Dictionary<CreateOrUpdateUserGroupRule, List<Lookup>> hubGroupLookups, ref Dictionary<CreateOrUpdateUserGroupRule, List<Lookup>> companyGroupLookups)
+        {
+            var usersToCreate = new Dictionary<CreateOrUpdateUserRule, List<ObjVerEx>>();
+            if (highestRole != UserOrGroupRole.HubOrGroupUser)
+            {
+                usersToCreate = GetUncreatedHubUserLookups(env, hubObject).ToDictionary(rule => rule.Key, rule => rule.Value.Select(lookup => lookup.ToObjVerEx(env.Vault)).ToList());
+            }
+            AddUncreatedDirectGroupUsers(env, hubObject, usersToCreate);
+            foreach (var rule in usersToCreate)
+            {
+                foreach (ObjVerEx userObject in rule.Value.Distinct())
+                {
+                    CreateObjectNamedByHub(env, userObject, Properties.Resources.ErrorText_CouldNotCreateUserViaInvite, userEnv => CreateNewUser(userEnv, rule.Key));
+                }
+            }
+            hubGroupLookups = GetUncreatedUserGroupLookupsOnHubObject(env, hubObject, GroupPropertyToUse.HubGroupForHub);
+            companyGroupLookups = GetUncreatedUserGroupLookupsOnHubObject(env, hubObject, GroupPropertyToUse.CompanyGroupForHub);
+            foreach (var rule in hubGroupLookups.Concat(companyGroupLookups))
+            {
+                foreach (Lookup groupLookup in rule.Value)
+                {
+                    ObjVerEx groupObject = groupLookup.ToObjVerEx(env.Vault);
+                    CreateObjectNamedByHub(env, groupObject, Properties.Resources.ErrorText_CouldNotCreateGroupViaInvite, groupEnv => CreateNewGroup(groupEnv, rule.Key));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Refuses users added to a hub role who are not in Zalnomex, or who are disabled, or, for a role above hub
+        /// user, external.
+        /// </summary>
+        private void CheckUsersAddedToHubRole(Dictionary<Guid, string> addedUsers, UserOrGroupRole role)
+        {
+            var missing = new Dictionary<Guid, string>();
+            var notAllowed = new Dictionary<Guid, string>();
+            foreach (var user in addedUsers)
+            {
+                UserDTO account = zalnomexClient.GetUserInZalnomex(user.Key, out _);
+                if (account == null)
+                {
+                    missing.AddOrUpdate(user.Key, user.Value);
+                }
+                else if (!account.Enabled || (role != UserOrGroupRole.HubOrGroupUser && !account.Internal))
+                {
+                    notAllowed.AddOrUpdate(user.Key, user.Value);
+                }
+            }
+            if (missing.Count > 0)
+            {
+                throw new Exception(GetErrorMessageWithList(Properties.Resources.ErrorText_InvalidUserID, missing));
+            }
+            if (notAllowed.Count > 0)
+            {
+                throw new Exception(GetErrorMessageWithList(role == UserOrGroupRole.HubOrGroupUser ? Properties.Resources.ErrorText_NoDisabledAsHubUsers : Properties.Resources.ErrorText_NoExternalsOrDisabledInHubRole, notAllowed));
+            }
+        }
+
+        /// <summary>
+        /// Applies the differences of a hub: name, status, logo, people, roles and groups to Zalnomex (the access changes
+        /// and the logo as queued tasks), and name, status, parent, role and group lookups and logo onto the object,
+        /// which is saved when it changed.
+        /// </summary>
+        private void UpdateHubImpl(EventHandlerEnvironment env, ObjVerEx objectVersion, ObjVerEx originalObject, CreateOrUpdateHubRule matchingRule, HubInfo hubInfo, HubStateData mFilesUpdateData, HubStateData zalnomexUpdateData,
+            Dictionary<Guid, string> unchangedUserManagers, Dictionary<Guid, string> unchangedHubDesigners, ICollection<HubUserDTO> hubUsers)
+        {
+            HubConfiguration hubConf = Configuration.HubConfiguration;
+            ErrorResultDTO error;
+            if (!string.IsNullOrEmpty(zalnomexUpdateData.HubName) && !zalnomexClient.UpdateNameInZalnomex(hubInfo.Identifier, zalnomexUpdateData.HubName, out error))
+            {
+                LogApiError(error, $"Failed to rename hub {hubInfo} to {zalnomexUpdateData.HubName}.");
+                throw new Exception(Properties.Resources.ErrorText_FailedToSetHubName);
+            }
+            if (!string.IsNullOrEmpty(zalnomexUpdateData.HubStatus) && !zalnomexClient.UpdateHubStatusInZalnomex(hubInfo.Identifier, zalnomexUpdateData.HubStatus, out error))
+            {
+                LogApiError(error, $"Failed to set the status {zalnomexUpdateData.HubStatus} of hub {hubInfo}.");
+                throw new Exception(Properties.Resources.ErrorText_FailedToSetHubStatus);
+            }
+            if (zalnomexUpdateData.HubLogo != null)
+            {
+                TaskManager.AddTask(env.Vault, QueueId, TaskTypeUpdateGeneralHub, new UpdateGeneralHubTaskDirective(hubInfo.Identifier, zalnomexUpdateData, objectVersion.ObjID));
+            }
+            if (new[] { zalnomexUpdateData.NewUsers, zalnomexUpdateData.RemovedUsers, zalnomexUpdateData.NewHubDesigners, zalnomexUpdateData.RemovedHubDesigners, zalnomexUpdateData.NewUserManagers,
+                zalnomexUpdateData.RemovedUserManagers, zalnomexUpdateData.NewAdmins, zalnomexUpdateData.RemovedAdmins }.Any(users => users.Count > 0))
+            {
+                UpdateHubUserAccess(hubInfo, zalnomexUpdateData.NewUsers, zalnomexUpdateData.RemovedUsers, zalnomexUpdateData.NewHubDesigners, zalnomexUpdateData.RemovedHubDesigners, unchangedHubDesigners,
+                    zalnomexUpdateData.NewUserManagers, zalnomexUpdateData.RemovedUserManagers, unchangedUserManagers, zalnomexUpdateData.NewAdmins, zalnomexUpdateData.RemovedAdmins, zalnomexUpdateData.NewOwners, new Dictionary<Guid, string>());
+            }
+            var removedGroups = zalnomexUpdateData.RemovedCompanyGroups.Concat(zalnomexUpdateData.RemovedHubGroups).ToDictionary(x => x.Key, x => x.Value);
+            if (zalnomexUpdateData.NewCompanyGroups.Count > 0 || removedGroups.Count > 0)
+            {
+                UpdateHubGroupAccess(hubInfo, zalnomexUpdateData.NewCompanyGroups, removedGroups);
+            }
+
+            bool changed = false;
+            if (!string.IsNullOrEmpty(mFilesUpdateData.HubName) && matchingRule.HubNameProperty != null)
+            {
+                objectVersion.SetProperty(matchingRule.HubNameProperty, MFDataType.MFDatatypeText, mFilesUpdateData.HubName);
+                changed = true;
+            }
+            if (mFilesUpdateData.HubStatusInt != -1)
+            {
+                objectVersion.SetProperty(hubConf.HubStatusProperty, MFDataType.MFDatatypeLookup, mFilesUpdateData.HubStatusInt);
+                changed = true;
+            }
+            if (matchingRule.HubParentProperty != null && objectVersion.HasProperty(matchingRule.HubParentProperty))
+            {
+                ObjVerEx parentHub = mFilesUpdateData.HubParent.GetValueOrDefault() == Guid.Empty ? null : GetHubByZalnomexGUID(env.Vault, mFilesUpdateData.HubParent.ToString());
+                if (objectVersion.GetLookupID(matchingRule.HubParentProperty) != (parentHub?.ID ?? -1))
+                {
+                    objectVersion.SetProperty(matchingRule.HubParentProperty, MFDataType.MFDatatypeLookup, parentHub?.ID);
+                    changed = true;
+                }
+            }
+            foreach (var (role, added, removed) in new[]
+            {
+                (UserOrGroupRole.HubOrGroupUser, mFilesUpdateData.NewUsers, mFilesUpdateData.RemovedUsers),
+                (UserOrGroupRole.HubDesigner, mFilesUpdateData.NewHubDesigners, mFilesUpdateData.RemovedHubDesigners),
+                (UserOrGroupRole.HubUserManager, mFilesUpdateData.NewUserManagers, mFilesUpdateData.RemovedUserManagers),
+                (UserOrGroupRole.HubAdmin, mFilesUpdateData.NewAdmins, mFilesUpdateData.RemovedAdmins)
+            })
+            {
+                changed |= AddUsersToRoleLookups(env, objectVersion, role, added.Keys, false);
+                changed |= RemoveUsersFromRoleLookups(env, objectVersion, role, removed.Keys);
+            }
+            foreach (var (propertyToUse, added, removed) in new[]
+            {
+                (GroupPropertyToUse.CompanyGroupForHub, mFilesUpdateData.NewCompanyGroups, mFilesUpdateData.RemovedCompanyGroups),
+                (GroupPropertyToUse.HubGroupForHub, mFilesUpdateData.NewHubGroups, mFilesUpdateData.RemovedHubGroups)
+            })
+            {
+                changed |= AddGroupsToLookups(env, objectVersion, propertyToUse, added.Keys);
+                foreach (Guid groupId in removed.Keys)
+                {
+                    ObjVerEx groupObject = GetUserGroupByZalnomexGUID(env.Vault, groupId.ToString(), true);
+                    changed |= groupObject != null && RemoveFromLookups(objectVersion, GetGroupProperty(GetMatchingGroupObjectRule(groupObject), propertyToUse), groupObject);
+                }
+            }
+            if (mFilesUpdateData.HubLogo != null)
+            {
+                SetHubLogoInMFiles(env, objectVersion, mFilesUpdateData.HubLogo);
+            }
+            if (changed)
+            {
+                SavePropertiesAsCurrentUser(env, objectVersion);
+            }
+            Logger.Info($"Updated hub {hubInfo}.");
+        }
+
+        /// <summary>
+        /// Writes the logo from Zalnomex into the first file of the hub's logo object.
+        /// </summary>
+        private void SetHubLogoInMFiles(EventHandlerEnvironment env, ObjVerEx hubObject, byte[] hubLogo)
+        {
+            Lookup logoLookup = hubObject.GetLookups(Configuration.HubConfiguration.HubLogoProperty).Cast<Lookup>().FirstOrDefault();
+            ObjectFile logoFile = logoLookup == null ? null : env.Vault.ObjectOperations.GetObjectVersionAndProperties(logoLookup.ToObjVerEx(env.Vault).ObjVer).VersionData.Files.Cast<ObjectFile>().FirstOrDefault();
+            if (logoFile == null || hubLogo.Length == 0)
+            {
+                return;
+            }
+            using (var tempFile = AutoTempFile.Create())
+            {
+                System.IO.File.WriteAllBytes(tempFile.Path, hubLogo);
+                env.Vault.ObjectFileOperations.UploadFile(logoFile.ID, logoFile.Version, tempFile.Path);
+            }
+        }
     }
 }

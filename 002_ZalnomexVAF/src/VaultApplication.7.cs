@@ -21,6 +21,7 @@ namespace Zalnomex.VAF
         public const string TaskTypeRepair = "Repair";
         public const string TaskTypeHubUserAccess = "HubUserAccess";
         public const string TaskTypeHubGroupAccess = "HubGroupAccess";
+        public const string TaskTypeDeleteHub = "DeleteHub";
 
         /// <summary>
         /// The client of the configured Zalnomex connection; null while the application is disabled.

@@ -7,6 +7,7 @@ using MFiles.VAF.Configuration;
 using MFiles.VAF.Extensions;
 using MFilesAPI;
 using Zalnomex.VAF.Classes.ClientBuilder;
+using Zalnomex.VAF.Classes.Model;
 using Zalnomex.VAF.Configuration;
 using Zalnomex.VAF.Properties;
 
@@ -91,6 +92,40 @@ namespace Zalnomex.VAF
         }
 
         /// <summary>
+        /// The checked-in changes of a hub object with a Zalnomex ID are synced with its room, while the application is
+        /// enabled.
+        /// </summary>
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeCheckInChangesFinalize)]
+        public void OnHubObjectChanged(EventHandlerEnvironment env)
+        {
+            CreateOrUpdateHubRule matchingRule = Configuration.EnableVAF ? GetMatchingHubObjectRule(env.ObjVerEx) : null;
+            Guid? hubGuid = matchingRule == null ? null : GetZalnomexId(env.ObjVerEx, out _);
+            if (hubGuid != null)
+            {
+                UpdateHub(env, matchingRule, new HubInfo(hubGuid.Value, env.ObjVerEx.Title));
+            }
+        }
+
+        /// <summary>
+        /// Deleting a hub object with a Zalnomex ID needs the DeleteHub right and queues the deletion of its room.
+        /// </summary>
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeDeleteObject)]
+        public void OnHubObjectDeleted(EventHandlerEnvironment env)
+        {
+            CreateOrUpdateHubRule matchingRule = Configuration.EnableVAF ? GetMatchingHubObjectRule(env.ObjVerEx) : null;
+            Guid? hubGuid = matchingRule == null ? null : GetZalnomexId(env.ObjVerEx, out _);
+            if (hubGuid == null)
+            {
+                return;
+            }
+            if (!CurrentUserHasRights(env, ZalnomexOperationType.DeleteHub, out string missingRole, hubGuid))
+            {
+                throw new Exception(Resources.ErrorText_NoRightsToDeleteHub + (string.IsNullOrWhiteSpace(missingRole) ? "" : $" ({missingRole})"));
+            }
+            TaskManager.AddTask(env.Vault, QueueId, TaskTypeDeleteHub, new HubDeleteDirective(hubGuid.Value, env.ObjVerEx.ObjID, env.ObjVerEx.Title));
+        }
+
+        /// <summary>
         /// The admin commands: the metadata imports, with or without the configuration (which runs as a task), and the
         /// repair of hub URLs (a task).
         /// </summary>
@@ -145,6 +180,21 @@ namespace Zalnomex.VAF
             {
                 LogApiError(logoError, $"Failed to set the logo of hub {job.Directive.HubGuid}.");
                 throw new Exception(string.Format(Resources.ErrorTextTask_FailedToSetHubLogo, job.Directive.HubGuid));
+            }
+        }
+
+        /// <summary>
+        /// Deletes the room of a deleted hub object; a failure is logged and kept with the task errors.
+        /// </summary>
+        [TaskProcessor(QueueId, TaskTypeDeleteHub)]
+        public void ProcessDeleteHub(TaskProcessorJob<HubDeleteDirective> job)
+        {
+            if (!zalnomexClient.DeleteHub(job.Directive.HubGUID, out var deleteError))
+            {
+                LogApiError(deleteError, $"Failed to delete the room {job.Directive.HubGUID} of hub {job.Directive.DisplayName}.");
+                string message = string.Format(Resources.ErrorTextTask_FailedToDeleteHub, job.Directive.DisplayName);
+                new StorageManager(job.Vault).AddErrorInNvs(new TaskError { TaskTypeName = TaskTypeDeleteHub, Timestamp = DateTime.UtcNow, ErrorMessage = message });
+                throw new Exception(message);
             }
         }
 

@@ -34,6 +34,7 @@ namespace Zalnomex.Tests
             configuration.ZalnomexConnectionSettings.AuthenticationKind = AuthenticationKind.IntegrationAccount;
             configuration.ZalnomexConnectionSettings.ZalnomexApiUrl = server.BaseUrl;
             configuration.ZalnomexConnectionSettings.ZalnomexIntegrationAccount.ZalnomexAccessToken = ServerFixture.Token;
+            configuration.ZalnomexConnectionSettings.ZalnomexIntegrationAccount.ZalnomexServiceAccountEmail = "service@example.com";
             configuration.ZalnomexGlobalSettings.EnableZalnomexPermissionsCheck = rightsCheck;
             change?.Invoke(configuration);
             application.SaveConfiguration(JsonConvert.SerializeObject(configuration));
@@ -57,7 +58,7 @@ namespace Zalnomex.Tests
             properties.SetProperty(classValue);
             foreach (var (alias, dataType, value) in values)
             {
-                var property = new PropertyValue { PropertyDef = vault.PropertyDefOperations.GetPropertyDefIDByAlias(alias) };
+                var property = new PropertyValue { PropertyDef = int.TryParse(alias, out int id) ? id : vault.PropertyDefOperations.GetPropertyDefIDByAlias(alias) };
                 property.TypedValue.SetValue(dataType, value);
                 properties.SetProperty(property);
             }

@@ -24,9 +24,30 @@ namespace Zalnomex.Tests
         private ObjVerEx Template(VaultApplication application) =>
             Create(application, Aliases.OTHubTemplate, (Aliases.PDZalnomexID, MFDataType.MFDatatypeText, server.Rooms.Values.Single(r => r.Template).Id.ToString()));
 
-        private static ObjVerEx User(VaultApplication application, string email) =>
-            Create(application, Aliases.OTZalnomexUser, (Aliases.PDEmailAddress, MFDataType.MFDatatypeText, email),
-                (Aliases.PDFirstName, MFDataType.MFDatatypeText, "Hub"), (Aliases.PDLastName, MFDataType.MFDatatypeText, "User"));
+        private static ObjVerEx User(VaultApplication application, string email, string id = null) =>
+            Create(application, Aliases.OTZalnomexUser, (Aliases.PDEmailAddress, MFDataType.MFDatatypeText, email), (Aliases.PDZalnomexID, MFDataType.MFDatatypeText, id),
+                (Aliases.PDFirstName, MFDataType.MFDatatypeText, "Hub"), (Aliases.PDLastName, MFDataType.MFDatatypeText, "User"), ("0", MFDataType.MFDatatypeText, "Hub User"), (Aliases.PDInternalUserRule, MFDataType.MFDatatypeBoolean, true));
+
+        /// <summary>
+        /// A hub made with the service account's user object (made before the application was enabled, as it exists in
+        /// Zalnomex already) and one more user as its users.
+        /// </summary>
+        private (VaultApplication Application, ObjVerEx Hub, ObjVerEx Service, ObjVerEx Member, Zalnomex.Stub.Room Room) HubWithPeople(string email)
+        {
+            var application = Started(server, full: true, enabled: false);
+            var service = User(application, "service@example.com", server.ServiceAccountId.ToString());
+            application.SaveConfiguration(application.ConfigurationJson.Replace("\"EnableVAF\": false", "\"EnableVAF\": true"));
+            var member = User(application, email);
+            var hub = Create(application, Aliases.OTHub, (Aliases.PDHubName, MFDataType.MFDatatypeText, "Zeus"),
+                (Aliases.PDHubTemplateDefault, MFDataType.MFDatatypeLookup, Template(application).ID),
+                (Aliases.PDZalnomexUserDefault, MFDataType.MFDatatypeMultiSelectLookup, new[] { service.ID, member.ID }));
+            application.RunPendingTasks();
+            return (application, hub, service, member, server.Rooms[IdOf(application, hub)]);
+        }
+
+        private static ObjVerEx Change(VaultApplication application, ObjVerEx obj, string alias, MFDataType type, object value) =>
+            application.CheckInChanges(application.PermanentVault.AddLoginAccount("admin", "admin").UserID, obj.ObjID,
+                o => o.SetProperty(application.PermanentVault.PropertyDefOperations.GetPropertyDefIDByAlias(alias), type, value));
 
         private Guid IdOf(VaultApplication application, ObjVerEx obj) =>
             application.GetZalnomexId(new ObjVerEx(application.PermanentVault, obj.Type, obj.ID, -1), out _).Value;
@@ -80,6 +101,48 @@ namespace Zalnomex.Tests
             Assert.Equal(rooms, server.Rooms.Count);
             Assert.Contains("Room Creator", hub.GetPropertyText((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClassAssignmentComment));
             Assert.Null(application.GetZalnomexId(hub, out _));
+        }
+
+        [Fact]
+        public void HubChangesGoBothWays()
+        {
+            var (application, hub, _, _, room) = HubWithPeople("both.ways@example.com");
+            Change(application, hub, Aliases.PDHubName, MFDataType.MFDatatypeText, "Zeus Two");
+            Assert.Equal("Zeus Two", room.Name);
+
+            room.Name = "Renamed in Zalnomex";
+            room.Status = "Design";
+            var changed = Change(application, hub, Aliases.PDHubURL, MFDataType.MFDatatypeText, $"{server.BaseUrl}Hub/{room.Id}");
+            Assert.Equal("Renamed in Zalnomex", changed.GetPropertyText(application.Configuration.HubConfiguration.CreateOrUpdateRules[0].HubNameProperty));
+            Assert.Equal((int)application.Configuration.HubConfiguration.HubStatusConfiguration.HubDesignStatus, changed.GetLookupID(application.Configuration.HubConfiguration.HubStatusProperty));
+        }
+
+        [Fact]
+        public void AdminAddedInTheVaultBecomesRoomAdmin()
+        {
+            var (application, hub, service, member, room) = HubWithPeople("new.admin@example.com");
+            Change(application, hub, Aliases.PDLookupHubAdminUsers, MFDataType.MFDatatypeMultiSelectLookup, new[] { service.ID, member.ID });
+            Assert.All(application.RunPendingTasks(), result => Assert.EndsWith(": done", result));
+            Assert.True(room.Identities[IdOf(application, member)].RoomAdmin);
+        }
+
+        [Fact]
+        public void ServiceAccountCannotBeRemoved()
+        {
+            var (application, hub, _, member, _) = HubWithPeople("stays.user@example.com");
+            int version = new ObjVerEx(application.PermanentVault, hub.Type, hub.ID, -1).Version;
+            var refusal = Assert.Throws<Exception>(() => Change(application, hub, Aliases.PDZalnomexUserDefault, MFDataType.MFDatatypeMultiSelectLookup, new[] { member.ID }));
+            Assert.Equal(Resources.ErrorText_CannotRemoveServiceAccount, refusal.Message);
+            Assert.Equal(version, new ObjVerEx(application.PermanentVault, hub.Type, hub.ID, -1).Version);
+        }
+
+        [Fact]
+        public void DeletingTheHubDeletesTheRoom()
+        {
+            var (application, hub, _, _, room) = HubWithPeople("deleted.hub@example.com");
+            application.DeleteObject(application.PermanentVault.AddLoginAccount("admin", "admin").UserID, hub.ObjID);
+            Assert.All(application.RunPendingTasks(), result => Assert.EndsWith(": done", result));
+            Assert.False(server.Rooms.ContainsKey(room.Id));
         }
     }
 }

@@ -232,6 +232,18 @@ namespace MFilesAPI
             var file = vault.Objects.Values.SelectMany(o => o.Versions).SelectMany(v => v.Files).First(f => f.ID == fileId && f.Version == fileVersion);
             File.WriteAllBytes(path, file.Content);
         }
+
+        /// <summary>Replaces the content of the file in a new version of the object that holds it.</summary>
+        public void UploadFile(int fileId, int fileVersion, string path)
+        {
+            var owner = vault.Objects.Values.First(o => o.Latest.Files.Any(f => f.ID == fileId));
+            var id = new ObjID();
+            id.SetIDs(owner.Type, owner.ID);
+            var version = vault.StoredVersion(vault.AddVersion(id, owner.Latest.Properties));
+            var old = version.Files.First(f => f.ID == fileId);
+            var content = File.ReadAllBytes(path);
+            version.Files[version.Files.IndexOf(old)] = new ObjectFile { ID = fileId, Version = old.Version + 1, Title = old.Title, Extension = old.Extension, LogicalSize = content.Length, Content = content };
+        }
     }
 
     public class UserOperations

@@ -71,7 +71,7 @@ namespace MFiles.VAF.Common
             return lookups;
         }
 
-        public List<ObjVerEx> GetLookupsFromProperty(MFIdentifier property) => GetLookups(property)?.ToObjVerExs(Vault) ?? new List<ObjVerEx>();
+        public List<Lookup> GetLookupsFromProperty(MFIdentifier property) => GetLookups(property).Cast<Lookup>().ToList();
 
         public void SetProperty(PropertyValue value) => Properties.SetProperty(value);
 
