@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using Zalnomex.API.Client;
+using Zalnomex.API.Client.DTO;
 using Zalnomex.VAF.Classes;
 using Zalnomex.VAF.Classes.ConfigurationBuilder;
 using Zalnomex.VAF.Configuration;
@@ -121,7 +122,7 @@ namespace Zalnomex.VAF {
         /// <summary>
         /// Creates the group of a new group object in Zalnomex: a hub group of the hub that the rule's hub selector
         /// chooses, else a company group, behind the right to create it (a refusal leaves the failure comment). The ID
-        /// goes back onto the object and the users that the object names join the group.
+        /// goes back onto the object and the users that the object names join the group, which their objects show.
         /// </summary>
         public void CreateNewGroup(EventHandlerEnvironment env, CreateOrUpdateUserGroupRule matchingRule)
         {
@@ -171,8 +172,48 @@ namespace Zalnomex.VAF {
                 {
                     throw new Exception(GetErrorMessageWithList(Properties.Resources.ErrorText_AddingUsersToGroupFailed, failedMembers));
                 }
+                AddGroupToUsersLookups(env, currentObject, members.Keys, true);
             }
             this.Logger.Info($"Created the group {currentObject.Title} ({groupId}) in Zalnomex.");
+        }
+
+        /// <summary>
+        /// Syncs the members of a group object with its Zalnomex group: users added or removed on the object since the
+        /// previous version go to Zalnomex, and members that only Zalnomex has, or lacks, go onto the object. Changing
+        /// members needs the right for company or hub group users.
+        /// </summary>
+        public void UpdateGroup(EventHandlerEnvironment env, CreateOrUpdateUserGroupRule matchingRule, Guid groupId)
+        {
+            var currentObject = env.ObjVerEx;
+            GroupDTO groupInZalnomex = zalnomexClient.GetGroupInZalnomex(groupId, out var groupError);
+            if (groupError != null)
+            {
+                LogApiError(groupError, $"Failed to get information for group {groupId} from Zalnomex.");
+                throw new Exception(string.Format(Properties.Resources.ErrorText_GroupNotExisting, groupId));
+            }
+            var currentUsers = GetUsersInObjectVersion(env, currentObject, true);
+            var previousUsers = GetUsersInObjectVersion(env, new ObjVerChanges(currentObject).OldVersion, true);
+            var zalnomexUsers = groupInZalnomex.Members.Where(x => x.ID != Guid.Empty && x.Kind == "User")
+                .ToDictionary(x => x.ID, x => GetPersonByZalnomexGUID(env.Vault, x.ID.ToString())?.Title ?? x.ID.ToString());
+
+            var newUsersToZalnomex = currentUsers.Where(x => !previousUsers.ContainsKey(x.Key) && !zalnomexUsers.ContainsKey(x.Key)).ToDictionary(x => x.Key, x => x.Value);
+            var removedUsersToZalnomex = previousUsers.Where(x => !currentUsers.ContainsKey(x.Key) && zalnomexUsers.ContainsKey(x.Key)).ToDictionary(x => x.Key, x => x.Value);
+            var newUsersToMFiles = zalnomexUsers.Where(x => !currentUsers.ContainsKey(x.Key) && !removedUsersToZalnomex.ContainsKey(x.Key) && !previousUsers.ContainsKey(x.Key)).ToDictionary(x => x.Key, x => x.Value);
+            var removedUsersToMFiles = currentUsers.Where(x => previousUsers.ContainsKey(x.Key) && !zalnomexUsers.ContainsKey(x.Key)).ToDictionary(x => x.Key, x => x.Value);
+
+            if (newUsersToZalnomex.Count > 0 || removedUsersToZalnomex.Count > 0)
+            {
+                Guid? hubId = GetHubIdOfGroup(env.Vault, currentObject, matchingRule);
+                bool allowed = hubId.HasValue
+                    ? CurrentUserHasRights(env, ZalnomexOperationType.ModifyHubGroupUsers, out string missingRole, hubId, GetHubStatusFromZalnomex(hubId.Value), false, false, GetRoleInHub(hubId.Value, groupId, null))
+                    : CurrentUserHasRights(env, ZalnomexOperationType.ModifyCompanyGroupUsers, out missingRole);
+                if (!allowed)
+                {
+                    throw new Exception((hubId.HasValue ? Properties.Resources.ErrorText_CannotModifyHubGroupUsers : Properties.Resources.ErrorText_CannotModifyCompanyGroupUsers) +
+                        (string.IsNullOrWhiteSpace(missingRole) ? "" : $" ({missingRole})"));
+                }
+            }
+            UpdateGroupImpl(env, currentObject, groupId, newUsersToZalnomex, removedUsersToZalnomex, newUsersToMFiles, removedUsersToMFiles);
         }
 
         /// <summary>

@@ -126,6 +126,34 @@ namespace Zalnomex.VAF
         }
 
         /// <summary>
+        /// A new object of a group rule's type becomes a company or hub group in Zalnomex, while the application is
+        /// enabled.
+        /// </summary>
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeCreateNewObjectFinalize)]
+        public void OnNewGroupObject(EventHandlerEnvironment env)
+        {
+            CreateOrUpdateUserGroupRule matchingRule = Configuration.EnableVAF ? GetMatchingGroupObjectRule(env.ObjVerEx) : null;
+            if (matchingRule != null)
+            {
+                CreateNewGroup(env, matchingRule);
+            }
+        }
+
+        /// <summary>
+        /// The checked-in changes of a group object with a Zalnomex ID sync its members, while the application is enabled.
+        /// </summary>
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeCheckInChangesFinalize)]
+        public void OnGroupObjectChanged(EventHandlerEnvironment env)
+        {
+            CreateOrUpdateUserGroupRule matchingRule = Configuration.EnableVAF ? GetMatchingGroupObjectRule(env.ObjVerEx) : null;
+            Guid? groupId = matchingRule == null ? null : GetZalnomexId(env.ObjVerEx, out _);
+            if (groupId != null)
+            {
+                UpdateGroup(env, matchingRule, groupId.Value);
+            }
+        }
+
+        /// <summary>
         /// The admin commands: the metadata imports, with or without the configuration (which runs as a task), and the
         /// repair of hub URLs (a task).
         /// </summary>
