@@ -863,29 +863,39 @@ namespace Zalnomex.VAF
         }
 
         /// <summary>
-        /// Empties the properties that hold the given kind of lookups; false when they were empty already.
+        /// Empties the properties that hold the given kind of lookups. Its callers fill them again at once, so whether the
+        /// object changed is told by the additions that follow: this gives false.
         /// </summary>
         private static bool ClearLookups(ObjVerEx currentObject, IEnumerable<MFIdentifier> properties)
         {
-            bool changed = false;
             foreach (MFIdentifier property in properties.Where(p => p != null))
             {
                 if (currentObject.TryGetProperty(property, out PropertyValue value) && !value.TypedValue.IsNULL())
                 {
                     currentObject.SetProperty(property, MFDataType.MFDatatypeMultiSelectLookup, null);
-                    changed = true;
                 }
             }
-            return changed;
+            return false;
+        }
+
+        /// <summary>
+        /// Whether any of the lookup properties now holds other objects than in the saved version of the object.
+        /// </summary>
+        private static bool DiffersFromSaved(ObjVerEx currentObject, IEnumerable<MFIdentifier> properties)
+        {
+            PropertyValues saved = currentObject.Vault.ObjectOperations.GetObjectVersionAndProperties(currentObject.ObjVer).Properties;
+            IEnumerable<int> Items(PropertyValue value) => value == null || value.TypedValue.IsNULL()
+                ? Enumerable.Empty<int>() : value.TypedValue.GetValueAsLookups().Cast<Lookup>().Select(l => l.Item).OrderBy(item => item);
+            return properties.Where(p => p != null).Any(p => !Items(currentObject.Properties.SearchForProperty(p)).SequenceEqual(Items(saved.SearchForProperty(p))));
         }
 
         /// <summary>
         /// Adds the user objects with these Zalnomex IDs to the object's property of the role, the property of each
-        /// user's own rule; users without an object are skipped, and logged when importing. True when a lookup was added.
+        /// user's own rule; users without an object are skipped, and logged when importing. True when the role's
+        /// properties now differ from the saved object.
         /// </summary>
         public bool AddUsersToRoleLookups(EventHandlerEnvironment env, ObjVerEx currentObject, UserOrGroupRole role, IEnumerable<Guid> userIds, bool importing)
         {
-            bool changed = false;
             foreach (Guid userId in userIds)
             {
                 ObjVerEx userObject = GetPersonByZalnomexGUID(env.Vault, userId.ToString());
@@ -894,26 +904,26 @@ namespace Zalnomex.VAF
                     if (importing) Logger.Info($"Zalnomex user {userId} has no object in the vault and is left out of {currentObject.Title}.");
                     continue;
                 }
-                changed |= AddToLookups(currentObject, GetRoleProperty(GetMatchingUserObjectRule(userObject), role), userObject);
+                AddToLookups(currentObject, GetRoleProperty(GetMatchingUserObjectRule(userObject), role), userObject);
             }
-            return changed;
+            return DiffersFromSaved(currentObject, Configuration.HubUserConfiguration.CreateOrUpdateRules.Select(rule => GetRoleProperty(rule, role)));
         }
 
         /// <summary>
-        /// Removes the user objects with these Zalnomex IDs, deleted ones too, from the object's property of the role.
+        /// Removes the user objects with these Zalnomex IDs, deleted ones too, from the object's property of the role. True
+        /// when the role's properties now differ from the saved object.
         /// </summary>
         public bool RemoveUsersFromRoleLookups(EventHandlerEnvironment env, ObjVerEx currentObject, UserOrGroupRole role, IEnumerable<Guid> userIds)
         {
-            bool changed = false;
             foreach (Guid userId in userIds)
             {
                 ObjVerEx userObject = GetPersonByZalnomexGUID(env.Vault, userId.ToString(), true);
                 if (userObject != null)
                 {
-                    changed |= RemoveFromLookups(currentObject, GetRoleProperty(GetMatchingUserObjectRule(userObject), role), userObject);
+                    RemoveFromLookups(currentObject, GetRoleProperty(GetMatchingUserObjectRule(userObject), role), userObject);
                 }
             }
-            return changed;
+            return DiffersFromSaved(currentObject, Configuration.HubUserConfiguration.CreateOrUpdateRules.Select(rule => GetRoleProperty(rule, role)));
         }
 
         /// <summary>
@@ -925,20 +935,20 @@ namespace Zalnomex.VAF
         }
 
         /// <summary>
-        /// Adds the group objects with these Zalnomex IDs to the object's group property of each group's own rule.
+        /// Adds the group objects with these Zalnomex IDs to the object's group property of each group's own rule. True
+        /// when those properties now differ from the saved object.
         /// </summary>
         public bool AddGroupsToLookups(EventHandlerEnvironment env, ObjVerEx currentObject, GroupPropertyToUse propertyToUse, IEnumerable<Guid> groupIds)
         {
-            bool changed = false;
             foreach (Guid groupId in groupIds)
             {
                 ObjVerEx groupObject = GetUserGroupByZalnomexGUID(env.Vault, groupId.ToString());
                 if (groupObject != null)
                 {
-                    changed |= AddToLookups(currentObject, GetGroupProperty(GetMatchingGroupObjectRule(groupObject), propertyToUse), groupObject);
+                    AddToLookups(currentObject, GetGroupProperty(GetMatchingGroupObjectRule(groupObject), propertyToUse), groupObject);
                 }
             }
-            return changed;
+            return DiffersFromSaved(currentObject, (Configuration.HubGroupConfiguration?.CreateOrUpdateRules ?? new List<CreateOrUpdateUserGroupRule>()).Select(rule => GetGroupProperty(rule, propertyToUse)));
         }
 
         /// <summary>

@@ -22,6 +22,7 @@ namespace Zalnomex.VAF
         public const string TaskTypeHubUserAccess = "HubUserAccess";
         public const string TaskTypeHubGroupAccess = "HubGroupAccess";
         public const string TaskTypeDeleteHub = "DeleteHub";
+        public const string TaskTypeUpdateLanguages = "UpdateLanguages";
 
         /// <summary>
         /// The client of the configured Zalnomex connection; null while the application is disabled.

@@ -44,6 +44,7 @@ namespace Zalnomex.VAF
             {
                 zalnomexClient = new ZalnomexClientBuilder(PermanentVault, Configuration.ZalnomexConnectionSettings, Logger).GetZalnomexClient();
                 Logger.Info($"Connected to Zalnomex at {Configuration.ZalnomexConnectionSettings.ZalnomexApiUrl}.");
+                QueueLanguageUpdate(PermanentVault);
             }
             catch (Exception ex)
             {
@@ -223,6 +224,39 @@ namespace Zalnomex.VAF
                 string message = string.Format(Resources.ErrorTextTask_FailedToDeleteHub, job.Directive.DisplayName);
                 new StorageManager(job.Vault).AddErrorInNvs(new TaskError { TaskTypeName = TaskTypeDeleteHub, Timestamp = DateTime.UtcNow, ErrorMessage = message });
                 throw new Exception(message);
+            }
+        }
+
+        /// <summary>
+        /// The scheduled sync; it refreshes the language list too.
+        /// </summary>
+        [TaskProcessor(QueueId, TaskTypeSyncItems)]
+        public void ProcessSyncItems(TaskProcessorJob<SyncItemsDirective> job)
+        {
+            if (zalnomexClient != null)
+            {
+                QueueLanguageUpdate(job.Vault);
+                SyncItems(job.Vault);
+            }
+        }
+
+        /// <summary>
+        /// Queues the update of the language list, when users have a language property.
+        /// </summary>
+        private void QueueLanguageUpdate(Vault vault)
+        {
+            if (Configuration.HubUserConfiguration?.ProfileLanguage != null)
+            {
+                TaskManager.AddTask(vault, QueueId, TaskTypeUpdateLanguages, new UpdateLanguagesDirective());
+            }
+        }
+
+        [TaskProcessor(QueueId, TaskTypeUpdateLanguages)]
+        public void ProcessUpdateLanguages(TaskProcessorJob<UpdateLanguagesDirective> job)
+        {
+            if (zalnomexClient != null)
+            {
+                UpdateLanguages(job.Vault);
             }
         }
 

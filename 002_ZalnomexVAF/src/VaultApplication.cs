@@ -243,12 +243,10 @@ namespace Zalnomex.VAF
 			// Save the properties if any updates were made
 			if (anyUpdatesMade)
 			{
-				// The version comment goes on the current version through the vault API. The save
-				// then works on the object version it returns, so the property changes land on
-				// that version.
+				// The changes are saved first, and the version comment then goes on the saved
+				// version through the vault API.
+				SavePropertiesAsCurrentUser(env, currentObject);
 				var versionCommentForHubUpdate = AddCommentFoundHubInZalnomexInHubUpdate(vault, currentObject);
-				ObjVerEx objver = new ObjVerEx(vault, versionCommentForHubUpdate);
-				SavePropertiesAsCurrentUser(env, objver);
 			}
 		}
 
@@ -547,6 +545,148 @@ namespace Zalnomex.VAF
 				}
 			}
 			return hubMatchingDict;
+		}
+	
+
+		/// <summary>
+		/// Pulls every hub, user and group object that has a Zalnomex ID from Zalnomex, and records what was synced in
+		/// the vault's storage. One object that fails is logged and kept with the task errors, and the others go on; a
+		/// sync that is still running elsewhere is not started again.
+		/// </summary>
+		public void SyncItems(Vault vault)
+		{
+			var storage = new StorageManager(vault);
+			if (storage.SyncOngoing)
+			{
+				return;
+			}
+			storage.SyncOngoing = true;
+			try
+			{
+				Logger.Info(Properties.Resources.Sync_Log_Started);
+				var env = new EventHandlerEnvironment { Vault = vault };
+				void Sync(ObjVerEx obj, Action pull)
+				{
+					try
+					{
+						env.ObjVerEx = obj;
+						pull();
+						Logger.Info(string.Format(Properties.Resources.Sync_Log_EditedObject, obj.Title));
+					}
+					catch (Exception ex)
+					{
+						string message = string.Format(Properties.Resources.Sync_ErrorUpdatingObject, obj.Title, ex.Message);
+						Logger.Error(message);
+						storage.AddErrorInNvs(new TaskError { TaskTypeName = TaskTypeSyncItems, Timestamp = DateTime.UtcNow, ErrorMessage = message });
+					}
+				}
+
+				var hubs = GetHubObjects(vault);
+				Logger.Info(hubs.Count == 0 ? Properties.Resources.Sync_Log_NoHubObjects : string.Format(Properties.Resources.Sync_Log_Hubs, hubs.Count));
+				var syncedHubs = new List<Hub>();
+				foreach (var hub in hubs)
+				{
+					Sync(hub.Key, () =>
+					{
+						bool urlMustBeSet = Configuration.HubConfiguration.HubUrlProperty != null && hub.Key.GetPropertyText(Configuration.HubConfiguration.HubUrlProperty) != GetZalnomexRoomUrl(hub.Value.Item1);
+						UpdateHubWithLatestInformationFromZalnomex(env, hub.Key, hub.Value.Item1, hub.Value.Item2, false, urlMustBeSet);
+						var hubUsers = zalnomexClient.GetHubUsers(hub.Value.Item1, out _) ?? new List<HubUserDTO>();
+						syncedHubs.Add(new Hub
+						{
+							ObjectTypeID = hub.Key.Type, ObjectID = hub.Key.ID, ZalnomexID = hub.Value.Item1,
+							HubUsers = hubUsers.Where(x => x.Kind != "Group" && x.Kind != "HubGroup").Select(x => x.Id).ToList(),
+							HubAdminUsers = hubUsers.Where(x => x.RoomAdmin || x.RoomOwner).Select(x => x.Id).ToList(),
+							HubGroups = hubUsers.Where(x => x.Kind == "Group" || x.Kind == "HubGroup").Select(x => x.Id).ToList()
+						});
+					});
+				}
+				storage.Hubs = syncedHubs;
+
+				var users = GetUserObjects(vault);
+				Logger.Info(users.Count == 0 ? Properties.Resources.Sync_Log_NoUserObjects : string.Format(Properties.Resources.Sync_Log_Users, users.Count));
+				var syncedUsers = new List<User>();
+				foreach (var user in users)
+				{
+					Sync(user.Key, () =>
+					{
+						UserDTO userInZalnomex = zalnomexClient.GetUserInZalnomex(user.Value.Item1, out ErrorResultDTO userError);
+						if (userError != null)
+						{
+							LogApiError(userError, $"Failed to get user {user.Value.Item1} from Zalnomex.");
+							throw new Exception(Properties.Resources.ErrorText_FailedToGetUser);
+						}
+						UserUpdate changes = GetUserUpdate(user.Key, userInZalnomex, user.Value.Item2);
+						if (changes != UserUpdate.Nothing)
+						{
+							UpdateUserWithLatestInformationFromZalnomex(env, user.Key, userInZalnomex, changes);
+						}
+						syncedUsers.Add(new User { ObjectTypeID = user.Key.Type, ObjectID = user.Key.ID, ZalnomexID = user.Value.Item1, Email = userInZalnomex.Email, IsInternal = userInZalnomex.Internal });
+					});
+				}
+				storage.Users = syncedUsers;
+
+				var groups = GetGroupObjects(vault);
+				Logger.Info(groups.Count == 0 ? Properties.Resources.Sync_Log_NoGroupObjects : string.Format(Properties.Resources.Sync_Log_Groups, groups.Count));
+				var syncedGroups = new List<Group>();
+				foreach (var group in groups)
+				{
+					Sync(group.Key, () =>
+					{
+						UpdateGroupWithLatestInformationFromZalnomex(env, group.Key, group.Value.Item1, true, group.Value.Item2);
+						var members = zalnomexClient.GetGroupInZalnomex(group.Value.Item1, out _)?.Members ?? new List<GroupMemberDTO>();
+						syncedGroups.Add(new Group { ObjectTypeID = group.Key.Type, ObjectID = group.Key.ID, ZalnomexID = group.Value.Item1, MemberUsers = members.Where(x => x.Kind == "User").Select(x => x.ID).ToList() });
+					});
+				}
+				storage.Groups = syncedGroups;
+				Logger.Info(Properties.Resources.Sync_Log_Completed);
+			}
+			catch (Exception ex)
+			{
+				Logger.Error(string.Format(Properties.Resources.Sync_Log_Failed, ex.Message));
+				throw;
+			}
+			finally
+			{
+				storage.SyncOngoing = false;
+			}
+		}
+
+		/// <summary>
+		/// The fields of a user object that differ from its Zalnomex account.
+		/// </summary>
+		private UserUpdate GetUserUpdate(ObjVerEx userObject, UserDTO userInZalnomex, CreateOrUpdateUserRule matchingRule)
+		{
+			var userConfiguration = Configuration.HubUserConfiguration;
+			UserUpdate changes = UserUpdate.Nothing;
+			void Compare(MFIdentifier property, string valueInZalnomex, UserUpdate flag)
+			{
+				if (property != null && userObject.GetPropertyText(property) != (valueInZalnomex ?? ""))
+				{
+					changes |= flag;
+				}
+			}
+			Compare(userConfiguration.EmailAddressProperty, userInZalnomex.Email, UserUpdate.Email);
+			Compare(userConfiguration.FirstNameProperty, userInZalnomex.FirstName, UserUpdate.FirstName);
+			Compare(userConfiguration.LastNameProperty, userInZalnomex.LastName, UserUpdate.LastName);
+			Compare(userConfiguration.PhoneProperty, userInZalnomex.Phone, UserUpdate.Phone);
+			if (userConfiguration.InternalStatus != null && userObject.HasValue(userConfiguration.InternalStatus) &&
+				userObject.GetProperty(userConfiguration.InternalStatus).GetValue<bool>() != userInZalnomex.Internal)
+			{
+				changes |= UserUpdate.Internal;
+			}
+			if ((matchingRule?.UserEnabledProperty != null && userObject.HasValue(matchingRule.UserEnabledProperty) &&
+					userObject.GetProperty(matchingRule.UserEnabledProperty).GetValue<bool>() != userInZalnomex.Enabled) ||
+				(userConfiguration.UserStatusConfiguration != null && userConfiguration.ActivityStatus != null &&
+					GetUserActivityStatusFromLookup(userObject) != GetUserActivityStatusInZalnomex(userInZalnomex)))
+			{
+				changes |= UserUpdate.Activity;
+			}
+			if (userConfiguration.ProfileLanguage != null && userInZalnomex.Locale != null &&
+				(!userObject.HasValue(userConfiguration.ProfileLanguage) || GetUpdatedLanguageProperty(userObject.Vault, userInZalnomex.Locale).TypedValue.GetLookupID() != userObject.GetLookupID(userConfiguration.ProfileLanguage)))
+			{
+				changes |= UserUpdate.Language;
+			}
+			return changes;
 		}
 	}
 }

@@ -452,6 +452,31 @@ namespace Zalnomex.VAF
         }
 
         /// <summary>
+        /// Fills the Zalnomex language value list with an item for each language of Zalnomex, and keeps the languages in
+        /// the vault's storage for the mapping between items and locales.
+        /// </summary>
+        public void UpdateLanguages(Vault vault)
+        {
+            var languages = zalnomexClient.GetLanguages(out ErrorResultDTO languagesError);
+            if (languagesError != null)
+            {
+                LogApiError(languagesError, "Failed to get the languages of Zalnomex.");
+                throw new Exception(Resources.ErrorTextTask_FailedToGetLanguageList);
+            }
+            int languageList = vault.GetMetadataStructureItemIDByAlias(MFMetadataStructureItem.MFMetadataStructureItemValueList, Classes.MetadataStructure.Aliases.VLMFilesZalnomexLanguage);
+            if (languageList == -1)
+            {
+                throw new Exception(Resources.ErrorTextTask_NotValueList);
+            }
+            var itemNames = vault.ValueListItemOperations.GetValueListItems(languageList).Cast<ValueListItem>().Select(item => item.Name).ToList();
+            foreach (LanguageDTO language in languages.Where(l => !itemNames.Contains(l.Name)))
+            {
+                vault.ValueListItemOperations.AddValueListItem(languageList, new ValueListItem { Name = language.Name });
+            }
+            new StorageManager(vault).Languages = languages;
+        }
+
+        /// <summary>
         /// The Zalnomex locale of the language selected on the user: the language of the stored Zalnomex languages with
         /// the name of the selected item.
         /// </summary>

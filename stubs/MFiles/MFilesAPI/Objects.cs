@@ -34,6 +34,8 @@ namespace MFilesAPI
         internal PropertyValue Copy() => new PropertyValue { PropertyDef = PropertyDef, TypedValue = TypedValue.Clone() };
     }
 
+    public class PropertyValueClass : PropertyValue { }
+
     public class PropertyValues : IEnumerable
     {
         internal readonly List<PropertyValue> Items = new List<PropertyValue>();

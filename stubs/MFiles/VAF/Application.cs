@@ -330,7 +330,10 @@ namespace MFiles.VAF.Extensions
                 }
                 var jobType = processor.GetParameters()[0].ParameterType;
                 var job = Activator.CreateInstance(jobType);
-                jobType.GetProperty("Directive").SetValue(job, TaskManager.Read(task));
+                // A schedule queues a plain directive; its processor gets an empty one of its own type.
+                var directive = TaskManager.Read(task);
+                var directiveType = jobType.GetProperty("Directive").PropertyType;
+                jobType.GetProperty("Directive").SetValue(job, directiveType.IsInstanceOfType(directive) ? directive : Activator.CreateInstance(directiveType));
                 jobType.GetProperty("Vault").SetValue(job, PermanentVault);
                 try
                 {

@@ -25,6 +25,7 @@ namespace MFiles.VAF.Common
             Properties = info.Properties;
         }
 
+        public ObjVerEx(Vault vault, ObjectVersionAndProperties info) : this(vault, info.ObjVer) { }
         public ObjVerEx(Vault vault, Lookup lookup) : this(vault, new ObjVer { Type = lookup.ObjectType, ID = lookup.Item }) { }
         public ObjVerEx(Vault vault, int type, int id, int version) : this(vault, new ObjVer { Type = type, ID = id, Version = version }) { }
 
