@@ -965,19 +965,7 @@ namespace Zalnomex.VAF
         /// </summary>
         public void AddGroupToUsersLookups(EventHandlerEnvironment env, ObjVerEx groupObject, IEnumerable<Guid> userIds, bool importing)
         {
-            MFIdentifier groupProperty = GetMatchingGroupObjectRule(groupObject)?.GroupPropertyForUsers;
-            foreach (Guid userId in userIds)
-            {
-                ObjVerEx userObject = GetPersonByZalnomexGUID(env.Vault, userId.ToString());
-                if (userObject == null)
-                {
-                    if (importing) Logger.Info($"Zalnomex user {userId} has no object in the vault, so group {groupObject.Title} is not added to it.");
-                }
-                else if (AddToLookups(userObject, groupProperty, groupObject))
-                {
-                    SavePropertiesAsCurrentUser(env, userObject);
-                }
-            }
+            ChangeGroupOfUsers(env, groupObject, userIds, importing, AddToLookups, "added to");
         }
 
         /// <summary>
@@ -985,15 +973,20 @@ namespace Zalnomex.VAF
         /// </summary>
         public void RemoveGroupToUsersLookups(EventHandlerEnvironment env, ObjVerEx groupObject, IEnumerable<Guid> userIds, bool importing)
         {
+            ChangeGroupOfUsers(env, groupObject, userIds, importing, RemoveFromLookups, "removed from");
+        }
+
+        private void ChangeGroupOfUsers(EventHandlerEnvironment env, ObjVerEx groupObject, IEnumerable<Guid> userIds, bool importing, Func<ObjVerEx, MFIdentifier, ObjVerEx, bool> change, string changeText)
+        {
             MFIdentifier groupProperty = GetMatchingGroupObjectRule(groupObject)?.GroupPropertyForUsers;
             foreach (Guid userId in userIds)
             {
                 ObjVerEx userObject = GetPersonByZalnomexGUID(env.Vault, userId.ToString());
                 if (userObject == null)
                 {
-                    if (importing) Logger.Info($"Zalnomex user {userId} has no object in the vault, so group {groupObject.Title} is not removed from it.");
+                    if (importing) Logger.Info($"Zalnomex user {userId} has no object in the vault, so group {groupObject.Title} is not {changeText} it.");
                 }
-                else if (RemoveFromLookups(userObject, groupProperty, groupObject))
+                else if (change(userObject, groupProperty, groupObject))
                 {
                     SavePropertiesAsCurrentUser(env, userObject);
                 }

@@ -610,6 +610,29 @@ namespace Zalnomex.VAF
 			env.Vault.ObjectPropertyOperations.SetVersionComment(env.ObjVer, propVal);
 		}
 
+		/// <summary>
+		/// Whether the current user may create the hub or group in Zalnomex (a group in the hub, when one is given).
+		/// When not, or when the check fails, the failure comment goes on the new object.
+		/// </summary>
+		private bool CreationAllowedOrCommented(EventHandlerEnvironment env, ZalnomexOperationType operation, ZalnomexObjectType creationType, Guid? hubGuid)
+		{
+			string errorMessage = string.Empty;
+			string missingRole = null;
+			try
+			{
+				if (CurrentUserHasRights(env, operation, out missingRole, hubGuid))
+				{
+					return true;
+				}
+			}
+			catch (Exception ex)
+			{
+				errorMessage = ex.Message;
+			}
+			AddZalnomexCreationFailureComment(env, creationType, hubGuid.HasValue, errorMessage, missingRole);
+			return false;
+		}
+
 		private bool RunWithoutDelay()
 		{
 			return true;

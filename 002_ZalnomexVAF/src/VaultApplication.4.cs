@@ -223,20 +223,8 @@ namespace Zalnomex.VAF
             var currentObject = env.ObjVerEx;
             var hubConfiguration = Configuration.HubConfiguration;
 
-            bool allowed = false;
-            string errorMessage = string.Empty;
-            string missingRole = null;
-            try
+            if (!CreationAllowedOrCommented(env, ZalnomexOperationType.CreateHub, ZalnomexObjectType.Hub, null))
             {
-                allowed = CurrentUserHasRights(env, ZalnomexOperationType.CreateHub, out missingRole);
-            }
-            catch (Exception ex)
-            {
-                errorMessage = ex.Message;
-            }
-            if (!allowed)
-            {
-                AddZalnomexCreationFailureComment(env, ZalnomexObjectType.Hub, false, errorMessage, missingRole);
                 return;
             }
 

@@ -132,20 +132,8 @@ namespace Zalnomex.VAF {
             {
                 hubId = GetHubIdOfGroup(env.Vault, currentObject, matchingRule) ?? throw new Exception(Properties.Resources.ErrorText_SelectedHubHasNoGuid);
             }
-            bool allowed = false;
-            string errorMessage = string.Empty;
-            string missingRole = null;
-            try
+            if (!CreationAllowedOrCommented(env, hubId.HasValue ? ZalnomexOperationType.CreateHubSpecificGroup : ZalnomexOperationType.CreateCompanyGroup, ZalnomexObjectType.Group, hubId))
             {
-                allowed = CurrentUserHasRights(env, hubId.HasValue ? ZalnomexOperationType.CreateHubSpecificGroup : ZalnomexOperationType.CreateCompanyGroup, out missingRole, hubId);
-            }
-            catch (Exception ex)
-            {
-                errorMessage = ex.Message;
-            }
-            if (!allowed)
-            {
-                AddZalnomexCreationFailureComment(env, ZalnomexObjectType.Group, hubId.HasValue, errorMessage, missingRole);
                 return;
             }
 
