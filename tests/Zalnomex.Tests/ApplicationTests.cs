@@ -41,6 +41,14 @@ namespace Zalnomex.Tests
             return application;
         }
 
+        /// <summary>Turns the application on, as an administrator saving its configuration does.</summary>
+        internal static void Enable(VaultApplication application) =>
+            application.SaveConfiguration(application.ConfigurationJson.Replace("\"EnableVAF\": false", "\"EnableVAF\": true"));
+
+        internal static ObjVerEx Latest(VaultApplication application, ObjVerEx obj) => new ObjVerEx(application.PermanentVault, obj.Type, obj.ID, -1);
+
+        internal static Guid IdOf(VaultApplication application, ObjVerEx obj) => application.GetZalnomexId(Latest(application, obj), out _).Value;
+
         internal static EventHandlerEnvironment As(VaultApplication application, string email) =>
             new EventHandlerEnvironment { Vault = application.PermanentVault, CurrentUserID = application.PermanentVault.AddLoginAccount(email, email).UserID };
 

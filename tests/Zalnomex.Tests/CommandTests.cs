@@ -51,9 +51,9 @@ namespace Zalnomex.Tests
 
             Run(application, "cmdRepairHubUrl");
 
-            var mended = new MFiles.VAF.Common.ObjVerEx(application.PermanentVault, wrong.Type, wrong.ID, -1);
+            var mended = ApplicationTests.Latest(application, wrong);
             Assert.Equal($"{server.BaseUrl}Hub/{wrongId}", mended.GetPropertyText(application.Configuration.HubConfiguration.HubUrlProperty));
-            Assert.Equal(1, new MFiles.VAF.Common.ObjVerEx(application.PermanentVault, right.Type, right.ID, -1).Version);
+            Assert.Equal(1, ApplicationTests.Latest(application, right).Version);
         }
     }
 }

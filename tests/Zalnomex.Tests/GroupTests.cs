@@ -30,9 +30,8 @@ namespace Zalnomex.Tests
                 (Aliases.PDLookupHubSelectorForHubGroup, MFDataType.MFDatatypeLookup, hub == -1 ? null : (object)hub));
 
         private Zalnomex.Stub.Group GroupOf(VaultApplication application, ObjVerEx group) =>
-            server.Groups[application.GetZalnomexId(new ObjVerEx(application.PermanentVault, group.Type, group.ID, -1), out _).Value];
+            server.Groups[IdOf(application, group)];
 
-        private Guid IdOf(VaultApplication application, ObjVerEx obj) => application.GetZalnomexId(new ObjVerEx(application.PermanentVault, obj.Type, obj.ID, -1), out _).Value;
 
         [Fact]
         public void NewCompanyGroupGetsItsMembers()
@@ -50,7 +49,7 @@ namespace Zalnomex.Tests
             var application = Started(server, full: true, enabled: false);
             var room = server.AddRoom("Group hub", null, null);
             var hub = Create(application, Aliases.OTHub, (Aliases.PDHubName, MFDataType.MFDatatypeText, "Group hub"), (Aliases.PDZalnomexID, MFDataType.MFDatatypeText, room.Id.ToString()));
-            application.SaveConfiguration(application.ConfigurationJson.Replace("\"EnableVAF\": false", "\"EnableVAF\": true"));
+            Enable(application);
 
             Assert.Equal(room.Id, GroupOf(application, Group(application, "admin", "Hub group", new int[0], hub.ID)).RoomId);
         }

@@ -36,7 +36,7 @@ namespace Zalnomex.Tests
         {
             var application = Started(server, full: true, enabled: false);
             var service = User(application, "service@example.com", server.ServiceAccountId.ToString());
-            application.SaveConfiguration(application.ConfigurationJson.Replace("\"EnableVAF\": false", "\"EnableVAF\": true"));
+            Enable(application);
             var member = User(application, email);
             var hub = Create(application, Aliases.OTHub, (Aliases.PDHubName, MFDataType.MFDatatypeText, "Zeus"),
                 (Aliases.PDHubTemplateDefault, MFDataType.MFDatatypeLookup, Template(application).ID),
@@ -49,8 +49,6 @@ namespace Zalnomex.Tests
             application.CheckInChanges(application.PermanentVault.AddLoginAccount("admin", "admin").UserID, obj.ObjID,
                 o => o.SetProperty(application.PermanentVault.PropertyDefOperations.GetPropertyDefIDByAlias(alias), type, value));
 
-        private Guid IdOf(VaultApplication application, ObjVerEx obj) =>
-            application.GetZalnomexId(new ObjVerEx(application.PermanentVault, obj.Type, obj.ID, -1), out _).Value;
 
         [Fact]
         public void NewHubGetsItsRoomAndPeople()
@@ -130,10 +128,10 @@ namespace Zalnomex.Tests
         public void ServiceAccountCannotBeRemoved()
         {
             var (application, hub, _, member, _) = HubWithPeople("stays.user@example.com");
-            int version = new ObjVerEx(application.PermanentVault, hub.Type, hub.ID, -1).Version;
+            int version = Latest(application, hub).Version;
             var refusal = Assert.Throws<Exception>(() => Change(application, hub, Aliases.PDZalnomexUserDefault, MFDataType.MFDatatypeMultiSelectLookup, new[] { member.ID }));
             Assert.Equal(Resources.ErrorText_CannotRemoveServiceAccount, refusal.Message);
-            Assert.Equal(version, new ObjVerEx(application.PermanentVault, hub.Type, hub.ID, -1).Version);
+            Assert.Equal(version, Latest(application, hub).Version);
         }
 
         [Fact]

@@ -20,8 +20,6 @@ namespace Zalnomex.Tests
             server = fixture.Server;
         }
 
-        private static ObjVerEx Latest(VaultApplication application, ObjVerEx obj) => new ObjVerEx(application.PermanentVault, obj.Type, obj.ID, -1);
-
         private static void Sync(VaultApplication application)
         {
             application.RunSchedule(VaultApplication.TaskTypeSyncItems);
@@ -41,10 +39,9 @@ namespace Zalnomex.Tests
             var group = Create(application, Aliases.OTZalnomexUserGroup, ("0", MFDataType.MFDatatypeText, "Sync group"), (Aliases.PDZalnomexUserDefault, MFDataType.MFDatatypeMultiSelectLookup, new[] { user.ID }));
             application.RunPendingTasks();
 
-            Guid IdOf(ObjVerEx obj) => application.GetZalnomexId(Latest(application, obj), out _).Value;
-            server.Rooms[IdOf(hub)].Name = "Renamed hub";
-            server.Accounts[IdOf(user)].FirstName = "Sarah";
-            server.Groups[IdOf(group)].Members.Add(IdOf(joined));
+            server.Rooms[IdOf(application, hub)].Name = "Renamed hub";
+            server.Accounts[IdOf(application, user)].FirstName = "Sarah";
+            server.Groups[IdOf(application, group)].Members.Add(IdOf(application, joined));
             Sync(application);
 
             var hubRule = application.Configuration.HubConfiguration.CreateOrUpdateRules[0];
@@ -71,7 +68,7 @@ namespace Zalnomex.Tests
             var user = Create(application, Aliases.OTZalnomexUser, ("0", MFDataType.MFDatatypeText, "Lars Lang"), (Aliases.PDEmailAddress, MFDataType.MFDatatypeText, "lars.lang@example.com"),
                 (Aliases.PDFirstName, MFDataType.MFDatatypeText, "Lars"), (Aliases.PDLastName, MFDataType.MFDatatypeText, "Lang"), (Aliases.PDLookupLanguageInZalnomex, MFDataType.MFDatatypeLookup, finnish.TypedValue.GetLookupID()));
             Assert.Equal("fi", application.GetSelectedLanguageLocale(user));
-            Assert.Equal("fi", server.Accounts[application.GetZalnomexId(Latest(application, user), out _).Value].Locale);
+            Assert.Equal("fi", server.Accounts[IdOf(application, user)].Locale);
         }
     }
 }

@@ -29,7 +29,7 @@ namespace Zalnomex.Tests
                 (Aliases.PDInternalUserRule, MFDataType.MFDatatypeBoolean, isInternal));
 
         private Account AccountOf(VaultApplication application, ObjVerEx user) =>
-            server.Accounts[application.GetZalnomexId(new ObjVerEx(application.PermanentVault, user.Type, user.ID, -1), out _).Value];
+            server.Accounts[IdOf(application, user)];
 
         private static ObjVerEx Change(VaultApplication application, string login, ObjVerEx user, string alias, MFDataType type, object value) =>
             application.CheckInChanges(application.PermanentVault.AddLoginAccount(login, login).UserID, user.ObjID,
