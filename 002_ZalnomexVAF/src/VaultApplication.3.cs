@@ -211,8 +211,8 @@ namespace Zalnomex.VAF
 							ObjVerEx objVer = new ObjVerEx(env.Vault, userGroup);
 
 							// The group is added with null first, so it is still reported when no
-							// hub ID can be resolved.
-							uncreatedGroups.AddOrUpdate(objVer, null);
+							// hub ID can be resolved; a hub ID found through an earlier rule is kept.
+							if (!uncreatedGroups.ContainsKey(objVer)) uncreatedGroups.Add(objVer, null);
 
 							Guid? hubId = GetHubIdOfGroup(env.Vault, objVer, userGroupRule);
 
@@ -556,7 +556,7 @@ namespace Zalnomex.VAF
 			string logMessage = string.Empty;
 			string adminMessage = string.Empty;
 
-			string userFullName = env.Vault.UserOperations.GetLoginAccountOfUser(env.CurrentUserID).FullName;
+			string userFullName = GetCurrentUserEmail(env).Item2;
 
 			string itemType = "";
 			switch (creationType)

@@ -46,16 +46,19 @@ namespace Zalnomex.VAF
 
             // Get users from the hub template and their roles
             ICollection<HubUserDTO> templateUsers = zalnomexClient.GetHubUsers(newHubInfo.Identifier, out ErrorResultDTO hubUserError);
-            // An API error is only logged here and processing continues with whatever the client
-            // returned.
-            if (hubUserError != null) LogApiError(hubUserError, $"Failed to get hub users from Zalnomex for the new hub {newHubInfo}" + " when trying to get users and their role from the hub template on hub creation.");
+            // An API error is logged and stops the creation here, after the id, link and status were saved.
+            if (hubUserError != null)
+            {
+                LogApiError(hubUserError, $"Failed to get hub users from Zalnomex for the new hub {newHubInfo}" + " when trying to get users and their role from the hub template on hub creation.");
+                throw new Exception(Resources.ErrorText_FailedToGetHubUsers);
+            }
             // ToDictionary throws if the template returns the same user id twice. Only enabled
             // internal and external users are kept. Groups are collected separately below.
             var templateUsersToImport = templateUsers.Where(x => x.Enabled && (x.Kind == "InternalUser" || x.Kind == "ExternalUser")).ToDictionary(x => x.Id, x => x.DisplayName);
-            // The && binds tighter than ||, so any template room admin or owner counts as a
-            // designer here. The same holds for user managers on the next line.
-            var templateHubDesigners = templateUsers.Where(x => x.Enabled && x.RoomRoles.Contains("Designer") || x.RoomAdmin || x.RoomOwner).ToDictionary(x => x.Id, x => x.DisplayName);
-            var templateHubUserManagers = templateUsers.Where(x => x.Enabled && x.RoomRoles.Contains("UserManager") || x.RoomAdmin || x.RoomOwner).ToDictionary(x => x.Id, x => x.DisplayName);
+            // Every enabled template room admin or owner counts as a designer here. The same holds
+            // for user managers on the next line.
+            var templateHubDesigners = templateUsers.Where(x => x.Enabled && (x.RoomRoles.Contains("Designer") || x.RoomAdmin || x.RoomOwner)).ToDictionary(x => x.Id, x => x.DisplayName);
+            var templateHubUserManagers = templateUsers.Where(x => x.Enabled && (x.RoomRoles.Contains("UserManager") || x.RoomAdmin || x.RoomOwner)).ToDictionary(x => x.Id, x => x.DisplayName);
             var templateHubAdmins = templateUsers.Where(x => x.Enabled && (x.RoomAdmin || x.RoomOwner)).ToDictionary(x => x.Id, x => x.DisplayName);
             var templateHubOwners = templateUsers.Where(x => x.Enabled && x.RoomOwner).ToDictionary(x => x.Id, x => x.DisplayName);
             var templateHubCompanyGroups = templateUsers.Where(x => x.Enabled && x.Kind == "Group").ToDictionary(x => x.Id, x => x.DisplayName);

@@ -59,6 +59,7 @@ namespace Zalnomex.VAF
 			if (hubError != null)
 			{
 				LogApiError(hubError, $"Failed to get information for hub {hubGuid} from M-Files Zalnomex.");
+				throw new Exception(Properties.Resources.ErrorText_FailedToGetHubData);
 			}
 
 			// Set the name of the Hub, if the hub has a name property configured.
@@ -142,8 +143,7 @@ namespace Zalnomex.VAF
 					if (parentError != null)
 					{
 						LogApiError(parentError, $"Failed to get hub info for hub {updatedHubResourceInfo.Id} when checking if it has a parent hub.");
-						// A failed parent query stops the whole update, unlike the earlier hub and
-						// user queries, which are only logged.
+						// A failed parent query stops the whole update, as the hub and user queries do.
 						throw new Exception(Properties.Resources.ErrorText_FailedToFindParentInfo);
 					}
 					ObjVerEx parentHub = null;
@@ -192,6 +192,7 @@ namespace Zalnomex.VAF
 			{
 				LogApiError(userError, $"Failed to get hub users from Zalnomex for hub {hubGuid}" +
 									  $" when trying to get users and their roles upon creating an object for an existing hub.");
+				throw new Exception(Properties.Resources.ErrorText_FailedToGetHubUsers);
 			}
 			// Only enabled entries count. Members are kinds "InternalUser" and "ExternalUser", so
 			// group entries land in groupsInHub instead.

@@ -316,12 +316,13 @@ namespace Zalnomex.VAF
                         zalnomexClient.AddUserToGroup(mapping.Value, zalnomexId, out var err7);
                         if (err7 != null)
                         {
-                            // A failure here is only logged. The rest of the groups are still
-                            // processed.
+                            // A failure here is only logged, and the group is left out of the user's lookups. The
+                            // rest of the groups are still processed.
                             LogApiError(err7, $"Tried to add new user {zalnomexId} to group {mapping.Value}" +
                               $" since the group has this user object in its metadata in M-Files, but adding the user failed in M-Files Zalnomex.");
                         }
-                        updatedHubGroups.Add(mapping.Value);
+                        else
+                            updatedHubGroups.Add(mapping.Value);
                     }
                 }
             }

@@ -56,6 +56,9 @@ namespace Zalnomex.Tests
             var application = Started(server, full: true);
             var statuses = application.Configuration.HubConfiguration.HubStatusConfiguration;
             var (first, second, admin) = (User(application, "hub.first@example.com"), User(application, "hub.second@example.com"), User(application, "hub.admin@example.com"));
+            var disabled = new Account { Email = "hub.disabled@example.com", Internal = true, Enabled = false };
+            server.Accounts.Add(disabled.UserId, disabled);
+            server.Rooms.Values.Single(r => r.Template).Identities[disabled.UserId] = new RoomIdentity { RoomAdmin = true };
 
             var hub = Create(application, Aliases.OTHub, (Aliases.PDHubName, MFDataType.MFDatatypeText, "Apollo"),
                 (Aliases.PDHubTemplateDefault, MFDataType.MFDatatypeLookup, Template(application).ID),
@@ -73,6 +76,7 @@ namespace Zalnomex.Tests
             Assert.Contains(IdOf(application, first), room.Identities.Keys);
             Assert.Contains(IdOf(application, second), room.Identities.Keys);
             Assert.True(room.Identities[IdOf(application, admin)].RoomAdmin);
+            Assert.Empty(room.Identities[disabled.UserId].RoomRoles);
         }
 
         [Fact]

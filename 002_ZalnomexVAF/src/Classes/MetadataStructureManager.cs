@@ -138,10 +138,10 @@ namespace Zalnomex.VAF.Classes
             }
 
             //add associated props to predefined classes (ie. "base document")
-            System.Threading.Tasks.Parallel.ForEach(classDefs, classDef =>
+            foreach (var classDef in classDefs)
             {
                 UpdatePredefinedClass(classDef);
-            });
+            }
         } 
 
         /// <summary>

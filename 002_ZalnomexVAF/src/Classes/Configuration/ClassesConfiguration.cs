@@ -10,8 +10,11 @@ namespace Zalnomex.VAF.Classes.Configuration
     [DataContract]
     public class ClassesConfiguration
     {
+        [DataMember]
         public MFIdentifier Hub { get; set; } = new MFIdentifier(MetadataStructure.Aliases.CLHub);
+        [DataMember]
         public MFIdentifier ZalnomexUser { get; set; } = new MFIdentifier(MetadataStructure.Aliases.CLZalnomexUser);
+        [DataMember]
         public MFIdentifier ZalnomexUserGroup { get; set; } = new MFIdentifier(MetadataStructure.Aliases.CLZalnomexUserGroup);
     }
 }

@@ -10,8 +10,11 @@ namespace Zalnomex.VAF.Classes.Configuration
     [DataContract]
     public class ObjectTypesConfiguration
     {
+        [DataMember]
         public MFIdentifier Hub { get; set; } = new MFIdentifier(MetadataStructure.Aliases.OTHub);
+        [DataMember]
         public MFIdentifier ZalnomexUser { get; set; } = new MFIdentifier(MetadataStructure.Aliases.OTZalnomexUser);
+        [DataMember]
         public MFIdentifier ZalnomexUserGroup { get; set; } = new MFIdentifier(MetadataStructure.Aliases.OTZalnomexUserGroup);
     }
 }

@@ -12,16 +12,19 @@ namespace Zalnomex.VAF.Classes.Configuration
         /// <summary>
         /// Value list Hub States
         /// </summary>
+        [DataMember]
         public MFIdentifier HubStates { get; set; } = new MFIdentifier(Zalnomex.VAF.Classes.MetadataStructure.Aliases.VLHubStatus);
 
         /// <summary>
         /// Value list Zalnomex Languages
         /// </summary>
+        [DataMember]
         public MFIdentifier ZalnomexLanguages { get; set; } = new MFIdentifier(Zalnomex.VAF.Classes.MetadataStructure.Aliases.VLMFilesZalnomexLanguage);
 
         /// <summary>
         /// Value list User Status
         /// </summary>
+        [DataMember]
         public MFIdentifier UserStatuses { get; set; } = new MFIdentifier(Zalnomex.VAF.Classes.MetadataStructure.Aliases.VLUserStatus);
     }
 }
