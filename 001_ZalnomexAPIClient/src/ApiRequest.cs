@@ -198,7 +198,8 @@ namespace Zalnomex.API.Client
             catch (WebException ex)
             {
                 webResponse = ex.Response;
-                // Unlike the typed variant, a null ex.Response is not checked here.
+                // As in the typed variant, no response (e.g. DNS or connection failure) leaves nothing to read.
+                if (webResponse == null) throw new Exception(ex.Message);
                 httpWebResponse = (HttpWebResponse)webResponse;
                 using (MemoryStream ms = new MemoryStream())
                 {

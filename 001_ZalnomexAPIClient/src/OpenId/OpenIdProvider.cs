@@ -34,9 +34,9 @@ namespace Zalnomex.API.Client.OpenId
 					{ "scope", client.Configuration.Scope }
 				};
 
-				var httpClient = new HttpClient();
-				var encodedContent = new FormUrlEncodedContent(postParams);
-				var response = httpClient.PostAsync(client.Configuration.OpenIdConnectionConfiguration.TokenEndpoint, encodedContent).Result;
+				using var httpClient = new HttpClient();
+				using var encodedContent = new FormUrlEncodedContent(postParams);
+				using var response = httpClient.PostAsync(client.Configuration.OpenIdConnectionConfiguration.TokenEndpoint, encodedContent).Result;
 				var responseContent = response.Content?.ReadAsStringAsync()?.Result;
 				if (!response.IsSuccessStatusCode)
 				{

@@ -25,7 +25,7 @@ namespace Zalnomex.API.Client.OpenId.Model
 
 				if (throwException)
 				{
-					throw exception;
+					throw;
 				}
 				else
 				{
@@ -44,7 +44,7 @@ namespace Zalnomex.API.Client.OpenId.Model
 			catch (Exception exception)
 			{
 				Logger.Error($"{exception.Message}");
-				throw exception;
+				throw;
 			}
 		}
 
@@ -62,7 +62,7 @@ namespace Zalnomex.API.Client.OpenId.Model
 			catch (Exception exception)
 			{
 				Logger.Error($"{exception.Message}");
-				throw exception;
+				throw;
 			}
 		}
 
@@ -78,7 +78,7 @@ namespace Zalnomex.API.Client.OpenId.Model
 			catch (Exception exception)
 			{
 				Logger.Error($"{exception.Message}");
-				throw exception;
+				throw;
 			}
 		}
 	}
