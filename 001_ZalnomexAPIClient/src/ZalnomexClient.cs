@@ -904,7 +904,7 @@ namespace Zalnomex.API.Client
         /// <param name="identityId"></param>
         /// <param name="apiError"></param>
         /// <returns></returns>
-        public ICollection<ShareDTO> GetAllZalnoMexsOfUserOrGroup(Guid hubId, Guid identityId, out ErrorResultDTO apiError)
+        public ICollection<ShareDTO> GetAllSharesOfUserOrGroup(Guid hubId, Guid identityId, out ErrorResultDTO apiError)
         {
             apiError = null;
 

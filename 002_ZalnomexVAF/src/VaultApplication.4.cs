@@ -445,7 +445,7 @@ namespace Zalnomex.VAF
         /// </summary>
         private ErrorResultDTO RemoveFromHub(Guid hubGuid, Guid identityId)
         {
-            ICollection<ShareDTO> shares = zalnomexClient.GetAllZalnoMexsOfUserOrGroup(hubGuid, identityId, out ErrorResultDTO error);
+            ICollection<ShareDTO> shares = zalnomexClient.GetAllSharesOfUserOrGroup(hubGuid, identityId, out ErrorResultDTO error);
             foreach (ShareDTO share in shares)
             {
                 if (error == null)

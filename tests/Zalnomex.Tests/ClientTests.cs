@@ -125,7 +125,7 @@ namespace Zalnomex.Tests
             Assert.True(client.InviteToHub(room, user, out _));
             Assert.True(client.InviteToHub(room, user, out var error));
             Assert.Null(error);
-            var share = client.GetAllZalnoMexsOfUserOrGroup(room, user, out _).Single();
+            var share = client.GetAllSharesOfUserOrGroup(room, user, out _).Single();
             Assert.Equal(user.ToString(), share.IdentityID);
 
             Assert.True(client.AddHubAdmin(room, user, out _));
@@ -145,7 +145,7 @@ namespace Zalnomex.Tests
             Assert.Contains("UserManager", client.GetHubUsers(room, out _).Single(u => u.Id == user).RoomRoles);
 
             Assert.True(client.RemoveFromHub(share.ShareID, out _));
-            Assert.Empty(client.GetAllZalnoMexsOfUserOrGroup(room, user, out error));
+            Assert.Empty(client.GetAllSharesOfUserOrGroup(room, user, out error));
             Assert.Null(error);
         }
 
