@@ -112,13 +112,13 @@ namespace Zalnomex.API.Client
         }
 
         public WebResponseDTO<T> Get<T>(bool skipAuth = false) => PerformJsonHttpRequest<T>("GET", skipAuth);
-        public WebResponseDTO Get(bool skipAuth = false) => PerformJsonHttpRequest("GET", skipAuth);
+        public WebResponseDTO Get(bool skipAuth = false) => PerformBinaryHttpRequest("GET", skipAuth);
         public WebResponseDTO<T> Post<T>(bool skipAuth = false) => PerformJsonHttpRequest<T>("POST", skipAuth);
-        public WebResponseDTO Post(bool skipAuth = false) => PerformJsonHttpRequest("POST", skipAuth);
+        public WebResponseDTO Post(bool skipAuth = false) => PerformBinaryHttpRequest("POST", skipAuth);
         public WebResponseDTO<T> Put<T>(bool skipAuth = false) => PerformJsonHttpRequest<T>("PUT", skipAuth);
-        public WebResponseDTO Put(bool skipAuth = false) => PerformJsonHttpRequest("PUT", skipAuth);
+        public WebResponseDTO Put(bool skipAuth = false) => PerformBinaryHttpRequest("PUT", skipAuth);
         public WebResponseDTO<T> Delete<T>(bool skipAuth = false) => PerformJsonHttpRequest<T>("DELETE", skipAuth);
-        public WebResponseDTO Delete(bool skipAuth = false) => PerformJsonHttpRequest("DELETE", skipAuth);
+        public WebResponseDTO Delete(bool skipAuth = false) => PerformBinaryHttpRequest("DELETE", skipAuth);
 
         /// <summary>
         /// Non-2xx replies that carry a body are returned, not thrown; only transport failures with
@@ -173,7 +173,7 @@ namespace Zalnomex.API.Client
         /// <summary>
         /// Binary variant: the reply is kept as raw bytes for downloads.
         /// </summary>
-        private WebResponseDTO PerformJsonHttpRequest(string method, bool skipAuth = false)
+        private WebResponseDTO PerformBinaryHttpRequest(string method, bool skipAuth = false)
         {
             var request = CraftHttpWebRequest(method, skipAuth);
 
