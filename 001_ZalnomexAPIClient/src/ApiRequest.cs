@@ -1,4 +1,3 @@
-using Zalnomex.VAF.Utility;
 using Newtonsoft.Json;
 using System;
 using System.IO;

@@ -1,5 +1,3 @@
-using System.Security.AccessControl;
-
 namespace Zalnomex.API.Client
 {
     /// <summary>

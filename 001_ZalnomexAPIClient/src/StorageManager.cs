@@ -1,4 +1,3 @@
-using System.Security.AccessControl;
 using MFiles.VAF;
 using MFiles.VAF.MultiserverMode;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http.Headers;
 using Zalnomex.API.Client.DTO;
 using Zalnomex.VAF.Utility;
 using MFiles.VAF.Configuration.Logging;

@@ -1,7 +1,6 @@
 using Zalnomex.API.Client.OpenId.Helpers;
 using Zalnomex.API.Client.OpenId.Model;
 using MFiles.VAF.Configuration.Logging;
-using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.Net.Http;
