@@ -793,7 +793,7 @@ namespace Zalnomex.API.Client
             apiError = null;
 
             // moduleId is a string and is inserted into the path unchanged.
-            WebResponseDTO<GetDashboardWidgetsResponseDTO> result = CreateApiRequestBase("RoomModule", $"/" + moduleId + "/Widget")
+            WebResponseDTO<GetDashboardWidgetsResponseDTO> result = CreateApiRequestBase("RoomModule", "/" + moduleId + "/Widget")
                 .Get<GetDashboardWidgetsResponseDTO>();
 
             if (result.IsError)
