@@ -1,17 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Runtime.Serialization.Json;
-using System.Threading.Tasks;
 using Zalnomex.VAF.Configuration;
 using MFiles.VAF.Common;
 using MFiles.VAF.Configuration;
 using MFiles.VAF.Extensions;
 using MFiles.VAF.MultiserverMode;
 using MFilesAPI;
-using Newtonsoft.Json;
-using Task = System.Threading.Tasks.Task;
 using Zalnomex.VAF.Utility;
 using Zalnomex.API.Client;
 using MFiles.VAF.Configuration.JsonAdaptor;

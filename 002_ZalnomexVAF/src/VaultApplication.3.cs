@@ -3,25 +3,18 @@ using MFiles.VAF.Common;
 using MFiles.VAF.Configuration;
 using MFiles.VAF.Configuration.Logging;
 using MFiles.VAF.Extensions;
-using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using MFilesAPI;
 using Zalnomex.API.Client;
 using Zalnomex.API.Client.DTO;
-using Newtonsoft.Json;
 using Zalnomex.VAF.Configuration;
-using System.Net.NetworkInformation;
-using System.Text.RegularExpressions;
 using Zalnomex.VAF.Properties;
 using Zalnomex.VAF.Utility;
-using Zalnomex.VAF.Classes;
 using Zalnomex.VAF.Classes.Model;
 using MFiles.VAF.Configuration.JsonAdaptor;
 using System.IO;
-using System.Drawing;
 
 namespace Zalnomex.VAF
 {

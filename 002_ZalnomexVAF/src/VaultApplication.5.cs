@@ -4,7 +4,6 @@ using System.Linq;
 using MFiles.VAF.Common;
 using MFiles.VAF.Configuration;
 using MFiles.VAF.Extensions;
-using Newtonsoft.Json;
 using MFilesAPI;
 using Zalnomex.API.Client;
 using Zalnomex.API.Client.DTO;

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Text;
 using System.Linq;
-using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using Zalnomex.API.Client;
 using Zalnomex.API.Client.DTO;
@@ -15,7 +13,6 @@ using MFiles.VAF.Extensions;
 using MFiles.VAF.MultiserverMode;
 using MFilesAPI;
 using Newtonsoft.Json;
-using MF = MFilesAPI;
 
 namespace Zalnomex.VAF {
     public partial class VaultApplication : ConfigurableVaultApplicationBase<AppConfiguration> {

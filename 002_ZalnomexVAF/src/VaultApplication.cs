@@ -6,17 +6,12 @@ using MFiles.VAF.Extensions;
 using System.Collections.Generic;
 using MFiles.VAF.Extensions.Configuration;
 using System.Linq;
-using Newtonsoft.Json;
 using Zalnomex.API.Client.DTO;
-using System.Linq.Expressions;
 using Zalnomex.API.Client;
 using System;
 using Zalnomex.VAF.Configuration;
 using Zalnomex.VAF.Utility;
 using MFiles.VAF.Configuration.Logging;
-using System.Text.RegularExpressions;
-using System.Reflection.Emit;
-using static Zalnomex.VAF.VaultApplication;
 
 namespace Zalnomex.VAF
 {

@@ -5,7 +5,6 @@ using MFiles.VAF.Common;
 using MFiles.VAF.Configuration;
 using MFiles.VAF.Extensions;
 using MFilesAPI;
-using Newtonsoft.Json;
 using Zalnomex.API.Client;
 using Zalnomex.API.Client.DTO;
 using Zalnomex.VAF.Configuration;

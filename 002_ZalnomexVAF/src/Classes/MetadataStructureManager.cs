@@ -1,6 +1,5 @@
 using MFilesAPI;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace Zalnomex.VAF.Classes

@@ -3,9 +3,7 @@ using MFiles.VAF.Extensions;
 using MFiles.VAF.Extensions.Configuration;
 using MFiles.VAF.Extensions.ScheduledExecution;
 using System.Runtime.Serialization;
-using Zalnomex.VAF.FederatedAuth.Configuration;
 using Zalnomex.VAF.Properties;
-using Zalnomex.VAF.Utility;
 using static MFiles.VAF.Configuration.SecurityAttribute;
 
 namespace Zalnomex.VAF.Configuration

@@ -4,7 +4,6 @@ using MFiles.VAF.Extensions.Configuration;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Zalnomex.VAF.Properties;
-using Zalnomex.VAF.Utility;
 using MFilesAPI;
 using static MFiles.VAF.Configuration.SecurityAttribute;
 

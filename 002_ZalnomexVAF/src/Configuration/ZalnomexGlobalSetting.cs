@@ -4,7 +4,6 @@ using MFiles.VAF.Extensions;
 using MFiles.VAF.Extensions.Configuration;
 using MFiles.VAF.Extensions.ScheduledExecution;
 using System.Runtime.Serialization;
-using Zalnomex.VAF.Utility;
 using static MFiles.VAF.Configuration.SecurityAttribute;
 
 namespace Zalnomex.VAF.Configuration
