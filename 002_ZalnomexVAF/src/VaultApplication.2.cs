@@ -164,12 +164,12 @@ namespace Zalnomex.VAF
                 if (rule.HubInvitedUsersProperty != null)
                 {
                     IEnumerable<Lookup> lookups = currentObject.GetLookups(rule.HubInvitedUsersProperty).Cast<Lookup>() ?? new Lookup[0];
-                    Dictionary<Guid, string> rsm = lookups.Count() == 0 ?
+                    Dictionary<Guid, string> found = lookups.Count() == 0 ?
                         new Dictionary<Guid, string>() : GetUserIdsFromUserLookups(env.Vault, lookups, ignoreUncreatedUsers);
                    
-                    foreach (var ress in rsm)
+                    foreach (var entry in found)
                     {
-                        users.AddOrUpdate(ress.Key, ress.Value);
+                        users.AddOrUpdate(entry.Key, entry.Value);
                     }
                 }
             }
@@ -188,12 +188,12 @@ namespace Zalnomex.VAF
                 if (rule.HubDesignersProperty != null)
                 {
                     IEnumerable<Lookup> lookups = currentObject.GetLookups(rule.HubDesignersProperty).Cast<Lookup>() ?? new Lookup[0];
-                    Dictionary<Guid, string> rsm = lookups.Count() == 0 ?
+                    Dictionary<Guid, string> found = lookups.Count() == 0 ?
                         new Dictionary<Guid, string>() : GetUserIdsFromUserLookups(env.Vault, lookups);
 
-                    foreach (var ress in rsm)
+                    foreach (var entry in found)
                     {
-                        users.AddOrUpdate(ress.Key, ress.Value);
+                        users.AddOrUpdate(entry.Key, entry.Value);
                     }
                 }
             }
@@ -211,12 +211,12 @@ namespace Zalnomex.VAF
                     IEnumerable<Lookup> lookups = currentObject.GetLookups(rule.UserManagersProperty).Cast<Lookup>() ?? new Lookup[0];
                     // There is no ignore option here either. A referenced manager without a portal
                     // id throws.
-                    Dictionary<Guid, string> rsm = lookups.Count() == 0 ?
+                    Dictionary<Guid, string> found = lookups.Count() == 0 ?
                         new Dictionary<Guid, string>() : GetUserIdsFromUserLookups(env.Vault, lookups);
 
-                    foreach (var ress in rsm)
+                    foreach (var entry in found)
                     {
-                        users.AddOrUpdate(ress.Key, ress.Value);
+                        users.AddOrUpdate(entry.Key, entry.Value);
                     }
                 }
             }
@@ -240,12 +240,12 @@ namespace Zalnomex.VAF
                     IEnumerable<Lookup> lookups = currentObject.GetLookups(rule.HubAdminProperty).Cast<Lookup>() ?? new Lookup[0];
                     // A referenced administrator without a portal id throws, because uncreated
                     // users cannot be skipped here.
-                    Dictionary<Guid, string> rsm = lookups.Count() == 0 ?
+                    Dictionary<Guid, string> found = lookups.Count() == 0 ?
                         new Dictionary<Guid, string>() : GetUserIdsFromUserLookups(env.Vault, lookups);
 
-                    foreach (var ress in rsm)
+                    foreach (var entry in found)
                     {
-                        users.AddOrUpdate(ress.Key, ress.Value);
+                        users.AddOrUpdate(entry.Key, entry.Value);
                     }
                 }
             }
@@ -273,10 +273,10 @@ namespace Zalnomex.VAF
                         foreach (Lookup item in lookups)
                         {
                             // Company groups can't have a hub guid assigned
-                            ObjVerEx id = item.ToObjVerEx(env.Vault);
+                            ObjVerEx lookupObject = item.ToObjVerEx(env.Vault);
                             // Every lookup is checked before any id is read. A single group that
                             // has a hub id fails the whole call.
-                            Guid? result = GetHubIdOfGroup(env.Vault, id, rule);
+                            Guid? result = GetHubIdOfGroup(env.Vault, lookupObject, rule);
                             if (result != null)
                             {
                                 // The property name is read only to build the message.
@@ -290,12 +290,12 @@ namespace Zalnomex.VAF
                     
                         // Groups whose portal id is missing or empty are skipped silently here,
                         // unlike users. An unparsable group id still throws.
-                        Dictionary<Guid, string> rsm = lookups.Count() == 0 ?
+                        Dictionary<Guid, string> found = lookups.Count() == 0 ?
                             new Dictionary<Guid, string>() : GetGroupIdsFromGroupLookups(env.Vault, lookups);
                         
-                        foreach (var ress in rsm)
+                        foreach (var entry in found)
                         {
-                            userGroups.AddOrUpdate(ress.Key, ress.Value);
+                            userGroups.AddOrUpdate(entry.Key, entry.Value);
                         }
                     }
                 }
@@ -327,10 +327,10 @@ namespace Zalnomex.VAF
                         foreach (Lookup item in lookups)
                         {
                             // Though hub user groups can't have a company guid assigned
-                            ObjVerEx id = item.ToObjVerEx(env.Vault);
+                            ObjVerEx lookupObject = item.ToObjVerEx(env.Vault);
                             // A null result covers both a company group and a hub id that cannot
                             // be read, and both are rejected with the same message.
-                            Guid? result = GetHubIdOfGroup(env.Vault, id, rule);
+                            Guid? result = GetHubIdOfGroup(env.Vault, lookupObject, rule);
                             // If no result -> the group has a company ID assigned to the GUID value or the value is invalid
                             if (result == null)
                             {
@@ -344,12 +344,12 @@ namespace Zalnomex.VAF
                                 throw new Exception(string.Format(Properties.Resources.ErrorText_HubGroupsOfAnotherHubInLookup, propName));
                             }
                         }
-                        Dictionary<Guid, string> rsm = lookups.Count() == 0 ? 
+                        Dictionary<Guid, string> found = lookups.Count() == 0 ? 
                             new Dictionary<Guid, string>() : GetGroupIdsFromGroupLookups(env.Vault, lookups);
 
-                        foreach (var ress in rsm)
+                        foreach (var entry in found)
                         {
-                            userGroups.AddOrUpdate(ress.Key, ress.Value);
+                            userGroups.AddOrUpdate(entry.Key, entry.Value);
                         }
                     }
                 }
@@ -376,12 +376,12 @@ namespace Zalnomex.VAF
                         foreach (Lookup item in lookups)
                         {
                             // Though hub user groups can't have a company guid assigned
-                            ObjVerEx id = item.ToObjVerEx(env.Vault);
+                            ObjVerEx lookupObject = item.ToObjVerEx(env.Vault);
                             // At creation the hub has no portal Guid yet, so ownership is checked
                             // through the group's hub selector lookup instead of GetHubIdOfGroup.
                             // A group without the selector property, or with an empty selector, is
                             // rejected as a company group.
-                            if (id.TryGetProperty(rule.HubSelectorForHubGroup, out PropertyValue listHubIDProperty) && !string.IsNullOrEmpty(listHubIDProperty.GetValueAsLocalizedText()))
+                            if (lookupObject.TryGetProperty(rule.HubSelectorForHubGroup, out PropertyValue listHubIDProperty) && !string.IsNullOrEmpty(listHubIDProperty.GetValueAsLocalizedText()))
                             {
                                 // Only the object ID is compared, so the selector must point at
                                 // this hub object's vault ID.
@@ -397,12 +397,12 @@ namespace Zalnomex.VAF
                                 throw new Exception(string.Format(Properties.Resources.ErrorText_CompanyGroupsInHubGroupLookup, propName));
                             }
                         }
-                        Dictionary<Guid, string> rsm = lookups.Count() == 0 ?
+                        Dictionary<Guid, string> found = lookups.Count() == 0 ?
                             new Dictionary<Guid, string>() : GetGroupIdsFromGroupLookups(env.Vault, lookups);
 
-                        foreach (var ress in rsm)
+                        foreach (var entry in found)
                         {
-                            userGroups.AddOrUpdate(ress.Key, ress.Value);
+                            userGroups.AddOrUpdate(entry.Key, entry.Value);
                         }
                     }
                 }
@@ -436,10 +436,10 @@ namespace Zalnomex.VAF
                         // The helper skips groups without a portal id and throws on a non-Guid
                         // one. Each value is the group's hub id, or null when GetHubIdOfGroup
                         // finds none.
-                        var rsm = GetGroupIdsWithHubIdsInUserObject(env.Vault, lookups);
-                        foreach (var ress in rsm)
+                        var found = GetGroupIdsWithHubIdsInUserObject(env.Vault, lookups);
+                        foreach (var entry in found)
                         {
-                            userGroups.AddOrUpdate(ress.Key, ress.Value);
+                            userGroups.AddOrUpdate(entry.Key, entry.Value);
                         }
                     }
                 }
@@ -460,13 +460,13 @@ namespace Zalnomex.VAF
             Dictionary<Guid, string> users = new Dictionary<Guid, string>();
             foreach (Lookup lookup in userLookups)
             {
-                ObjVerEx id = lookup.ToObjVerEx(vault);
-                Guid? guid = GetZalnomexId(id, out ZalnomexIdFailure failOrSuccess);
+                ObjVerEx lookupObject = lookup.ToObjVerEx(vault);
+                Guid? guid = GetZalnomexId(lookupObject, out ZalnomexIdFailure failOrSuccess);
                 if (failOrSuccess == ZalnomexIdFailure.NoFailure)
                 {
                     // A duplicate Guid keeps one entry, with the title of the last lookup that
                     // carried it.
-                    users.AddOrUpdate(guid.Value, id.Title);
+                    users.AddOrUpdate(guid.Value, lookupObject.Title);
                 }
                 else if (failOrSuccess == ZalnomexIdFailure.Missing || failOrSuccess == ZalnomexIdFailure.NoValue)
                 {
@@ -499,11 +499,11 @@ namespace Zalnomex.VAF
             Dictionary<Guid, string> groups = new Dictionary<Guid, string>();
             foreach (Lookup lookup in lookups)
             {
-                ObjVerEx id = lookup.ToObjVerEx(vault);
-                Guid? guid = GetZalnomexId(id, out ZalnomexIdFailure failOrSuccess);
+                ObjVerEx lookupObject = lookup.ToObjVerEx(vault);
+                Guid? guid = GetZalnomexId(lookupObject, out ZalnomexIdFailure failOrSuccess);
                 if (failOrSuccess == ZalnomexIdFailure.NoFailure)
                 {
-                    groups.AddOrUpdate(guid.Value, id.Title);
+                    groups.AddOrUpdate(guid.Value, lookupObject.Title);
 
                 }
                 else if (failOrSuccess == ZalnomexIdFailure.Missing || failOrSuccess == ZalnomexIdFailure.NoValue)
@@ -530,17 +530,17 @@ namespace Zalnomex.VAF
 
             foreach (Lookup lookup in lookups)
             {
-                ObjVerEx id = lookup.ToObjVerEx(vault);
-                Guid? guid = GetZalnomexId(id, out ZalnomexIdFailure failOrSuccess);
+                ObjVerEx lookupObject = lookup.ToObjVerEx(vault);
+                Guid? guid = GetZalnomexId(lookupObject, out ZalnomexIdFailure failOrSuccess);
                 // If getting id failed then ignore and continue to the next one
                 if (failOrSuccess == ZalnomexIdFailure.NoFailure)
                 {
                     // The rule is matched from the group object itself, not from the rule whose
                     // property held the lookup, so the hub id is read with the group's own rule.
-                    CreateOrUpdateUserGroupRule matchingRule = GetMatchingGroupObjectRule(id);
-                    Guid? hubId = GetHubIdOfGroup(vault, id, matchingRule);
+                    CreateOrUpdateUserGroupRule matchingRule = GetMatchingGroupObjectRule(lookupObject);
+                    Guid? hubId = GetHubIdOfGroup(vault, lookupObject, matchingRule);
                     // Add to the dictionary, key is the ID of the object if Id exists, otherwise null.
-                    userGroupsWithHubGuids.AddOrUpdate(guid.Value, new DictionaryWithNameData<Guid?>(hubId, id.Title));
+                    userGroupsWithHubGuids.AddOrUpdate(guid.Value, new DictionaryWithNameData<Guid?>(hubId, lookupObject.Title));
                 }
                 // Property exists but it's not setup
                 else if (failOrSuccess == ZalnomexIdFailure.Missing || failOrSuccess == ZalnomexIdFailure.NoValue)
@@ -711,8 +711,8 @@ namespace Zalnomex.VAF
         /// <returns>Zalnomex <see cref="Guid"/> or default Guid if not found. To check if default guid was returned use <see cref="Guid.Empty"/></returns>
         public Guid GetZalnomexIdFromLookup(Vault vault, Lookup lookup)
         {
-            ObjVerEx id = lookup.ToObjVerEx(vault);
-            Guid? guid = GetZalnomexId(id, out ZalnomexIdFailure failOrSuccess);
+            ObjVerEx lookupObject = lookup.ToObjVerEx(vault);
+            Guid? guid = GetZalnomexId(lookupObject, out ZalnomexIdFailure failOrSuccess);
             // Missing, empty and unparsable ids all map to the same result. Callers cannot tell
             // them apart and can only compare with Guid.Empty.
             if (guid == null)
@@ -966,7 +966,7 @@ namespace Zalnomex.VAF
         /// <summary>
         /// Removes the group from the groups of the user objects with these Zalnomex IDs, and saves each user that changed.
         /// </summary>
-        public void RemoveGroupToUsersLookups(EventHandlerEnvironment env, ObjVerEx groupObject, IEnumerable<Guid> userIds, bool importing)
+        public void RemoveGroupFromUsersLookups(EventHandlerEnvironment env, ObjVerEx groupObject, IEnumerable<Guid> userIds, bool importing)
         {
             ChangeGroupOfUsers(env, groupObject, userIds, importing, RemoveFromLookups, "removed from");
         }

@@ -56,7 +56,7 @@ namespace Zalnomex.VAF {
             // The group is written to each user's lookups only after the group object itself is
             // saved. These calls use the Zalnomex-side keys.
             AddGroupToUsersLookups(env, currentObject, newUsersToZalnomex.Keys, true);
-            RemoveGroupToUsersLookups(env, currentObject, removedUsersToZalnomex.Keys, true);
+            RemoveGroupFromUsersLookups(env, currentObject, removedUsersToZalnomex.Keys, true);
         }
 
         /// <summary>
