@@ -520,7 +520,7 @@ namespace Zalnomex.VAF
 		/// <summary>
 		/// Builds the version comment shown when portal creation fails. Branch order matters: an
 		/// empty errorMessage is read as missing rights and wins over every other cause. An empty
-		/// (not null) email means the account has no email address. A null hubSubGuid means the
+		/// (not null) email means the account has no email address. A null currentUserGuid means the
 		/// portal account lookup threw.
 		/// </summary>
 		public void AddZalnomexCreationFailureComment(EventHandlerEnvironment env, ZalnomexObjectType creationType, bool isGroupHubSpecific, string errorMessage, string details)
@@ -529,19 +529,19 @@ namespace Zalnomex.VAF
 			// Starts as Guid.Empty rather than null, so only a throwing lookup selects the "no
 			// account found" text. If the email is null or empty, the lookup is skipped and this
 			// stays empty.
-			Guid? hubSubGuid = Guid.Empty;
+			Guid? currentUserGuid = Guid.Empty;
 			string userEmail = GetCurrentUserEmail(env).Item1;
 
 			try
 			{
 				if (userEmail != null && userEmail != string.Empty)
 				{
-					hubSubGuid = GetCurrentUserGuidInZalnomex(env).Item1;
+					currentUserGuid = GetCurrentUserGuidInZalnomex(env).Item1;
 				}
 			}
 			catch (Exception)
 			{
-				hubSubGuid = null;
+				currentUserGuid = null;
 			}
 
 			PropertyValue propVal = new PropertyValue() { PropertyDef = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefComment };
@@ -579,7 +579,7 @@ namespace Zalnomex.VAF
 				logMessage += " " + string.Format(Resources.CommentText_NoEmailForUserAccount, env.CurrentUserID);
 				message = string.Format(Resources.CommentText_NoZalnomexObjectCreation, itemType, string.Format(Resources.CommentText_NoEmailForUserAccount, userFullName));
 			}
-			else if (hubSubGuid == null)
+			else if (currentUserGuid == null)
 			{
 				logMessage += " " + errorMessage;
 				message = string.Format(Resources.CommentText_NoZalnomexObjectCreation, itemType, string.Format(Resources.CommentText_NoAccountFoundInZalnomex, userFullName));

@@ -18,7 +18,7 @@ namespace Zalnomex.VAF
     {
         #region Event handler-related methods
 
-        private void CreateNewHubImpl(MFiles.VAF.Common.EventHandlerEnvironment env, CreateOrUpdateHubRule matchingRule, MFiles.VAF.Common.ObjVerEx currentObject, MFiles.VAF.Common.ObjVerEx originalObject, Guid? serviceAccountGuid, Guid? currentUserGuid, string currentUserName, UserOrGroupRole hubRoleForCreator, HubStateData newHubData)
+        private void CreateNewHubImpl(EventHandlerEnvironment env, CreateOrUpdateHubRule matchingRule, ObjVerEx currentObject, ObjVerEx originalObject, Guid? serviceAccountGuid, Guid? currentUserGuid, string currentUserName, UserOrGroupRole hubRoleForCreator, HubStateData newHubData)
         {
             var vault = env.Vault;
             // The hub exists in Zalnomex before any metadata is written. If the try block fails,
@@ -34,7 +34,7 @@ namespace Zalnomex.VAF
                 // The name is written only when the property is missing or empty, so a name the
                 // user typed is kept.
                 if (matchingRule.HubNameProperty != null)
-                    if (!currentObject.TryGetProperty(matchingRule.HubNameProperty, out PropertyValue nullVar) || string.IsNullOrEmpty(nullVar.GetValueAsLocalizedText())) currentObject.SetProperty(matchingRule.HubNameProperty, MFDataType.MFDatatypeText, newHubData.HubName);
+                    if (!currentObject.TryGetProperty(matchingRule.HubNameProperty, out PropertyValue namePropertyValue) || string.IsNullOrEmpty(namePropertyValue.GetValueAsLocalizedText())) currentObject.SetProperty(matchingRule.HubNameProperty, MFDataType.MFDatatypeText, newHubData.HubName);
                 // The id, link and status are saved before the template users are read. This keeps
                 // the object tied to the hub even if a later step throws.
                 SavePropertiesAsCurrentUser(env, currentObject);
@@ -550,7 +550,7 @@ namespace Zalnomex.VAF
                     }
                     int groupClass = vault.ClassOperations.GetObjectClassesAdmin(groupRule.OTUserGroup).Cast<ObjectClassAdmin>().FirstOrDefault()?.ID
                         ?? throw new Exception(Resources.ErrorText_CannotGetDefaultClass);
-                    var groupObject = new PropertyValues();
+                    var groupProperties = new PropertyValues();
                     var values = new[]
                     {
                         ((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass, MFDataType.MFDatatypeLookup, (object)groupClass),
@@ -562,9 +562,9 @@ namespace Zalnomex.VAF
                     {
                         var propertyValue = new PropertyValue { PropertyDef = property };
                         propertyValue.TypedValue.SetValue(dataType, value);
-                        groupObject.SetProperty(propertyValue);
+                        groupProperties.SetProperty(propertyValue);
                     }
-                    vault.ObjectOperations.CreateNewObjectEx(groupRule.OTUserGroup, groupObject);
+                    vault.ObjectOperations.CreateNewObjectEx(groupRule.OTUserGroup, groupProperties);
                 }
                 hubGroupIds.Add(group.Id);
             }

@@ -80,9 +80,9 @@ namespace Zalnomex.VAF
             // The localized text is used only to test for emptiness; the unlocalized text is what
             // gets compared with Zalnomex. If the name property is missing or empty, the name
             // stays "".
-            if (configuredHubNameProp != null && objectVersion.HasProperty(configuredHubNameProp) && objectVersion.TryGetProperty(configuredHubNameProp, out PropertyValue mfiHubName) && !string.IsNullOrEmpty(mfiHubName.GetValueAsLocalizedText()))
+            if (configuredHubNameProp != null && objectVersion.HasProperty(configuredHubNameProp) && objectVersion.TryGetProperty(configuredHubNameProp, out PropertyValue hubNamePropertyValue) && !string.IsNullOrEmpty(hubNamePropertyValue.GetValueAsLocalizedText()))
             {
-                hubNameInMFiles = mfiHubName.GetValueAsUnlocalizedText();
+                hubNameInMFiles = hubNamePropertyValue.GetValueAsUnlocalizedText();
             }
 
             if (hubConf.HubTemplateSelectorProperty != null && objectVersion.HasProperty(hubConf.HubTemplateSelectorProperty))
@@ -214,22 +214,22 @@ namespace Zalnomex.VAF
             Dictionary<Guid, string> companyGroupGuidsInCurrentVersion = this.GetCompanyGroupsForHubInObjectVersion(env, objectVersion);
             Dictionary<Guid, string> hubGroupGuidsInCurrentVersion = this.GetHubGroupsForHubUpdateInObjectVersion(env, objectVersion, hubInfo.Identifier);
 
-            Guid? userGuiFromServiceAccount = null;
+            Guid? serviceAccountUserGuid = null;
 
             // The service account lookup applies only with integration-account authentication
-            // ("0") and a configured email. Without a match, the lookup is logged and the
+            // and a configured email. Without a match, the lookup is logged and the
             // remaining steps run with no service-account guard.
-            if (Configuration.ZalnomexConnectionSettings.AuthenticationKind == "0" /*Integration account*/ &&
+            if (Configuration.ZalnomexConnectionSettings.AuthenticationKind == AuthenticationKind.IntegrationAccount &&
                 !string.IsNullOrEmpty(Configuration.ZalnomexConnectionSettings.ZalnomexIntegrationAccount.ZalnomexServiceAccountEmail))
             {
-                userGuiFromServiceAccount = this.zalnomexClient.SearchForUser(Configuration.ZalnomexConnectionSettings.ZalnomexIntegrationAccount.ZalnomexServiceAccountEmail.ToString(), out var userSearchError);
+                serviceAccountUserGuid = this.zalnomexClient.SearchForUser(Configuration.ZalnomexConnectionSettings.ZalnomexIntegrationAccount.ZalnomexServiceAccountEmail, out var userSearchError);
 
-                if (userGuiFromServiceAccount != null)
+                if (serviceAccountUserGuid != null)
                 {
                     // The service account may not be removed from either the user or the admin
                     // list. Removing it would cut off this application's own access to the hub.
-                    if ((userGuidsInPreviousVersion.ContainsKey(userGuiFromServiceAccount.Value) && !userGuidsInCurrentVersion.ContainsKey(userGuiFromServiceAccount.Value)) ||
-                        (adminGuidsInPreviousVersion.ContainsKey(userGuiFromServiceAccount.Value) && !adminGuidsInCurrentVersion.ContainsKey(userGuiFromServiceAccount.Value)))
+                    if ((userGuidsInPreviousVersion.ContainsKey(serviceAccountUserGuid.Value) && !userGuidsInCurrentVersion.ContainsKey(serviceAccountUserGuid.Value)) ||
+                        (adminGuidsInPreviousVersion.ContainsKey(serviceAccountUserGuid.Value) && !adminGuidsInCurrentVersion.ContainsKey(serviceAccountUserGuid.Value)))
                     {
                         throw new Exception(Properties.Resources.ErrorText_CannotRemoveServiceAccount);
                     }
@@ -265,12 +265,12 @@ namespace Zalnomex.VAF
 
             // The service account is also kept out of every user and admin change sent to
             // Zalnomex, so its role there is never altered by a vault edit.
-            if (userGuiFromServiceAccount.HasValue)
+            if (serviceAccountUserGuid.HasValue)
             {
-                addedUsersToHubInMFiles.Remove(userGuiFromServiceAccount.Value);
-                removedUsersFromHubInMFiles.Remove(userGuiFromServiceAccount.Value);
-                addedAdminsInMFiles.Remove(userGuiFromServiceAccount.Value);
-                removedAdminsInMFiles.Remove(userGuiFromServiceAccount.Value);
+                addedUsersToHubInMFiles.Remove(serviceAccountUserGuid.Value);
+                removedUsersFromHubInMFiles.Remove(serviceAccountUserGuid.Value);
+                addedAdminsInMFiles.Remove(serviceAccountUserGuid.Value);
+                removedAdminsInMFiles.Remove(serviceAccountUserGuid.Value);
             }
 
             Dictionary<Guid, string> addedCompanyGroups = companyGroupGuidsInCurrentVersion.Where(x => !companyGroupGuidsInZalnomex.ContainsKey(x.Key) && !companyGroupGuidsInPreviousVersion.ContainsKey(x.Key)).DistinctBy(x => x.Key).ToDictionary(x => x.Key, x => x.Value);

@@ -121,16 +121,16 @@ namespace Zalnomex.VAF.Configuration
             };
 
             // Older settings had only one sign-in method, so upgraded settings always use the
-            // integration account ("0").
+            // integration account.
             var connectionCfg = new ConnectionConfiguration
 			{
 				ZalnomexApiUrl = oldAppConfiguration.ZalnomexConnectionSettings.ZalnomexApiUrl,
 
-				AuthenticationKind = "0"
+				AuthenticationKind = AuthenticationKind.IntegrationAccount
 			};
 
 			// The integration account is created only when an email or a token was saved. If both
-			// are blank it stays null, and with kind "0" that leaves an empty section.
+			// are blank it stays null, and with the integration account kind that leaves an empty section.
 			if(
                 !string.IsNullOrWhiteSpace(oldAppConfiguration.ZalnomexConnectionSettings.ZalnomexServiceAccountEmail) ||
                 !string.IsNullOrWhiteSpace(oldAppConfiguration.ZalnomexConnectionSettings.ZalnomexAccessToken)
