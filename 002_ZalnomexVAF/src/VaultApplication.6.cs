@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
 using Zalnomex.API.Client;
 using Zalnomex.API.Client.DTO;
 using Zalnomex.VAF.Classes;
@@ -68,28 +67,28 @@ namespace Zalnomex.VAF {
         private static String importFullMetadata = "cmdImportFullMetadata";
         private static String repairHubUrl = "cmdRepairHubUrl";
 
-        private void ImportRequiredMetadataAndConfiguration(Vault Vault)
+        private void ImportRequiredMetadataAndConfiguration(Vault vault)
         {
             // The minimal builder produces only the required metadata, while the full builder
             // below produces all of it.
-            IConfigurationBuilder em_requiredMetadata = new MinimalConfigurationBuilder(Vault);
+            IConfigurationBuilder requiredMetadataBuilder = new MinimalConfigurationBuilder(vault);
 
-            AppConfiguration newConfiguration = em_requiredMetadata.BuildConfiguration();
+            AppConfiguration newConfiguration = requiredMetadataBuilder.BuildConfiguration();
             // Options from the current configuration are carried into the newly built one so that
             // importing does not reset them.
-            newConfiguration = em_requiredMetadata.SaveOldOptions(newConfiguration, Configuration);
+            newConfiguration = requiredMetadataBuilder.SaveOldOptions(newConfiguration, Configuration);
 
-            this.ImportConfiguration(Vault, newConfiguration);
+            this.ImportConfiguration(vault, newConfiguration);
         }
 
-        private void ImportFullMetadataAndConfiguration(Vault Vault)
+        private void ImportFullMetadataAndConfiguration(Vault vault)
         {
-            IConfigurationBuilder em_fullMetadata = new FullConfigurationBuilder(Vault);
+            IConfigurationBuilder fullMetadataBuilder = new FullConfigurationBuilder(vault);
 
-            AppConfiguration newConfiguration = em_fullMetadata.BuildConfiguration();
-            newConfiguration = em_fullMetadata.SaveOldOptions(newConfiguration, Configuration);
+            AppConfiguration newConfiguration = fullMetadataBuilder.BuildConfiguration();
+            newConfiguration = fullMetadataBuilder.SaveOldOptions(newConfiguration, Configuration);
 
-            this.ImportConfiguration(Vault, newConfiguration);
+            this.ImportConfiguration(vault, newConfiguration);
         }
 
         /// <summary>
