@@ -20,8 +20,6 @@ namespace Zalnomex.VAF
         {
             this.Logger.Info($"CreateNewUser triggered.");
 
-            const int operationType = (int)ZalnomexOperationType.CreateUser;
-
             var hubUserConfiguration = this.Configuration.HubUserConfiguration;
 
             var objVer = env.ObjVerEx;
@@ -100,17 +98,17 @@ namespace Zalnomex.VAF
                 throw new Exception(string.Format(Resources.ErrorText_ConflictingTypesInMFiles, nameWithId));
             }
 
-            var noRights = false;
+            var hasRights = false;
             var errorMsg = string.Empty;
-            string groupName = null;
+            string missingRole = null;
             try
             {
                 // Creation continues only when this check returns true. If the check throws, its
                 // message is kept in errorMsg and reported by the failure comment below instead of
                 // being rethrown.
-                if (CurrentUserHasRights(env, (ZalnomexOperationType)operationType, out groupName, null, -1, internalUser, false, UserOrGroupRole.NoHubAccess))
+                if (CurrentUserHasRights(env, ZalnomexOperationType.CreateUser, out missingRole, null, -1, internalUser, false, UserOrGroupRole.NoHubAccess))
                 {
-                    noRights = true;
+                    hasRights = true;
                 }
             }
             catch (Exception ex)
@@ -121,9 +119,9 @@ namespace Zalnomex.VAF
 
             // A missing right is not an error here: a creation-failure comment is added and the
             // handler returns without touching the sharing portal.
-            if (!noRights)
+            if (!hasRights)
             {
-                AddZalnomexCreationFailureComment(env, ZalnomexObjectType.User, isGroupHubSpecific: false, errorMsg, details: groupName);
+                AddZalnomexCreationFailureComment(env, ZalnomexObjectType.User, isGroupHubSpecific: false, errorMsg, details: missingRole);
                 return;
             }
 
@@ -131,17 +129,17 @@ namespace Zalnomex.VAF
 
             // Holds every selected group, both company groups and hub groups, keyed by group GUID
             // with its display name; this is the set later sent to the portal.
-            var newZalnoMexGroupsByGuid = groupNamesUpdateMetadataObject.ToDictionary(e => e.Key, e => e.Value.Name);
+            var newZalnomexGroupsByGuid = groupNamesUpdateMetadataObject.ToDictionary(e => e.Key, e => e.Value.Name);
 
             // Entries without hub data are company-level groups, checked with
             // ModifyUserCompanyGroups.
-            var allZalnomexGroupIDs = groupNamesUpdateMetadataObject
+            var companyGroupIds = groupNamesUpdateMetadataObject
               .Where(x => !x.Value.Data.HasValue)
               .Select(x => x.Key).ToList();
 
             // Entries with hub data are grouped by their hub GUID, so each hub's status is fetched
             // once for all of its groups. For example, three groups in two hubs give two keys.
-            var hubRefDict = groupNamesUpdateMetadataObject
+            var hubGroupIdsByHub = groupNamesUpdateMetadataObject
               .Where(x => x.Value.Data.HasValue)
               .GroupBy(x => x.Value.Data)
               .ToDictionary(g => g.Key.Value, g => g.Select(kvp => kvp.Key).ToList());
@@ -159,26 +157,26 @@ namespace Zalnomex.VAF
 
             // The company-group right is only required when there is at least one company group or
             // group to create.
-            if (allZalnomexGroupIDs.Count > 0 || uncreatedMFilesGroupsToCreate.Count > 0)
+            if (companyGroupIds.Count > 0 || uncreatedMFilesGroupsToCreate.Count > 0)
             {
-                if (!CurrentUserHasRights(env, ZalnomexOperationType.ModifyUserCompanyGroups, out var groupNameFailed, null, -1, false, false, UserOrGroupRole.NoHubAccess))
+                if (!CurrentUserHasRights(env, ZalnomexOperationType.ModifyUserCompanyGroups, out var missingGroupRole, null, -1, false, false, UserOrGroupRole.NoHubAccess))
                 {
-                    throw new Exception(Resources.ErrorText_NoRightsToModifyUserGroups + (string.IsNullOrWhiteSpace(groupNameFailed) ? "" : $" ({groupNameFailed})"));
+                    throw new Exception(Resources.ErrorText_NoRightsToModifyUserGroups + (string.IsNullOrWhiteSpace(missingGroupRole) ? "" : $" ({missingGroupRole})"));
                 }
             }
 
             // Every rights check runs before the user is created, so a missing right stops the
             // handler with nothing yet written to the portal.
-            foreach (var item in hubRefDict)
+            foreach (var item in hubGroupIdsByHub)
             {
                 var hubGuid = item.Key;
                 var hubStatus = GetHubStatusFromZalnomex(hubGuid);
-                foreach (var groGuid in item.Value)
+                foreach (var groupGuid in item.Value)
                 {
-                    var roleInHub = GetRoleInHub(hubGuid, groGuid, null);
-                    if (!CurrentUserHasRights(env, ZalnomexOperationType.ModifyUserHubGroups, out var groupNameFailed, hubGuid, hubStatus, false, false, roleInHub))
+                    var roleInHub = GetRoleInHub(hubGuid, groupGuid, null);
+                    if (!CurrentUserHasRights(env, ZalnomexOperationType.ModifyUserHubGroups, out var missingGroupRole, hubGuid, hubStatus, false, false, roleInHub))
                     {
-                        throw new Exception(string.Format(Resources.ErrorText_NoRightsToModifyUsersInHubGroup, hubGuid) + (string.IsNullOrWhiteSpace(groupNameFailed) ? "" : $" ({groupNameFailed})"));
+                        throw new Exception(string.Format(Resources.ErrorText_NoRightsToModifyUsersInHubGroup, hubGuid) + (string.IsNullOrWhiteSpace(missingGroupRole) ? "" : $" ({missingGroupRole})"));
                     }
                 }
             }
@@ -186,12 +184,12 @@ namespace Zalnomex.VAF
             foreach (var hubGuid in mappedMFilesGroupsToUpdate)
             {
                 var hubStatus = GetHubStatusFromZalnomex(hubGuid);
-                if (!CurrentUserHasRights(env, ZalnomexOperationType.ModifyUserHubGroups, out var groupNameFailed, hubGuid, hubStatus, false, false, UserOrGroupRole.HubOrGroupUser))
+                if (!CurrentUserHasRights(env, ZalnomexOperationType.ModifyUserHubGroups, out var missingGroupRole, hubGuid, hubStatus, false, false, UserOrGroupRole.HubOrGroupUser))
                 {
-                    throw new Exception(string.Format(Resources.ErrorText_NoRightsToModifyUsersInHubGroup, hubGuid) + (string.IsNullOrWhiteSpace(groupNameFailed) ? "" : $" ({groupNameFailed})"));
+                    throw new Exception(string.Format(Resources.ErrorText_NoRightsToModifyUsersInHubGroup, hubGuid) + (string.IsNullOrWhiteSpace(missingGroupRole) ? "" : $" ({missingGroupRole})"));
                 }
             }
-            CheckAddedGroups(newZalnoMexGroupsByGuid);
+            CheckAddedGroups(newZalnomexGroupsByGuid);
 
             newUserData.Email = email;
             newUserData.FirstName = firstName;
@@ -201,7 +199,7 @@ namespace Zalnomex.VAF
             // New users are always created enabled, because disabled states were rejected above.
             newUserData.EnableInZalnomex = UserEnabledStatus.Enabled;
             newUserData.SetInternalInMFiles = internalUser;
-            newUserData.NewGroupsToZalnomex = newZalnoMexGroupsByGuid;
+            newUserData.NewGroupsToZalnomex = newZalnomexGroupsByGuid;
             newUserData.NewGroupsToMFiles = new Dictionary<Guid, string>();
 
             CreateNewUserImpl(env, objVer, newUserData, matchingRule);
@@ -305,23 +303,23 @@ namespace Zalnomex.VAF
             List<Guid> updatedHubGroups = new List<Guid>();
             foreach (var kvp in mfilesGroupsAndHubGroupsToUpdate)
             {
-                foreach (var objverGroup in kvp.Value)
+                foreach (var groupObject in kvp.Value)
                 {
-                    var mapping = GetZalnomexId(objverGroup, out var failure);
+                    var groupId = GetZalnomexId(groupObject, out var failure);
                     // Groups already sent through NewGroupsToZalnomex are skipped so the user is
                     // not added to the same group twice.
-                    if (failure == ZalnomexIdFailure.NoFailure && !newUserData.NewGroupsToZalnomex.ContainsKey(mapping.Value))
+                    if (failure == ZalnomexIdFailure.NoFailure && !newUserData.NewGroupsToZalnomex.ContainsKey(groupId.Value))
                     {
-                        zalnomexClient.AddUserToGroup(mapping.Value, zalnomexId, out var err7);
-                        if (err7 != null)
+                        zalnomexClient.AddUserToGroup(groupId.Value, zalnomexId, out var addError);
+                        if (addError != null)
                         {
                             // A failure here is only logged, and the group is left out of the user's lookups. The
                             // rest of the groups are still processed.
-                            LogApiError(err7, $"Tried to add new user {zalnomexId} to group {mapping.Value}" +
+                            LogApiError(addError, $"Tried to add new user {zalnomexId} to group {groupId.Value}" +
                               $" since the group has this user object in its metadata in M-Files, but adding the user failed in M-Files Zalnomex.");
                         }
                         else
-                            updatedHubGroups.Add(mapping.Value);
+                            updatedHubGroups.Add(groupId.Value);
                     }
                 }
             }
