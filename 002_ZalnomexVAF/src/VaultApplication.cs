@@ -34,13 +34,12 @@ namespace Zalnomex.VAF
 		public void UpdateHubWithLatestInformationFromZalnomex(EventHandlerEnvironment env, ObjVerEx currentObject, Guid hubGuid, CreateOrUpdateHubRule matchingRule, bool idMustBeSet, bool urlMustBeSet)
 		{
 			var vault = env.Vault;
-			var vaultApplication = this;
-			var hubConfigs = vaultApplication.Configuration.HubConfiguration;
+			var hubConfigs = Configuration.HubConfiguration;
 			var anyUpdatesMade = false;
 			// We know that the Zalnomex ID is missing in this specific case.
 			if (idMustBeSet)
 			{
-				currentObject.SetProperty(vaultApplication.Configuration.ZalnomexGlobalSettings.ZalnomexId, MFDataType.MFDatatypeText, hubGuid.ToString());
+				currentObject.SetProperty(Configuration.ZalnomexGlobalSettings.ZalnomexId, MFDataType.MFDatatypeText, hubGuid.ToString());
 				anyUpdatesMade = true;
 			}
 
@@ -132,7 +131,7 @@ namespace Zalnomex.VAF
 			{
 				// The parent is checked only when the property is already present on the object.
 				// It is never added to an object that lacks it.
-				if (currentObject.TryGetProperty(matchingRule.HubParentProperty, out PropertyValue parentPropery))
+				if (currentObject.TryGetProperty(matchingRule.HubParentProperty, out PropertyValue parentProperty))
 				{
 					var parentHubGuid = zalnomexClient.GetHubParent(updatedHubResourceInfo.Name, updatedHubResourceInfo.Id, out ErrorResultDTO parentError);
 					if (parentError != null)
@@ -173,9 +172,9 @@ namespace Zalnomex.VAF
 							anyUpdatesMade = true;
 						}
 					}
-					else if (parentPropery.TypedValue.GetValueAsLookups().Count > 0)
+					else if (parentProperty.TypedValue.GetValueAsLookups().Count > 0)
 					{
-						parentPropery.TypedValue.SetValueToNULL(MFDataType.MFDatatypeLookup);
+						parentProperty.TypedValue.SetValueToNULL(MFDataType.MFDatatypeLookup);
 						anyUpdatesMade = true;
 					}
 				}
@@ -242,7 +241,7 @@ namespace Zalnomex.VAF
 				// The changes are saved first, and the version comment then goes on the saved
 				// version through the vault API.
 				SavePropertiesAsCurrentUser(env, currentObject);
-				var versionCommentForHubUpdate = AddCommentFoundHubInZalnomexInHubUpdate(vault, currentObject);
+				AddCommentFoundHubInZalnomexInHubUpdate(vault, currentObject);
 			}
 		}
 
@@ -512,17 +511,17 @@ namespace Zalnomex.VAF
 		/// </summary>
 		public Dictionary<ObjVerEx, Tuple<Guid, CreateOrUpdateUserRule>> GetUserObjects(MFilesAPI.Vault vault)
 		{
-			var hubMatchingDict = new Dictionary<ObjVerEx, Tuple<Guid, CreateOrUpdateUserRule>>();
+			var userMatchingDict = new Dictionary<ObjVerEx, Tuple<Guid, CreateOrUpdateUserRule>>();
 			foreach (var user in GetUsersInVault(vault))
 			{
 				var userRule = GetMatchingUserObjectRule(user);
 				var userGuid = GetZalnomexId(user, out ZalnomexIdFailure userIdFailure);
 				if (userGuid != null)
 				{
-					hubMatchingDict.AddOrUpdate(user, new Tuple<Guid, CreateOrUpdateUserRule>(userGuid.Value, userRule));
+					userMatchingDict.AddOrUpdate(user, new Tuple<Guid, CreateOrUpdateUserRule>(userGuid.Value, userRule));
 				}
 			}
-			return hubMatchingDict;
+			return userMatchingDict;
 		}
 
 		/// <summary>
@@ -530,17 +529,17 @@ namespace Zalnomex.VAF
 		/// </summary>
 		public Dictionary<ObjVerEx, Tuple<Guid, CreateOrUpdateUserGroupRule>> GetGroupObjects(MFilesAPI.Vault vault)
 		{
-			var hubMatchingDict = new Dictionary<ObjVerEx, Tuple<Guid, CreateOrUpdateUserGroupRule>>();
+			var groupMatchingDict = new Dictionary<ObjVerEx, Tuple<Guid, CreateOrUpdateUserGroupRule>>();
 			foreach (var group in GetGroupsInVault(vault))
 			{
 				var groupRule = GetMatchingGroupObjectRule(group);
 				var groupGuid = GetZalnomexId(group, out ZalnomexIdFailure groupIdFailure);
 				if (groupGuid != null)
 				{
-					hubMatchingDict.AddOrUpdate(group, new Tuple<Guid, CreateOrUpdateUserGroupRule>(groupGuid.Value, groupRule));
+					groupMatchingDict.AddOrUpdate(group, new Tuple<Guid, CreateOrUpdateUserGroupRule>(groupGuid.Value, groupRule));
 				}
 			}
-			return hubMatchingDict;
+			return groupMatchingDict;
 		}
 	
 
