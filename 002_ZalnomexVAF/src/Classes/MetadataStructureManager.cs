@@ -183,10 +183,9 @@ namespace Zalnomex.VAF.Classes
             objType = Vault.ValueListOperations.AddValueListAdmin(objType);
             foreach(var item in vlInfo.Items)
             {
-                // p is the number of attempts per item and t the delay in seconds between them.
-                var p = 4;
-                var t = 4;
-                for (int i = 0; i < p; i++)
+                var attempts = 4;
+                var delaySeconds = 4;
+                for (int i = 0; i < attempts; i++)
                 {
                     ValueListItem vlItem = new ValueListItem() { Name = item };
 
@@ -200,10 +199,10 @@ namespace Zalnomex.VAF.Classes
                     }
                     catch (Exception e)
                     {
-                        // Only the last attempt (i == 3 when p is 4) rethrows, wrapping the
+                        // Only the last attempt (i == 3 when attempts is 4) rethrows, wrapping the
                         // original exception; earlier failures are swallowed and retried after a
                         // delay.
-                        if (i == p - 1)
+                        if (i == attempts - 1)
                         {
                             //if we've tried x times, fail and log message
                             throw new ExceptionWithLogMessage(
@@ -216,10 +215,10 @@ namespace Zalnomex.VAF.Classes
                         }
                         else
                         {
-                            // Waits t seconds (4) between attempts, blocking this thread; four
+                            // Waits delaySeconds (4) between attempts, blocking this thread; four
                             // attempts allow up to three waits, about 12 seconds, before the final
                             // failure is rethrown.
-                            System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(t)).Wait();
+                            System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(delaySeconds)).Wait();
                         }
                     }
                 }

@@ -65,7 +65,7 @@ namespace Zalnomex.VAF.Configuration
             // The copy keeps every setting except OptionalFilters, which is replaced with an empty
             // condition set, so any filters on this rule are dropped rather than carried over. The
             // MFIdentifier and condition values are assigned by reference, not cloned.
-            var c = new CreateOrUpdateUserRule
+            var copy = new CreateOrUpdateUserRule
             {
                 Name = Name,
                 OTHubUser = OTHubUser,
@@ -78,7 +78,7 @@ namespace Zalnomex.VAF.Configuration
                 HubAdminProperty = HubAdminProperty
             };
 
-            return c;
+            return copy;
         }
     }
 
@@ -125,7 +125,7 @@ namespace Zalnomex.VAF.Configuration
         {
             // The copy keeps every setting except OptionalFilters, which becomes an empty
             // condition set. Identifier values are shared with the source rule, not cloned.
-            var c = new CreateOrUpdateUserGroupRule
+            var copy = new CreateOrUpdateUserGroupRule
             {
                 Name = Name,
                 OTUserGroup = OTUserGroup,
@@ -136,7 +136,7 @@ namespace Zalnomex.VAF.Configuration
                 OptionalFilters = new SearchConditionsJA()
             };
 
-            return c;
+            return copy;
         }
     }
 
