@@ -291,8 +291,8 @@ namespace Zalnomex.VAF.Classes.ConfigurationBuilder
             var oldFedAuth = oldConnConf.ZalnomexFederatedAuthentication;
             var isOldFedAuthEmpty = oldFedAuth == null;
 
-            var oldISAcc = oldConnConf.ZalnomexIntegrationAccount;
-            var isOldISAccEmpty = oldISAcc == null;
+            var oldIntegrationAccount = oldConnConf.ZalnomexIntegrationAccount;
+            var isOldIntegrationAccountEmpty = oldIntegrationAccount == null;
 
             if (!isOldFedAuthEmpty)
             {
@@ -317,16 +317,16 @@ namespace Zalnomex.VAF.Classes.ConfigurationBuilder
                     isOldFedAuthEmpty = true;
             }
 
-            if (!isOldISAccEmpty)
+            if (!isOldIntegrationAccountEmpty)
             {
-                if (string.IsNullOrWhiteSpace(oldISAcc?.ZalnomexServiceAccountEmail) &&
-                    string.IsNullOrWhiteSpace(oldISAcc?.ZalnomexAccessToken))
-                    isOldISAccEmpty = true;
+                if (string.IsNullOrWhiteSpace(oldIntegrationAccount?.ZalnomexServiceAccountEmail) &&
+                    string.IsNullOrWhiteSpace(oldIntegrationAccount?.ZalnomexAccessToken))
+                    isOldIntegrationAccountEmpty = true;
             }
 
             // Example: a blank federated section and an integration account with only an access
             // token keep the integration account and set federated authentication to null.
-            if (isOldFedAuthEmpty == true && isOldISAccEmpty == true)
+            if (isOldFedAuthEmpty == true && isOldIntegrationAccountEmpty == true)
             {
                 newConfig.ZalnomexConnectionSettings = null;
                 return newConfig;
@@ -335,7 +335,7 @@ namespace Zalnomex.VAF.Classes.ConfigurationBuilder
             // Empty sections become null so blank values are not saved back as if they had been
             // entered.
             newConfig.ZalnomexConnectionSettings.ZalnomexFederatedAuthentication = isOldFedAuthEmpty == false ? oldFedAuth : null;
-            newConfig.ZalnomexConnectionSettings.ZalnomexIntegrationAccount = isOldISAccEmpty == false ? oldISAcc : null;
+            newConfig.ZalnomexConnectionSettings.ZalnomexIntegrationAccount = isOldIntegrationAccountEmpty == false ? oldIntegrationAccount : null;
 
             return newConfig;
         }

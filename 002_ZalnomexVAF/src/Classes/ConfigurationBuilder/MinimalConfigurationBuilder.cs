@@ -228,8 +228,8 @@ namespace Zalnomex.VAF.Classes.ConfigurationBuilder
             var oldFedAuth = oldConnConf.ZalnomexFederatedAuthentication;
             var isOldFedAuthEmpty = oldFedAuth == null;
 
-            var oldISAcc = oldConnConf.ZalnomexIntegrationAccount;
-            var isOldISAccEmpty = oldISAcc == null;
+            var oldIntegrationAccount = oldConnConf.ZalnomexIntegrationAccount;
+            var isOldIntegrationAccountEmpty = oldIntegrationAccount == null;
 
             if (!isOldFedAuthEmpty)
             {
@@ -251,23 +251,23 @@ namespace Zalnomex.VAF.Classes.ConfigurationBuilder
                     isOldFedAuthEmpty = true;
             }
 
-            if (!isOldISAccEmpty)
+            if (!isOldIntegrationAccountEmpty)
             {
-                if (string.IsNullOrWhiteSpace(oldISAcc?.ZalnomexServiceAccountEmail) &&
-                    string.IsNullOrWhiteSpace(oldISAcc?.ZalnomexAccessToken))
-                    isOldISAccEmpty = true;
+                if (string.IsNullOrWhiteSpace(oldIntegrationAccount?.ZalnomexServiceAccountEmail) &&
+                    string.IsNullOrWhiteSpace(oldIntegrationAccount?.ZalnomexAccessToken))
+                    isOldIntegrationAccountEmpty = true;
             }
 
             // Example: a filled service account email with a blank federated section keeps only
             // the integration account.
-            if (isOldFedAuthEmpty == true && isOldISAccEmpty == true)
+            if (isOldFedAuthEmpty == true && isOldIntegrationAccountEmpty == true)
             {
                 newConfig.ZalnomexConnectionSettings = null;
                 return newConfig;
             }
 
             newConfig.ZalnomexConnectionSettings.ZalnomexFederatedAuthentication = isOldFedAuthEmpty == false ? oldFedAuth : null;
-            newConfig.ZalnomexConnectionSettings.ZalnomexIntegrationAccount = isOldISAccEmpty == false ? oldISAcc : null;
+            newConfig.ZalnomexConnectionSettings.ZalnomexIntegrationAccount = isOldIntegrationAccountEmpty == false ? oldIntegrationAccount : null;
 
             return newConfig;
         }
