@@ -1,145 +1,80 @@
+using System;
 using System.Collections.Generic;
-using System.Runtime.Serialization;
+using System.Linq;
 
 namespace Zalnomex.VAF.Utility
 {
     /// <summary>
-    /// Struct to hold data with a name.
+    /// Extensions for DictionaryWithName class.
     /// </summary>
-    public struct DictionaryWithNameData<D>
+    public static class DictionaryWithNameExtensions
     {
         /// <summary>
-        /// Name and Data are both settable, but the struct is a value type, so dict[key].Name = x
-        /// does not compile; replace the whole entry (for example through AddOrUpdate) to change
-        /// it.
+        /// Converts an IEnumerable<KeyValuePair<TKey,DictionaryWithNameData<TData>>> to a DictionaryWithName<TKey,TData>.
         /// </summary>
-        public string Name { get; set; }
-        public D Data { get; set; }
-        /// <summary>
-        /// Arguments are data first, then name, the reverse of the property order above; swapping
-        /// them with a string data type compiles without error.
-        /// </summary>
-        public DictionaryWithNameData(D data, string name)
+        /// <returns>return a new DictionaryWithName<TKey,TData>.</returns>
+        public static DictionaryWithName<TKey, TData> ToDictionaryWithNameData<TKey, TData>(this IEnumerable<KeyValuePair<TKey, DictionaryWithNameData<TData>>> source)
         {
-            // A struct constructor must assign every auto-property before it returns, so both
-            // assignments are required.
-            Data = data;
-            Name = name;
+            // The intermediate ToDictionary uses the default key comparer, so keys that a custom
+            // comparer would merge are still kept apart, and a duplicate key throws
+            // ArgumentException. For example, keys "A" and "a" give two entries, and the result
+            // then uses the default comparer as well.
+            return new DictionaryWithName<TKey, TData>(source.ToDictionary(e => e.Key, e => e.Value));
         }
-
-    }
-    /// <summary>
-    /// Dictionary class to hold data with a name.
-    /// </summary>
-    /// <typeparam name="T">Key of the Dictionary.</typeparam>
-    /// <typeparam name="E">Data asigned to the key Dictionary.</typeparam>
-    public class DictionaryWithName<T, E> : Dictionary<T, DictionaryWithNameData<E>>
-    {
         /// <summary>
-        /// Each constructor only forwards to Dictionary, so key rules are the base ones: a null key
-        /// throws, and Add with a duplicate key throws ArgumentException.
+        /// Converts an IEnumerable<TSource> to a DictionaryWithName<TKey,TData> using the given key, element and name selectors.
         /// </summary>
-        public DictionaryWithName() : base() { }
-
-        //
-        // Summary:
-        //     Initializes a new instance of the System.Collections.Generic.Dictionary`2 class
-        //     that is empty, has the specified initial capacity, and uses the default equality
-        //     comparer for the key type.
-        public DictionaryWithName(int capacity) : base(capacity) { }
-
-        //
-        // Summary:
-        //     Initializes a new instance of the System.Collections.Generic.Dictionary`2 class
-        //     that is empty, has the default initial capacity, and uses the specified
-        //     System.Collections.Generic.IEqualityComparer`1 .
-        //
-        // Parameters:
-        //   comparer:
-        //     The System.Collections.Generic.IEqualityComparer`1 implementation to use when
-        //     comparing keys, or null to use the default System.Collections.Generic.EqualityComparer`1
-        //     for the type of the key.
-
-        public DictionaryWithName(IEqualityComparer<T> comparer) : base(comparer) { }
-        //
-        // Summary:
-        //     Initializes a new instance of the System.Collections.Generic.Dictionary`2 class
-        //     that contains elements copied from the specified System.Collections.Generic.IDictionary`2
-        //     and uses the default equality comparer for the key type.
-        //
-        // Parameters:
-        //   dictionary:
-        //     The System.Collections.Generic.IDictionary`2 whose elements are copied to the
-        //     new System.Collections.Generic.Dictionary`2 .
-        //
-        // Exceptions:
-        //   T:System.ArgumentNullException:
-        //     dictionary is null.
-        //
-        //   T:System.ArgumentException:
-        //     dictionary contains one or more duplicate keys.
-
-        public DictionaryWithName(IDictionary<T, DictionaryWithNameData<E>> dictionary) : base(dictionary) { }
-        //
-        // Summary:
-        //     Initializes a new instance of the System.Collections.Generic.Dictionary`2 class
-        //     that is empty, has the specified initial capacity, and uses the specified
-        //     System.Collections.Generic.IEqualityComparer`1 .
-        //
-        // Parameters:
-        //   capacity:
-        //     The initial number of elements that the System.Collections.Generic.Dictionary`2
-        //     can contain.
-        //
-        //   comparer:
-        //     The System.Collections.Generic.IEqualityComparer`1 implementation to use when
-        //     comparing keys, or null to use the default System.Collections.Generic.EqualityComparer`1
-        //     for the type of the key.
-        //
-        // Exceptions:
-        //   T:System.ArgumentOutOfRangeException:
-        //     capacity is less than 0.
-
-        public DictionaryWithName(int capacity, IEqualityComparer<T> comparer) : base(capacity, comparer) { }
-        //
-        // Summary:
-        //     Initializes a new instance of the System.Collections.Generic.Dictionary`2 class
-        //     that contains elements copied from the specified System.Collections.Generic.IDictionary`2
-        //     and uses the specified System.Collections.Generic.IEqualityComparer`1.
-        //
-        // Parameters:
-        //   dictionary:
-        //     The System.Collections.Generic.IDictionary`2 whose elements are copied to the
-        //     new System.Collections.Generic.Dictionary`2 .
-        //
-        //   comparer:
-        //     The System.Collections.Generic.IEqualityComparer`1 implementation to use when
-        //     comparing keys, or null to use the default System.Collections.Generic.EqualityComparer`1
-        //     for the type of the key.
-        //
-        // Exceptions:
-        //   T:System.ArgumentNullException:
-        //     dictionary is null.
-        //
-        //   T:System.ArgumentException:
-        //     dictionary contains one or more duplicate keys.
-
-        public DictionaryWithName(IDictionary<T, DictionaryWithNameData<E>> dictionary, IEqualityComparer<T> comparer) : base(dictionary, comparer) { }
-        //
-        // Summary:
-        //     Initializes a new instance of the System.Collections.Generic.Dictionary`2 class
-        //     with serialized data.
-        //
-        // Parameters:
-        //   info:
-        //     A System.Runtime.Serialization.SerializationInfo object containing the information
-        //     required to serialize the System.Collections.Generic.Dictionary`2 .
-        //
-        //   context:
-        //     A System.Runtime.Serialization.StreamingContext structure containing the source
-        //     and destination of the serialized stream associated with the System.Collections.Generic.Dictionary`2
-        //     .
-
-        protected DictionaryWithName(SerializationInfo info, StreamingContext context) : base(info, context) { }
+        /// <returns>a new DictionaryWithName<TKey,TData>.</returns>
+        /// <exception cref="ArgumentNullException">source, keySelector or elementSelector is null.</exception>
+        public static DictionaryWithName<TKey, TData> ToDictionaryWithNameData<TSource, TKey, TData>(this IEnumerable<TSource> source, Func<TSource, TKey> keySelector, Func<TSource, TData> elementSelector, Func<TSource, string> nameSelector)
+        {
+            // The null checks run before any element is read, so a bad argument throws before
+            // anything is enumerated.
+            if (source == null)
+                throw new ArgumentNullException("source");
+            if (keySelector == null)
+                throw new ArgumentNullException("keySelector");
+            if (elementSelector == null)
+                throw new ArgumentNullException("elementSelector");
+            // The result always uses the default key comparer; a caller needing another comparer
+            // must build the dictionary directly.
+            DictionaryWithName<TKey, TData> dictionary = new DictionaryWithName<TKey, TData>();
+            // Add throws ArgumentException on the first duplicate key, so an input with repeated
+            // keys fails part-way and no dictionary is returned; run DistinctByKey first if
+            // repeats are expected.
+            foreach (TSource element in source)
+                dictionary.Add(keySelector(element), new DictionaryWithNameData<TData>(elementSelector(element), nameSelector(element)));
+            return dictionary;
+        }
+        /// <summary>
+        /// Converts a DictionaryWithName<TKey,TData> to a Dictionary<TKey,string> holding the names.
+        /// </summary>
+        public static Dictionary<TKey, string> ToDictionaryName<TKey, TData>(this DictionaryWithName<TKey, TData> source)
+        {
+            // Only the names are copied; the data values are dropped and the result uses the
+            // default key comparer.
+            return source.ToDictionary(e => e.Key, e => e.Value.Name);
+        }
+        /// <summary>
+        /// Converts an IEnumerable<KeyValuePair<TKey,TElement>> to a Dictionary<TKey,TElement>.
+        /// </summary>
+        public static Dictionary<TKey, TElement> ToDictionary<TKey, TElement>(this IEnumerable<KeyValuePair<TKey, TElement>> source)
+        {
+            // This is more specific than the generic Enumerable.ToDictionary overload, so calls on
+            // a pair sequence with no selectors bind here.
+            return source.ToDictionary(e => e.Key, e => e.Value);
+        }
+        /// <summary>
+        /// Add or update a key value pair to a DictionaryWithNameData.
+        /// </summary>
+        public static void AddOrUpdate<TKey, TData>(this DictionaryWithName<TKey, TData> source, TKey key, DictionaryWithNameData<TData> value)
+        {
+            // Checking first keeps Add from throwing on an existing key; the indexer alone would
+            // also add a missing key, so both branches end with the key mapped to value.
+            if (source.ContainsKey(key) == true)
+                source[key] = value;
+            else
+                source.Add(key, value);
+        }
     }
 }
